@@ -41,7 +41,7 @@ public sealed class SYSAFEN_EventTools
         await connection.OpenAsync();
         await using var command = new MySqlCommand(sql, connection);
         await using var reader = await command.ExecuteReaderAsync();
-        PelviTec.SYSAFEN_FileLogger.Log("[SQL_EXECUTE] ListEventTypes", PelviTec.SYSAFEN_FileLogger.LOGTYPE.SQL);
+        PelviTec.SYSAFEN_FileLogger.Log("[SQL_EXECUTE] ListEventTypes", PelviTec.SYSAFEN_FileLogger.LOGTYPE.SQL_EXECUTE);
 
         while (await reader.ReadAsync())
         {
@@ -89,7 +89,7 @@ public sealed class SYSAFEN_EventTools
         {
             command.Parameters.AddWithValue("@q", q);
             await using var reader = await command.ExecuteReaderAsync();
-            PelviTec.SYSAFEN_FileLogger.Log("[SQL_EXECUTE] ResolveEventTypeId", PelviTec.SYSAFEN_FileLogger.LOGTYPE.SQL);
+            PelviTec.SYSAFEN_FileLogger.Log("[SQL_EXECUTE] ResolveEventTypeId", PelviTec.SYSAFEN_FileLogger.LOGTYPE.SQL_EXECUTE);
 
             while (await reader.ReadAsync())
             {

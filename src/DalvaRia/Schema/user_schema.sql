@@ -1,0 +1,64 @@
+-- User schema: one per user, reached through the connection string in the X-SYSAFEN-Connection header.
+
+CREATE TABLE IF NOT EXISTS strategy (
+    id            BIGINT AUTO_INCREMENT PRIMARY KEY,
+    name          VARCHAR(255) NOT NULL,
+    option_symbol VARCHAR(32)  NOT NULL,
+    config_json   TEXT NULL,
+    created_at    DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+CREATE TABLE IF NOT EXISTS strategy_leg_group (
+    id                 BIGINT AUTO_INCREMENT PRIMARY KEY,
+    strategy_id        BIGINT NOT NULL,
+    name               VARCHAR(255) NOT NULL,
+    quantity           INT NOT NULL DEFAULT 1,
+    min_dte_days       INT NULL,
+    max_dte_days       INT NULL,
+    stop_loss_pct      DECIMAL(18,6) NULL,
+    take_profit_pct    DECIMAL(18,6) NULL,
+    stop_loss_use_high TINYINT(1) NOT NULL DEFAULT 0,
+    early_exit_ms      INT NULL,
+    slippage           DECIMAL(18,6) NULL,
+    dsl_exit_json      TEXT NULL,
+    FOREIGN KEY (strategy_id) REFERENCES strategy(id) ON DELETE CASCADE
+);
+
+-- depend_leg_id has no foreign key: delete_leg removes a leg without checking the legs that point to it.
+CREATE TABLE IF NOT EXISTS strategy_leg (
+    id                 BIGINT AUTO_INCREMENT PRIMARY KEY,
+    leg_group_id       BIGINT NOT NULL,
+    execution_type     VARCHAR(8) NOT NULL,
+    option_type        CHAR(1) NOT NULL,
+    criterion_name     VARCHAR(64) NULL,
+    criterion_value1   DECIMAL(18,6) NOT NULL DEFAULT 0,
+    criterion_value2   DECIMAL(18,6) NOT NULL DEFAULT 0,
+    highest_in_range   TINYINT(1) NOT NULL DEFAULT 1,
+    depend_leg_id      BIGINT NULL,
+    stop_loss_pct      DECIMAL(18,6) NULL,
+    take_profit_pct    DECIMAL(18,6) NULL,
+    stop_loss_use_high TINYINT(1) NOT NULL DEFAULT 0,
+    slippage           DECIMAL(18,6) NULL,
+    dsl_exit_json      TEXT NULL,
+    FOREIGN KEY (leg_group_id) REFERENCES strategy_leg_group(id) ON DELETE CASCADE
+);
+
+CREATE TABLE IF NOT EXISTS strategy_indicator (
+    id             BIGINT AUTO_INCREMENT PRIMARY KEY,
+    strategy_id    BIGINT NOT NULL,
+    name           VARCHAR(255) NOT NULL,
+    type           VARCHAR(64) NOT NULL,
+    indicator_type VARCHAR(64) NOT NULL,
+    accuracy_ms    INT NULL,
+    config_json    MEDIUMTEXT NULL,
+    FOREIGN KEY (strategy_id) REFERENCES strategy(id) ON DELETE CASCADE
+);
+
+CREATE TABLE IF NOT EXISTS strategy_trigger (
+    id           BIGINT AUTO_INCREMENT PRIMARY KEY,
+    indicator_id BIGINT NOT NULL,
+    trigger_name VARCHAR(255) NOT NULL,
+    trigger_type VARCHAR(64) NULL,
+    trigger_json MEDIUMTEXT NULL,
+    FOREIGN KEY (indicator_id) REFERENCES strategy_indicator(id) ON DELETE CASCADE
+);
