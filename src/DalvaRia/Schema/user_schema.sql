@@ -62,3 +62,9 @@ CREATE TABLE IF NOT EXISTS strategy_trigger (
     trigger_json MEDIUMTEXT NULL,
     FOREIGN KEY (indicator_id) REFERENCES strategy_indicator(id) ON DELETE CASCADE
 );
+
+-- indicator values ("DSL" issue)
+
+-- MCP entity key map ("Strategy specs" issue)
+
+-- runs, trades and portfolios ("Runs" issue)
