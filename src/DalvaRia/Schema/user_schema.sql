@@ -67,4 +67,14 @@ CREATE TABLE IF NOT EXISTS strategy_trigger (
 
 -- MCP entity key map ("Strategy specs" issue)
 
+-- Stable spec keys per entity; strategy_id is 0 for entity_type 'strategy'. Keys compare case-insensitively.
+CREATE TABLE IF NOT EXISTS strategy_mcp_entity_key (
+    entity_type VARCHAR(32)  NOT NULL,
+    strategy_id BIGINT       NOT NULL,
+    entity_key  VARCHAR(255) NOT NULL,
+    entity_id   BIGINT       NOT NULL,
+    PRIMARY KEY (entity_type, strategy_id, entity_key),
+    INDEX ix_mcp_entity_key_id (entity_type, strategy_id, entity_id)
+) DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
+
 -- runs, trades and portfolios ("Runs" issue)
