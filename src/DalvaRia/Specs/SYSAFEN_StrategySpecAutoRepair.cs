@@ -11,7 +11,8 @@ namespace DalvaRia.Specs;
 public static class SYSAFEN_StrategySpecAutoRepair
 {
     /// <summary>
-    /// Attempts to repair DSL by adding missing triggers using fix_suggestions.required_triggers.
+    /// Attempts to repair DSL by adding missing triggers using fix_suggestions.required_triggers
+    /// (or the validator's fixes[].actions[]).
     /// Returns true if repairs were applied, false if not possible.
     /// </summary>
     public static bool TryApplyFixSuggestions(
@@ -76,7 +77,8 @@ public static class SYSAFEN_StrategySpecAutoRepair
         if (errorDetails == null || errorDetails.Value.ValueKind != JsonValueKind.Object)
             return false;
 
-        if (!errorDetails.Value.TryGetProperty("fix_suggestions", out var fixSuggestionsEl)
+        if ((!errorDetails.Value.TryGetProperty("fix_suggestions", out var fixSuggestionsEl)
+                && !errorDetails.Value.TryGetProperty("fixes", out fixSuggestionsEl))
             || fixSuggestionsEl.ValueKind != JsonValueKind.Array)
             return false;
 
@@ -203,8 +205,8 @@ public static class SYSAFEN_StrategySpecAutoRepair
     }
 
     /// <summary>
-    /// Collects required_triggers from all suggestions in order; non-object entries at either level
-    /// are skipped.
+    /// Collects required_triggers (or actions) from all suggestions in order; non-object entries at
+    /// either level are skipped.
     /// </summary>
     private static List<JsonNode> ExtractRequiredTriggers(JsonElement fixSuggestionsEl)
     {
@@ -215,13 +217,15 @@ public static class SYSAFEN_StrategySpecAutoRepair
             if (suggestion.ValueKind != JsonValueKind.Object)
                 continue;
 
-            if (!suggestion.TryGetProperty("required_triggers", out var reqTriggersEl)
+            if (!(suggestion.TryGetProperty("required_triggers", out var reqTriggersEl)
+                    || suggestion.TryGetProperty("actions", out reqTriggersEl))
                 || reqTriggersEl.ValueKind != JsonValueKind.Array)
                 continue;
 
             foreach (var trigger in reqTriggersEl.EnumerateArray())
             {
-                if (trigger.ValueKind != JsonValueKind.Object)
+                // Actions without a trigger type (delete_indicator, rewrite_triggers, ...) are not triggers.
+                if (trigger.ValueKind != JsonValueKind.Object || !trigger.TryGetProperty("type", out _))
                     continue;
 
                 var node = JsonNode.Parse(trigger.GetRawText());

@@ -72,13 +72,13 @@ public sealed class SYSAFEN_StrategySpecSchemaTools
         // through Friday is therefore 2+4+8+16+32 = 62.
         var weekday_bitmask_mapping = new
         {
-            Mo = 1,
-            Di = 2,
-            Mi = 4,
-            Do = 8,
-            Fr = 16,
-            Sa = 32,
-            So = 64,
+            Mo = 2,
+            Di = 4,
+            Mi = 8,
+            Do = 16,
+            Fr = 32,
+            Sa = 64,
+            So = 1,
             examples = new[] { "Mo-Mi = 14", "Mo-Fr = 62", "Alle = 127" }
         };
 

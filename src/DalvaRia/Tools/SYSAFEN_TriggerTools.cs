@@ -3094,7 +3094,7 @@ public class SYSAFEN_TriggerTools
     }
 
     /// <summary>
-    /// mainTriggerJson must be a JSON string, not an object. A fireType that is a number but not an
+    /// mainTriggerJson (flat: json) must be a JSON string, not an object. A fireType that is a number but not an
     /// Int32, such as 1.5, makes GetInt32 throw, and the trigger is treated as unparsable.
     /// </summary>
     private static bool TryParseUniversal(string? triggerJson, out (int fireType, string mainTriggerType, string mainTriggerJson) parsed)
@@ -3118,12 +3118,12 @@ public class SYSAFEN_TriggerTools
                 return false;
             }
 
-            if (!doc.TryGetProperty("mainTriggerType", out var mainTypeEl) || mainTypeEl.ValueKind != JsonValueKind.String)
+            if (!(doc.TryGetProperty("mainTriggerType", out var mainTypeEl) || doc.TryGetProperty("type", out mainTypeEl)) || mainTypeEl.ValueKind != JsonValueKind.String)
             {
                 return false;
             }
 
-            if (!doc.TryGetProperty("mainTriggerJson", out var mainJsonEl) || mainJsonEl.ValueKind != JsonValueKind.String)
+            if (!(doc.TryGetProperty("mainTriggerJson", out var mainJsonEl) || doc.TryGetProperty("json", out mainJsonEl)) || mainJsonEl.ValueKind != JsonValueKind.String)
             {
                 return false;
             }
@@ -3204,8 +3204,8 @@ public class SYSAFEN_TriggerTools
     }
 
     /// <summary>
-    /// Returns null for blank, unparsable or non-object JSON, and when mainTriggerType is missing
-    /// or not a string.
+    /// Returns null for blank, unparsable or non-object JSON, and when mainTriggerType (flat: type)
+    /// is missing or not a string.
     /// </summary>
     internal static string? TryGetMainTriggerTypeFromUniversal(string? triggerJson)
     {
@@ -3222,7 +3222,7 @@ public class SYSAFEN_TriggerTools
                 return null;
             }
 
-            if (!doc.TryGetProperty("mainTriggerType", out var t))
+            if (!doc.TryGetProperty("mainTriggerType", out var t) && !doc.TryGetProperty("type", out t))
             {
                 return null;
             }
