@@ -1,4 +1,5 @@
 using System.Reflection;
+using DalvaRia.Mcp.Contracts;
 using DalvaRia.Services;
 using DalvaRia.Tools;
 using ModelContextProtocol.Server;
@@ -28,6 +29,8 @@ public class Program
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddScoped(sp => new SYSAFEN_DatabaseService(
             sp.GetRequiredService<IHttpContextAccessor>().HttpContext?.Request.Headers[ConnectionHeader].ToString() ?? ""));
+        builder.Services.AddOptions<SYSAFEN_PreflightEnterpriseOptions>();
+        builder.Services.AddScoped<SYSAFEN_StrategySpecExportService>();
 
         var mcp = builder.Services.AddMcpServer().WithHttpTransport();
         foreach (var method in ToolMethods())
