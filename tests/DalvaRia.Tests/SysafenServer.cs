@@ -10,7 +10,8 @@ namespace DalvaRia.Tests;
 /// <summary>
 /// The server as Program joins it, in-process, with an MCP client over its HTTP endpoint. Each
 /// instance gets a user schema and a market-data schema of its own on the MariaDB at 127.0.0.1
-/// (scripts/setup-db.sh), created from the schema files that ship with the server.
+/// (scripts/setup-db.sh), created from the schema files that ship with the server; the central run
+/// queue (queue_schema.sql) is created when missing and loses this instance's jobs at the end.
 /// </summary>
 public class SysafenServer : IAsyncLifetime
 {
@@ -38,6 +39,7 @@ public class SysafenServer : IAsyncLifetime
     {
         await CreateSchemaAsync(UserSchema, "user_schema.sql");
         await CreateSchemaAsync(DataSchema, "data_schema.sql");
+        await ExecuteAsync(ServerConnection, await File.ReadAllTextAsync(Path.Combine(SchemaDir, "queue_schema.sql")));
 
         _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
         {
@@ -64,7 +66,8 @@ public class SysafenServer : IAsyncLifetime
     {
         await Client.DisposeAsync();
         await _factory!.DisposeAsync();
-        await ExecuteAsync(ServerConnection, $"DROP DATABASE IF EXISTS `{UserSchema}`; DROP DATABASE IF EXISTS `{DataSchema}`;");
+        await ExecuteAsync(ServerConnection, $"DROP DATABASE IF EXISTS `{UserSchema}`; DROP DATABASE IF EXISTS `{DataSchema}`; " +
+            $"DELETE FROM SYSAFEN.job_queue WHERE user_schema='{UserSchema}';");
     }
 
     /// <summary>The tool's text answer.</summary>

@@ -68,3 +68,61 @@ CREATE TABLE IF NOT EXISTS strategy_trigger (
 -- MCP entity key map ("Strategy specs" issue)
 
 -- runs, trades and portfolios ("Runs" issue)
+
+-- strategy_id has no foreign key: runs outlive their strategy (get_run shows "(unbekannt)").
+CREATE TABLE IF NOT EXISTS strategy_run (
+    id               BIGINT AUTO_INCREMENT PRIMARY KEY,
+    strategy_id      BIGINT NOT NULL,
+    status           VARCHAR(16) NOT NULL DEFAULT 'preparing',
+    started_at       DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    finished_at      DATETIME NULL,
+    progress_percent DECIMAL(5,2) NULL,
+    exit_mode        VARCHAR(32) NULL,
+    params_json      MEDIUMTEXT NULL,
+    summary_json     MEDIUMTEXT NULL,
+    INDEX (strategy_id)
+);
+
+CREATE TABLE IF NOT EXISTS strategy_run_trade (
+    id               BIGINT AUTO_INCREMENT PRIMARY KEY,
+    run_id           BIGINT NOT NULL,
+    leg_run_id       BIGINT NULL,
+    group_run_id     BIGINT NULL,
+    leg_group_id     BIGINT NULL,
+    leg_id           BIGINT NULL,
+    open_ts          DATETIME NULL,
+    close_ts         DATETIME NULL,
+    open_mid         DOUBLE NULL,
+    close_mid        DOUBLE NULL,
+    close_signed_mid DOUBLE NULL,
+    open_signed_mid  DOUBLE NULL,
+    exit_price       DOUBLE NULL,
+    fees             DOUBLE NULL,
+    slippage         DOUBLE NULL,
+    pnl              DOUBLE NULL,
+    quantity         INT NULL,
+    execution_type   VARCHAR(8) NULL,
+    option_type      CHAR(1) NULL,
+    strike_value     DOUBLE NULL,
+    trade_date       VARCHAR(10) NULL,
+    exit_reason      VARCHAR(64) NULL,
+    exit_type        VARCHAR(16) NULL,
+    FOREIGN KEY (run_id) REFERENCES strategy_run(id) ON DELETE CASCADE
+);
+
+CREATE TABLE IF NOT EXISTS portfolio (
+    id          BIGINT AUTO_INCREMENT PRIMARY KEY,
+    name        VARCHAR(255) NOT NULL,
+    description TEXT NULL,
+    created_at  DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    updated_at  DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
+);
+
+CREATE TABLE IF NOT EXISTS portfolio_run (
+    portfolio_id BIGINT NOT NULL,
+    run_id       BIGINT NOT NULL,
+    added_at     DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    PRIMARY KEY (portfolio_id, run_id),
+    FOREIGN KEY (portfolio_id) REFERENCES portfolio(id) ON DELETE CASCADE,
+    FOREIGN KEY (run_id) REFERENCES strategy_run(id) ON DELETE CASCADE
+);
