@@ -25,8 +25,11 @@ public static class SYSAFEN_BacktestWorkerStub
         return 0;
     }
 
-    /// <summary>Runs the next queued job (higher priority first, then older); the new run's id, or null.</summary>
-    public static async Task<long?> RunNextJobAsync(string serverConnectionString, string tradesFile)
+    /// <summary>
+    /// Runs the next queued job (higher priority first, then older; only userSchema's jobs when given);
+    /// the new run's id, or null.
+    /// </summary>
+    public static async Task<long?> RunNextJobAsync(string serverConnectionString, string tradesFile, string? userSchema = null)
     {
         var trades = JsonSerializer.Deserialize<List<Dictionary<string, JsonElement>>>(await File.ReadAllTextAsync(tradesFile))!;
 
@@ -37,14 +40,14 @@ public static class SYSAFEN_BacktestWorkerStub
         long jobId, strategyId;
         string schema;
         await using (var reader = await Command(conn, tx,
-            "SELECT id, user_schema, strategy_id FROM SYSAFEN.job_queue WHERE status='queued' ORDER BY priority DESC, id LIMIT 1 FOR UPDATE")
+            "SELECT id, user_schema, strategy_id FROM SYSAFEN.job_queue WHERE status='queued' AND (@p0 IS NULL OR user_schema=@p0) " +
+            "ORDER BY priority DESC, id LIMIT 1 FOR UPDATE", (object?)userSchema ?? DBNull.Value)
             .ExecuteReaderAsync())
         {
             if (!await reader.ReadAsync())
                 return null;
             (jobId, schema, strategyId) = (reader.GetInt64(0), reader.GetString(1), reader.GetInt64(2));
         }
-        await Command(conn, tx, "UPDATE SYSAFEN.job_queue SET status='running' WHERE id=@p0", jobId).ExecuteNonQueryAsync();
 
         var run = Command(conn, tx, $"INSERT INTO `{schema}`.strategy_run (strategy_id, status, started_at, finished_at, progress_percent) " +
             "VALUES (@p0, 'finished', NOW(), NOW(), 100)", strategyId);

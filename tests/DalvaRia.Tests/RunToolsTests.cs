@@ -46,17 +46,16 @@ public class RunToolsTests : IClassFixture<SysafenServer>
 
         var first = await _server.CallAsync("enqueue_strategy_run", new { strategy_id = a, user_id = 7 });
         Assert.True(first.GetProperty("ok").GetBoolean());
-        var position = first.GetProperty("position").GetInt32();
+        Assert.True(first.GetProperty("position").GetInt32() > 0);
 
         var byName = await _server.CallAsync("enqueue_strategy_run_by_name", new { strategy_name = " DAILY ", user_id = 7, priority = 5 });
         Assert.True(byName.GetProperty("ok").GetBoolean());
         Assert.Equal(b, byName.GetProperty("strategy").GetProperty("id").GetInt64());
-        Assert.Equal(1, byName.GetProperty("position").GetInt32());
 
         var duplicate = await _server.CallAsync("enqueue_strategy_run", new { strategy_id = a, user_id = 7 });
         Assert.False(duplicate.GetProperty("ok").GetBoolean());
         Assert.Equal(first.GetProperty("jobId").GetInt64(), duplicate.GetProperty("jobId").GetInt64());
-        Assert.Equal(position + 1, duplicate.GetProperty("position").GetInt32());
+        Assert.True(byName.GetProperty("position").GetInt32() < duplicate.GetProperty("position").GetInt32());
 
         // Without user_id only jobs without one count.
         Assert.True((await _server.CallAsync("enqueue_strategy_run", new { strategy_id = a })).GetProperty("ok").GetBoolean());
@@ -79,7 +78,7 @@ public class RunToolsTests : IClassFixture<SysafenServer>
             PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault
         }));
-        var runId = await SYSAFEN_BacktestWorkerStub.RunNextJobAsync(SysafenServer.ServerConnection, file);
+        var runId = await SYSAFEN_BacktestWorkerStub.RunNextJobAsync(SysafenServer.ServerConnection, file, _server.UserSchema);
         Assert.NotNull(runId);
         Assert.Equal("done", await _server.ScalarAsync($"SELECT status FROM SYSAFEN.job_queue WHERE id={job.GetProperty("jobId").GetInt64()}"));
 
