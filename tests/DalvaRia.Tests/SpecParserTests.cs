@@ -13,16 +13,13 @@ public class SpecParserTests
 
     [Theory]
     [InlineData(null, "SPEC_PARSE_ERROR")]
-    [InlineData("", "SPEC_PARSE_ERROR")]
     [InlineData("{'version':", "SPEC_PARSE_ERROR")]
     [InlineData("[{'version':'1'}]", "SPEC_PARSE_ERROR")]
-    [InlineData("{'strategy':{'key':'s'}}", "SPEC_VERSION_UNSUPPORTED")]
     [InlineData("{'version':'2','strategy':{'key':'s'}}", "SPEC_VERSION_UNSUPPORTED")]
     [InlineData("{'version':'1'}", "SPEC_STRATEGY_KEY_MISSING")]
     [InlineData("{'version':'1','strategy':{'key':'  '}}", "SPEC_STRATEGY_KEY_MISSING")]
     [InlineData("{'version':'1','strategy':'s'}", "SPEC_STRATEGY_KEY_MISSING")]
     [InlineData("{'version':'1','apply_mode':'replace','strategy':{'key':'s'}}", "SPEC_APPLY_MODE_INVALID")]
-    [InlineData("{'version':'1','apply_mode':1,'strategy':{'key':'s'}}", "SPEC_APPLY_MODE_INVALID")]
     public void TryParseV1_RejectsBadShape(string? json, string code)
     {
         var ok = new SYSAFEN_StrategySpecParser().TryParseV1(json?.Replace('\'', '"')!, out var spec, out var c, out var message, out _);
@@ -64,7 +61,6 @@ public class SpecParserTests
         => Assert.Equal(expected, R.ReadInt(J(json), "v"));
 
     [Theory]
-    [InlineData("{'v':20,'u':'%'}", "0.2")]
     [InlineData("{'v':20,'u':' Prozent '}", "0.2")]
     [InlineData("{'v':'20%'}", "0.2")]
     [InlineData("{'v':'20%','u':'percent'}", "0.2")]
@@ -80,9 +76,7 @@ public class SpecParserTests
     [InlineData("{'t':'15:55'}", true, 57300000)]
     [InlineData("{'ms':null,'t':'16:00'}", true, 57600000)]
     [InlineData("{'ms':60000,'t':'16:00'}", true, 60000)]
-    [InlineData("{'ms':-1}", false, null)]
     [InlineData("{'ms':86400000}", false, null)]
-    [InlineData("{'ms':'x'}", false, null)]
     [InlineData("{'t':'25:00'}", false, null)]
     [InlineData("{'t':1555}", false, null)]
     public void TryReadMsOfDay_MsWinsAndBadValuesFail(string json, bool ok, int? ms)

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -29,6 +30,9 @@ public static class SYSAFEN_StrategySpecCanonicalizer
 
     private static readonly Regex DteRx = new(@"(?<max>\bmax(?:imal|imum)?\.?\s*)?(?:(?<a>\d{1,3})\s*(?:-|–|bis|to)\s*)?(?<b>\d{1,3})\s*-?\s*DTE\b", RegexOptions.IgnoreCase);
     private static readonly Regex SlTpRx = new(@"\b(?<k>SL|Stop[\s-]?Loss|TP|Take[\s-]?Profit)\b\D{0,12}?(?<v>\d+(?:[.,]\d+)?)\s*%", RegexOptions.IgnoreCase);
+    // Umlaute und Sonderzeichen bleiben lesbar in der umgeschriebenen Spec.
+    private static readonly JsonSerializerOptions Output = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     private static readonly Regex TimeRx = new(@"(?<!\d)\d{1,2}:\d{2}(?!\d)");
 
     public static bool TryCanonicalizeStrategyStartEndDatesToBacktestDates(string specJson, out string canonicalJson, out List<string> warnings)
@@ -428,7 +432,7 @@ public static class SYSAFEN_StrategySpecCanonicalizer
             rewrite(root, w);
             if (w.Count == 0)
                 return false;
-            canonicalJson = root.ToJsonString();
+            canonicalJson = root.ToJsonString(Output);
             warnings = w.Select(x => $"{method.Replace("TryCanonicalize", "")}: {x}").ToList();
             return true;
         }
