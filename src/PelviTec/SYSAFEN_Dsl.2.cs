@@ -18,7 +18,44 @@ namespace PelviTec
         Last,
         Bid,
         Ask,
-        Mid
+        Mid,
+        Open,
+        High,
+        Low,
+        Close,
+        Volume,
+        Delta,
+        Theta,
+        Vega,
+        Rho,
+        ImpliedVolatility
+    }
+
+    /// <summary>
+    /// Decimal is the documented name for passing values through unchanged, as Value does.
+    /// </summary>
+    public enum SYSAFEN_DslOutputType
+    {
+        Value,
+        Decimal,
+        Bool,
+        Int
+    }
+
+    /// <summary>
+    /// Only TreatNullAsZero changes the evaluation; Throw and PropagateNulls both let nulls pass.
+    /// </summary>
+    public enum SYSAFEN_DslNullHandling
+    {
+        Throw,
+        PropagateNulls,
+        TreatNullAsZero
+    }
+
+    public enum DataGranularity
+    {
+        Minute,
+        Day
     }
 
     /// <summary>

@@ -398,7 +398,7 @@ WHERE granularity = @granularity
             // Wir laden einmal alle relevanten Kontrakte für den globalen Expiry-Bereich (bei FIXED = er selbst, bei DTE-Range = Band)
             (DateOnly minExpiry, DateOnly maxExpiry) = GetGlobalExpiryRange(context, rule.ExpirySelection);
 
-            char optionTypeToken = rule.OptionType == OptionTypeSpec.Call ? 'C' : 'P';
+            char optionTypeToken = rule.OptionType == SYSAFEN_DslOptionType.Call ? 'C' : 'P';
 
             IReadOnlyList<(long ContractId, decimal StrikePrice, DateOnly ExpiryDate)> contracts =
                 LoadContractsForExpiryRange(dataConnectionString, rule.Symbol, optionTypeToken, minExpiry, maxExpiry);
