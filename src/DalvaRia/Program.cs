@@ -19,7 +19,7 @@ public class Program
     /// Tool classes whose constructor takes the two market-data settings as plain strings after
     /// their services.
     /// </summary>
-    private static readonly Type[] DataDbToolTypes = { typeof(SYSAFEN_EventTools) };
+    private static readonly Type[] DataDbToolTypes = { typeof(SYSAFEN_EventTools), typeof(SYSAFEN_IndicatorValueTools) };
 
     public static void Main(string[] args)
     {

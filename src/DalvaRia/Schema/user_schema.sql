@@ -65,6 +65,23 @@ CREATE TABLE IF NOT EXISTS strategy_trigger (
 
 -- indicator values ("DSL" issue)
 
+CREATE TABLE IF NOT EXISTS indicator_value (
+    indicator_id BIGINT NOT NULL,
+    ts           DATETIME NOT NULL,
+    value        DECIMAL(30,12) NULL,
+    PRIMARY KEY (indicator_id, ts),
+    FOREIGN KEY (indicator_id) REFERENCES strategy_indicator(id) ON DELETE CASCADE
+);
+
+CREATE TABLE IF NOT EXISTS indicator_value_debug (
+    indicator_id BIGINT NOT NULL,
+    debug_name   VARCHAR(128) NOT NULL,
+    ts           DATETIME NOT NULL,
+    value        DECIMAL(30,12) NULL,
+    PRIMARY KEY (indicator_id, debug_name, ts),
+    FOREIGN KEY (indicator_id) REFERENCES strategy_indicator(id) ON DELETE CASCADE
+);
+
 -- MCP entity key map ("Strategy specs" issue)
 
 -- runs, trades and portfolios ("Runs" issue)
