@@ -1,6 +1,8 @@
 using System.Reflection;
 using DalvaRia.Mcp.Contracts;
 using DalvaRia.Services;
+using DalvaRia.Specs;
+using DalvaRia.Specs.Validation;
 using DalvaRia.Tools;
 using ModelContextProtocol.Server;
 
@@ -30,6 +32,9 @@ public class Program
         builder.Services.AddScoped(sp => new SYSAFEN_DatabaseService(
             sp.GetRequiredService<IHttpContextAccessor>().HttpContext?.Request.Headers[ConnectionHeader].ToString() ?? ""));
         builder.Services.AddOptions<SYSAFEN_PreflightEnterpriseOptions>();
+        builder.Services.AddSingleton<SYSAFEN_StrategySpecParser>();
+        builder.Services.AddSingleton<SYSAFEN_StrategySpecPreflightValidator>();
+        builder.Services.AddScoped<SYSAFEN_StrategySpecApplyService>();
         builder.Services.AddScoped<SYSAFEN_StrategySpecExportService>();
 
         var mcp = builder.Services.AddMcpServer().WithHttpTransport();
