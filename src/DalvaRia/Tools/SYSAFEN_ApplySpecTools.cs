@@ -50,7 +50,7 @@ public sealed class SYSAFEN_ApplySpecTools
         JsonElement spec_json
         ,
         [Description("Optional: server-trusted context (Multi-User policy gates, apply intent, etc.). In HTTP mode the server overwrites critical fields from headers.")]
-        JsonElement context_json = default
+        JsonElement? context_json = null
     )
     {
         // spec_json may arrive as an object or as a JSON-encoded string, so both are flattened to
@@ -61,9 +61,9 @@ public sealed class SYSAFEN_ApplySpecTools
             return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "spec_json ist leer oder hat einen ungültigen Typ (erlaubt: object|string).");
         }
 
-        // An absent context_json is a default JsonElement, whose ValueKind is Undefined, so it
+        // An absent context_json becomes a default JsonElement, whose ValueKind is Undefined, so it
         // normalizes to an empty string rather than throwing.
-        var contextJsonText = NormalizeSpecJson(context_json);
+        var contextJsonText = NormalizeSpecJson(context_json ?? default);
         var ctx = SYSAFEN_ApplyContext.TryParse(contextJsonText);
         // Defaults must be injected before parsing, because the parser validates the final shape
         // and a generated strategy.key or inferred apply_mode has to be present by then.
