@@ -74,7 +74,7 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         var readiness = await _server.CallAsync("validate_strategy_readiness", new { strategy_id = id });
         Assert.True(readiness.GetProperty("ok").GetBoolean(), readiness.ToString());
 
-        var dependent = await _server.ScalarAsync($"SELECT COUNT(*) FROM strategy_leg l JOIN strategy_leg d ON d.id=l.depend_leg_id WHERE l.criterion_name LIKE 'Leg to Leg%' AND d.criterion_name='Delta'");
+        var dependent = await _server.ScalarAsync($"SELECT COUNT(*) FROM strategy_leg l JOIN strategy_leg d ON d.id=l.depend_leg_id JOIN strategy_leg_group g ON g.id=l.leg_group_id WHERE g.strategy_id={id} AND l.criterion_name LIKE 'Leg to Leg%' AND d.criterion_name='Delta'");
         Assert.Equal(1L, Convert.ToInt64(dependent));
 
         var keys = await KeyRowsAsync();
@@ -83,4 +83,141 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         Assert.Equal(id, StrategyId(second));
         Assert.Equal(keys, await KeyRowsAsync());
     }
+
+    [Fact]
+    public async Task Apply_Pulse01WithScheduleAndCondition_ComputesValuesAndDebugOutputs()
+    {
+        await _server.ExecuteDataSqlAsync("INSERT IGNORE INTO index_data (index_date,ms_of_day,index_value) VALUES "
+            + "('2024-01-02',34200000,4744),('2024-01-02',34260000,4746),('2024-01-02',34320000,4747),('2024-01-02',34380000,4745),('2024-01-02',34440000,4750),('2024-01-02',34500000,4740)");
+
+        var applied = await ApplyAsync(PulseSpec("pulse"));
+        Assert.True(applied.GetProperty("success").GetBoolean(), applied.ToString());
+        var id = applied.GetProperty("details").GetProperty("entities").GetProperty("indicators")[0].GetProperty("id").GetInt64();
+
+        var generated = await _server.CallAsync("generate_indicator_values", new { indicator_id = id });
+        Assert.True(generated.GetProperty("ok").GetBoolean(), generated.ToString());
+        Assert.Equal(6, generated.GetProperty("rows").GetInt32());
+        Assert.Equal("0,1,1,0,1,0", string.Join(",", await ColumnAsync($"SELECT CAST(value AS SIGNED) FROM indicator_value WHERE indicator_id={id} ORDER BY ts")));
+        var debug = await _server.CallAsync("get_indicator_debug_values", new { indicator_id = id, debug_name = "spx" });
+        Assert.Equal(4744m, debug.GetProperty("data")[0].GetProperty("value").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Apply_Rejected_WritesNothing()
+    {
+        var keys = await KeyRowsAsync();
+        var scheduled = PulseSpec("rejected");
+        scheduled["triggers"]![1]!["from_date"] = "2024-01-02";
+        var invalid = await ApplyAsync(scheduled);
+        Assert.Equal("SPEC_TRIGGER_FIELDS_INVALID_FOR_TYPE", invalid.GetProperty("error").GetProperty("code").GetString());
+
+        var deleting = Spec("deleting");
+        deleting["delete_legs"] = new JsonArray("x");
+        var denied = await ApplyAsync(deleting);
+        Assert.Equal("POLICY_DENIED", denied.GetProperty("error").GetProperty("code").GetString());
+
+        Assert.Equal(keys, await KeyRowsAsync());
+        Assert.Equal(0L, Convert.ToInt64(await _server.ScalarAsync("SELECT COUNT(*) FROM strategy WHERE name IN ('Pulse rejected','Put Spread deleting')")));
+    }
+
+    [Fact]
+    public async Task Apply_CanonicalizedSpec_StoresTheRewriteAndWarns()
+    {
+        var spec = Spec("canon");
+        var strategy = spec["strategy"]!.AsObject();
+        strategy.Remove("backtest_start_date");
+        strategy.Remove("backtest_end_date");
+        strategy["start_date"] = "2023-03-01";
+        strategy["end_date"] = "2023-04-28";
+        var trigger = spec["triggers"]![0]!.AsObject();
+        trigger.Remove("weekday_bitmask");
+        trigger["weekdays"] = new JsonArray("Mo", "Di", "Mi");
+        spec["legs"]!.AsArray().Add(JsonNode.Parse("""{"key":"none","group_key":"lg0","quantity":0,"execution_type":"Sell","option_type":"C","criterion_name":"Delta","criterion_value1":0.1}"""));
+        spec["leg_groups"]!.AsArray().Add(JsonNode.Parse("""{"key":"lg0","name":"Empty","quantity":1}"""));
+        spec["leg_groups"]![0]!["stop_loss_pct"] = 150;
+        spec["indicators"]!.AsArray().Add(JsonNode.Parse("""{"key":"minute","kind":"data","name":"Minute","data_source":"SPX_MINUTE"}"""));
+        spec["triggers"]!.AsArray().Add(JsonNode.Parse("""{"key":"at","type":"schedule","schedule":"every_minute_in_backtest_range","indicator_key":"minute","name":"Entry 10:05"}"""));
+
+        var applied = await ApplyAsync(spec, new { user_message = "Put Spread mit SL 150%" });
+        Assert.True(applied.GetProperty("success").GetBoolean(), applied.ToString());
+        var warnings = string.Join("\n", applied.GetProperty("details").GetProperty("canonicalization_warnings").EnumerateArray().Select(w => w.GetString()));
+        foreach (var part in new[] { "start_date", "weekday_bitmask", "none", "lg0", "10:05", "1.5" })
+            Assert.Contains(part, warnings);
+
+        var id = StrategyId(applied);
+        Assert.Contains("\"backtestStartDate\":\"2023-03-01\"", (string)(await _server.ScalarAsync($"SELECT config_json FROM strategy WHERE id={id}"))!);
+        Assert.Equal("1.500000", string.Join(",", await ColumnAsync($"SELECT stop_loss_pct FROM strategy_leg_group WHERE strategy_id={id}")));
+        var triggers = await ColumnAsync($"SELECT t.trigger_json FROM strategy_trigger t JOIN strategy_indicator i ON i.id=t.indicator_id WHERE i.strategy_id={id} ORDER BY t.id");
+        Assert.Contains("\\u0022weekDayBitmask\\u0022:14", triggers[0]);
+        Assert.Contains("SYSAFEN_WeekDayTrigger", triggers[1]);
+        Assert.Contains("10:05", triggers[1]);
+    }
+
+    [Fact]
+    public async Task DryRun_ReportsPreflight_WritesNothing()
+    {
+        var keys = await KeyRowsAsync();
+        var valid = await _server.CallAsync("dry_run_apply_strategy_spec", new { spec_json = Spec("dry").ToJsonString() });
+        Assert.True(valid.GetProperty("data").GetProperty("dry_run_ok").GetBoolean(), valid.ToString());
+
+        var spec = Spec("dry");
+        spec["leg_groups"]![0]!["stop_loss_pct"] = 150;
+        var invalid = (await _server.CallAsync("dry_run_apply_strategy_spec", new { spec_json = spec.ToJsonString() })).GetProperty("data");
+        Assert.False(invalid.GetProperty("dry_run_ok").GetBoolean());
+        Assert.Equal("VALIDATION_ERROR", invalid.GetProperty("error_code").GetString());
+        Assert.Equal(keys, await KeyRowsAsync());
+    }
+
+    [Fact]
+    public async Task Export_OfAppliedStrategy_ReappliesUnchanged()
+    {
+        var id = StrategyId(await ApplyAsync(Spec("export")));
+        await ApplyAsync(PulseSpec("export"));
+        var before = await SnapshotAsync(id);
+
+        var spec = (await _server.CallAsync("export_strategy_spec", new { strategy_id = id })).GetProperty("details");
+        Assert.Empty(spec.GetProperty("generated_keys").EnumerateArray());
+        var longPut = spec.GetProperty("spec").GetProperty("legs").EnumerateArray().Single(l => l.GetProperty("key").GetString() == "long_put");
+        Assert.Equal("short_put", longPut.GetProperty("depend_leg_key").GetString());
+
+        var again = await ApplyAsync(JsonNode.Parse(spec.GetProperty("spec").GetRawText())!);
+        Assert.True(again.GetProperty("success").GetBoolean(), again.ToString());
+        Assert.Equal(0, again.GetProperty("created").GetProperty("created").GetInt32());
+        Assert.Equal(before, await SnapshotAsync(id));
+    }
+
+    [Fact]
+    public async Task Export_OfToolMadeStrategy_StoresFallbackKeys()
+    {
+        var id = (await _server.CallAsync("create_strategy", new { name = "Tool made", backtest_start_date = "2024-01-02", backtest_end_date = "2024-01-03" })).GetProperty("entity").GetProperty("id").GetInt64();
+        var ind = (await _server.CallAsync("create_data_indicator", new { strategy_id = id, name = "SPX", data_source = "SPX_MINUTE" })).GetProperty("entity").GetProperty("id").GetInt64();
+        var trig = (await _server.CallAsync("create_weekday_trigger", new { indicator_id = ind, name = "10:15", from_date = "2024-01-02", to_date = "2024-01-03", weekday_bitmask = 62, times_of_day = "10:15" })).GetProperty("entity").GetProperty("id").GetInt64();
+
+        var export = (await _server.CallAsync("export_strategy_spec", new { strategy_id = id })).GetProperty("details");
+        Assert.Equal(new[] { $"strategy_{id}", $"indicator_{ind}", $"trigger_{trig}" }, export.GetProperty("generated_keys").EnumerateArray().Select(k => k.GetString()));
+        Assert.Equal(3L, Convert.ToInt64(await _server.ScalarAsync($"SELECT COUNT(*) FROM strategy_mcp_entity_key WHERE entity_key IN ('strategy_{id}','indicator_{ind}','trigger_{trig}')")));
+
+        var again = await ApplyAsync(JsonNode.Parse(export.GetProperty("spec").GetRawText())!);
+        Assert.True(again.GetProperty("success").GetBoolean(), again.ToString());
+        Assert.Equal(0, again.GetProperty("created").GetProperty("created").GetInt32());
+    }
+
+    private async Task<List<string>> ColumnAsync(string sql)
+    {
+        await using var conn = new MySql.Data.MySqlClient.MySqlConnection(_server.UserConnectionString);
+        await conn.OpenAsync();
+        await using var reader = await new MySql.Data.MySqlClient.MySqlCommand(sql, conn).ExecuteReaderAsync();
+        var list = new List<string>();
+        while (await reader.ReadAsync())
+            list.Add(reader.IsDBNull(0) ? "" : Convert.ToString(reader.GetValue(0), System.Globalization.CultureInfo.InvariantCulture)!);
+        return list;
+    }
+
+    /// <summary>The strategy's rows in a comparable form.</summary>
+    private async Task<string> SnapshotAsync(long id) => string.Join("|",
+        await ColumnAsync($"SELECT CONCAT_WS(';',name,option_symbol,config_json) FROM strategy WHERE id={id}"),
+        string.Join("|", await ColumnAsync($"SELECT CONCAT_WS(';',id,name,quantity,stop_loss_pct,early_exit_ms) FROM strategy_leg_group WHERE strategy_id={id}")),
+        string.Join("|", await ColumnAsync($"SELECT CONCAT_WS(';',l.id,execution_type,criterion_value1,depend_leg_id) FROM strategy_leg l JOIN strategy_leg_group g ON g.id=l.leg_group_id WHERE g.strategy_id={id}")),
+        string.Join("|", await ColumnAsync($"SELECT CONCAT_WS(';',id,name,config_json) FROM strategy_indicator WHERE strategy_id={id}")),
+        string.Join("|", await ColumnAsync($"SELECT CONCAT_WS(';',t.id,trigger_name,trigger_json) FROM strategy_trigger t JOIN strategy_indicator i ON i.id=t.indicator_id WHERE i.strategy_id={id}")));
 }
