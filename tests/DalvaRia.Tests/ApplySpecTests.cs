@@ -202,6 +202,85 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         Assert.Equal(0, again.GetProperty("created").GetProperty("created").GetInt32());
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Apply_WithoutKeyMap_ReportsSchemaOrConnection(bool reachable)
+    {
+        if (reachable)
+            await _server.ExecuteUserSqlAsync("RENAME TABLE strategy_mcp_entity_key TO mcp_key_parked");
+        try
+        {
+            var client = reachable ? _server.Client : await _server.ConnectAsync("Server=127.0.0.1;Port=1;User ID=x;Password=y;Connection Timeout=2");
+            var result = await client.CallToolAsync("apply_strategy_spec", new Dictionary<string, object?> { ["spec_json"] = Spec("nomap").ToJsonString() });
+            var code = JsonDocument.Parse(((ModelContextProtocol.Protocol.TextContentBlock)result.Content[0]).Text).RootElement.GetProperty("error").GetProperty("code").GetString();
+            Assert.Equal(reachable ? "SCHEMA_NOT_MIGRATED" : "DB_CONNECTION_FAILED", code);
+        }
+        finally
+        {
+            if (reachable)
+                await _server.ExecuteUserSqlAsync("RENAME TABLE mcp_key_parked TO strategy_mcp_entity_key");
+        }
+    }
+
+    [Fact]
+    public async Task KeyMap_DesiredStatePrunesAndDeletesCleanUpKeys()
+    {
+        var id = StrategyId(await ApplyAsync(Spec("prune")));
+        var spec = Spec("prune");
+        spec["apply_mode"] = "desired_state";
+        spec["legs"]!.AsArray().RemoveAt(0);
+
+        var denied = await ApplyAsync(spec);
+        Assert.Equal("POLICY_DENIED", denied.GetProperty("error").GetProperty("code").GetString());
+
+        await ApplyAsync(spec, new { allow_deletes = true });
+        Assert.Equal("short_put", string.Join(",", await ColumnAsync($"SELECT entity_key FROM strategy_mcp_entity_key WHERE strategy_id={id} AND entity_type='leg'")));
+
+        var delete = (JsonObject)JsonNode.Parse("""{"version":"1","strategy":{"key":"prune"},"delete_leg_groups":["lg"]}""")!;
+        var deleted = await ApplyAsync(delete, new { allow_deletes = true });
+        Assert.Contains("1 verwaiste Key-Mappings", string.Join(" ", deleted.GetProperty("warnings").EnumerateArray().Select(w => w.GetString())));
+        Assert.Equal(0L, Convert.ToInt64(await _server.ScalarAsync($"SELECT COUNT(*) FROM strategy_mcp_entity_key WHERE strategy_id={id} AND entity_type LIKE 'leg%'")));
+    }
+
+    [Fact]
+    public async Task KeyMap_StaleMappingHealsAndEnforcedIdGetsGeneratedKey()
+    {
+        var old = StrategyId(await ApplyAsync(Spec("stale")));
+        await _server.CallAsync("delete_strategy", new { strategy_id = old });
+        var healed = await ApplyAsync(Spec("stale"));
+        Assert.NotEqual(old, StrategyId(healed));
+        Assert.Contains("auto-healed", healed.GetProperty("warnings").ToString());
+
+        var tool = (await _server.CallAsync("create_strategy", new { name = "Enforced" })).GetProperty("entity").GetProperty("id").GetInt64();
+        var enforced = await ApplyAsync(Spec("ignored"), new { enforced_strategy_id = tool });
+        Assert.Equal(tool, StrategyId(enforced));
+        Assert.Equal($"strategy_{tool}", enforced.GetProperty("details").GetProperty("strategy_key").GetString());
+    }
+
+    [Fact]
+    public async Task Apply_EveryMinuteSchedule_CountsAsTimeTrigger()
+    {
+        var spec = Spec("minute");
+        spec["enterprise_policy"] = JsonNode.Parse("""{"version":1,"allow_every_minute_schedule":true}""");
+        spec["triggers"] = JsonNode.Parse("""[{"key":"grid","type":"schedule","schedule":"every_minute_in_backtest_range","indicator_key":"spx","name":"Grid"}]""");
+
+        var id = StrategyId(await ApplyAsync(spec));
+        var readiness = await _server.CallAsync("validate_strategy_readiness", new { strategy_id = id });
+        Assert.True(readiness.GetProperty("ok").GetBoolean(), readiness.ToString());
+    }
+
+    [Fact]
+    public async Task Apply_Pulse01WithoutCondition_IsRepaired()
+    {
+        var spec = PulseSpec("repair");
+        spec["triggers"]!.AsArray().RemoveAt(1);
+
+        var applied = await ApplyAsync(spec);
+        Assert.True(applied.GetProperty("success").GetBoolean(), applied.ToString());
+        Assert.Contains("AutoRepair", applied.GetProperty("details").GetProperty("repair_warnings").ToString());
+    }
+
     private async Task<List<string>> ColumnAsync(string sql)
     {
         await using var conn = new MySql.Data.MySqlClient.MySqlConnection(_server.UserConnectionString);
