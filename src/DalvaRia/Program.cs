@@ -1,7 +1,11 @@
+using System.ComponentModel;
 using System.Reflection;
+using System.Text.Json;
 using DalvaRia.Services;
 using DalvaRia.Tools;
+using ModelContextProtocol;
 using ModelContextProtocol.Server;
+using PelviTec;
 
 namespace DalvaRia;
 
@@ -23,6 +27,7 @@ public class Program
 
     public static void Main(string[] args)
     {
+        using var log = SYSAFEN_FileLogger.CreateScope(Path.Combine("logs", "DalvaRia"), SYSAFEN_FileLogger.LOGTYPE.ALL);
         var builder = WebApplication.CreateBuilder(args);
 
         builder.Services.AddHttpContextAccessor();
@@ -64,4 +69,31 @@ public class Program
         return ActivatorUtilities.CreateInstance(sp, toolType,
             config["SYSAFEN_DATA_DB_CONNECTION"] ?? "", config["SYSAFEN_DATA_DB_SCHEMA"] ?? "");
     }
+
+    /// <summary>
+    /// Runs a tool by name outside MCP (SYSAFEN_ToolDispatcher): built as the server builds it, from a
+    /// scope of the given services, the arguments bound by parameter name.
+    /// </summary>
+    private static async Task<string> ExecuteTool(IServiceProvider sp, string toolName, Dictionary<string, JsonElement> args)
+    {
+        var method = ToolMethods().FirstOrDefault(m => ToolName(m) == toolName);
+        if (method == null)
+            return $"Fehler: Unbekanntes Tool '{toolName}'.";
+
+        await using var scope = sp.CreateAsyncScope();
+        var values = method.GetParameters().Select(p => args.TryGetValue(p.Name!, out var value)
+            ? value.Deserialize(p.ParameterType, McpJsonUtilities.DefaultOptions)
+            : p.HasDefaultValue ? p.DefaultValue : null).ToArray();
+        var result = method.Invoke(method.IsStatic ? null : CreateToolInstance(scope.ServiceProvider, method.DeclaringType!), values);
+        return result as string ?? await (Task<string>)result!;
+    }
+
+    /// <summary>
+    /// Name and description of every tool, as tools/list gives them (SYSAFEN_ToolDispatcher).
+    /// </summary>
+    private static List<object> GetAvailableTools() => ToolMethods()
+        .Select(m => (object)new { name = ToolName(m), description = m.GetCustomAttribute<DescriptionAttribute>()?.Description })
+        .ToList();
+
+    private static string? ToolName(MethodInfo method) => method.GetCustomAttribute<McpServerToolAttribute>()!.Name;
 }
