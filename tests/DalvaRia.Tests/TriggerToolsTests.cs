@@ -15,7 +15,7 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
     private static JsonElement Parse(string? json) => JsonDocument.Parse(json!).RootElement;
 
     /// <summary>The decoded mainTriggerJson of a trigger tool's answer.</summary>
-    private static JsonElement Main(JsonElement created)
+    private static JsonElement MainJson(JsonElement created)
         => Parse(Parse(created.GetProperty("created").GetProperty("TriggerJson").GetString()).GetProperty("mainTriggerJson").GetString());
 
     private async Task<long> StrategyAsync()
@@ -82,7 +82,7 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
         var created = await WeekdayAsync(await IndicatorAsync(await StrategyAsync()));
 
         Assert.Equal("Mo-Fr", created.GetProperty("created").GetProperty("WeekdayBitmaskDecoded").GetString());
-        var main = Main(created);
+        var main = MainJson(created);
         Assert.Equal(62, main.GetProperty("weekdayBitmask").GetInt32());
         Assert.Equal(new[] { "10:15", "14:30" }, main.GetProperty("timesOfDay").EnumerateArray().Select(t => t.GetString()));
         Assert.Equal("SYSAFEN_UniversalTrigger", await _server.ScalarAsync($"SELECT trigger_type FROM strategy_trigger WHERE id={Id(created)}"));
@@ -97,7 +97,7 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
     [Fact]
     public async Task DateRangeTrigger_StoresRangeAndTimes()
     {
-        var main = Main(await _server.CallAsync("create_date_range_trigger", new
+        var main = MainJson(await _server.CallAsync("create_date_range_trigger", new
         {
             indicator_id = await IndicatorAsync(await StrategyAsync()), name = "Daily", from_date = "2022-07-01", to_date = "2023-01-01", times_of_day = "9:35"
         }));
@@ -109,7 +109,7 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
     [Fact]
     public async Task SimpleTrigger_StoresTwoTimestamps()
     {
-        var main = Main(await _server.CallAsync("create_simple_trigger", new
+        var main = MainJson(await _server.CallAsync("create_simple_trigger", new
         {
             indicator_id = await IndicatorAsync(await StrategyAsync()), name = "Once", timestamps = "2022-07-15 10:00, 2022-07-18 10:00"
         }));
@@ -121,8 +121,8 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
     public async Task IntervalTrigger_WrapsAWeekdayTrigger()
     {
         var ind = await IndicatorAsync(await StrategyAsync());
-        var inner = Main(await WeekdayAsync(ind)).GetRawText();
-        var main = Main(await _server.CallAsync("create_interval_trigger", new
+        var inner = MainJson(await WeekdayAsync(ind)).GetRawText();
+        var main = MainJson(await _server.CallAsync("create_interval_trigger", new
         {
             indicator_id = ind, name = "Every 3 min", interval_minutes = 3, max_hits_per_day = 2, inner_trigger_json = inner
         }));
@@ -136,7 +136,7 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
     [Fact]
     public async Task EveryMinuteWhenTrueTrigger_SpansTheBacktestRange()
     {
-        var main = Main(await _server.CallAsync("create_every_minute_when_true_trigger", new { indicator_id = await IndicatorAsync(await StrategyAsync()), name = "Always" }));
+        var main = MainJson(await _server.CallAsync("create_every_minute_when_true_trigger", new { indicator_id = await IndicatorAsync(await StrategyAsync()), name = "Always" }));
 
         Assert.Equal(1, main.GetProperty("intervalMs").GetInt32());
         var inner = Parse(main.GetProperty("innerTriggerJson").GetString());
