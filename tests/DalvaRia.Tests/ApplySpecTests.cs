@@ -94,6 +94,10 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         Assert.True(applied.GetProperty("success").GetBoolean(), applied.ToString());
         var id = applied.GetProperty("details").GetProperty("entities").GetProperty("indicators")[0].GetProperty("id").GetInt64();
 
+        var semantics = await _server.CallAsync("validate_strategy_semantics", new { strategy_id = StrategyId(applied) });
+        Assert.True(semantics.GetProperty("ok").GetBoolean(), semantics.ToString());
+        Assert.Equal(1, semantics.GetProperty("stats").GetProperty("conditionTriggers").GetInt32());
+
         var generated = await _server.CallAsync("generate_indicator_values", new { indicator_id = id });
         Assert.True(generated.GetProperty("ok").GetBoolean(), generated.ToString());
         Assert.Equal(6, generated.GetProperty("rows").GetInt32());
