@@ -3094,7 +3094,7 @@ public class SYSAFEN_TriggerTools
     }
 
     /// <summary>
-    /// mainTriggerJson (flat: json) must be a JSON string, not an object. A fireType that is a number but not an
+    /// mainTriggerJson must be a JSON string, not an object. A fireType that is a number but not an
     /// Int32, such as 1.5, makes GetInt32 throw, and the trigger is treated as unparsable.
     /// </summary>
     private static bool TryParseUniversal(string? triggerJson, out (int fireType, string mainTriggerType, string mainTriggerJson) parsed)
