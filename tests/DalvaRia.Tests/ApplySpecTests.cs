@@ -272,6 +272,13 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         var id = StrategyId(await ApplyAsync(spec));
         var readiness = await _server.CallAsync("validate_strategy_readiness", new { strategy_id = id });
         Assert.True(readiness.GetProperty("ok").GetBoolean(), readiness.ToString());
+
+        var before = await SnapshotAsync(id);
+        var export = (await _server.CallAsync("export_strategy_spec", new { strategy_id = id })).GetProperty("details").GetProperty("spec");
+        Assert.Equal("09:30-16:00", export.GetProperty("triggers")[0].GetProperty("times_of_day")[0].GetString());
+        var again = await ApplyAsync(JsonNode.Parse(export.GetRawText())!);
+        Assert.True(again.GetProperty("success").GetBoolean(), again.ToString());
+        Assert.Equal(before, await SnapshotAsync(id));
     }
 
     [Fact]
