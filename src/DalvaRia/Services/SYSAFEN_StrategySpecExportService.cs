@@ -145,8 +145,7 @@ public sealed class SYSAFEN_StrategySpecExportService
                 if (problem != null)
                     warnings.Add($"Trigger '{triggerKey}': {problem}");
 
-                var head = new JsonObject { ["key"] = triggerKey, ["type"] = trigger["type"]!.DeepClone(), ["indicator_key"] = indicatorKeys[ind.Id], ["name"] = t.TriggerName };
-                trigger.Remove("type");
+                var head = new JsonObject { ["key"] = triggerKey, ["indicator_key"] = indicatorKeys[ind.Id], ["name"] = t.TriggerName };
                 foreach (var (k, v) in trigger.ToList())
                 {
                     trigger.Remove(k);
