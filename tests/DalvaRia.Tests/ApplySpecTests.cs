@@ -305,7 +305,7 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
 
     /// <summary>The strategy's rows in a comparable form.</summary>
     private async Task<string> SnapshotAsync(long id) => string.Join("|",
-        await ColumnAsync($"SELECT CONCAT_WS(';',name,option_symbol,config_json) FROM strategy WHERE id={id}"),
+        string.Join("|", await ColumnAsync($"SELECT CONCAT_WS(';',name,option_symbol,config_json) FROM strategy WHERE id={id}")),
         string.Join("|", await ColumnAsync($"SELECT CONCAT_WS(';',id,name,quantity,stop_loss_pct,early_exit_ms) FROM strategy_leg_group WHERE strategy_id={id}")),
         string.Join("|", await ColumnAsync($"SELECT CONCAT_WS(';',l.id,execution_type,criterion_value1,depend_leg_id) FROM strategy_leg l JOIN strategy_leg_group g ON g.id=l.leg_group_id WHERE g.strategy_id={id}")),
         string.Join("|", await ColumnAsync($"SELECT CONCAT_WS(';',id,name,config_json) FROM strategy_indicator WHERE strategy_id={id}")),
