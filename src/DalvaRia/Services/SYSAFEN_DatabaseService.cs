@@ -136,19 +136,20 @@ public partial class SYSAFEN_DatabaseService
 /// </summary>
 public sealed class SYSAFEN_UserTransactionScope : IAsyncDisposable
 {
+    private readonly MySqlConnection _connection;
+
     public SYSAFEN_UserTransactionScope(MySqlConnection connection, MySqlTransaction transaction)
     {
-        Connection = connection;
+        _connection = connection;
         Transaction = transaction;
     }
 
-    public MySqlConnection Connection { get; }
     public MySqlTransaction Transaction { get; }
 
     public async ValueTask DisposeAsync()
     {
         await Transaction.DisposeAsync();
-        await Connection.DisposeAsync();
+        await _connection.DisposeAsync();
     }
 }
 
