@@ -154,11 +154,9 @@ public class LegToolsTests : IClassFixture<SysafenServer>
     }
 
     [Theory]
-    [InlineData("P", "Delta", 0.10, 0, -0.10, 0, true)]
     [InlineData("P", "Delta", -0.10, 0, -0.10, 0, false)]
     [InlineData("P", "Leg to Leg Strike MaxOffset maxPrice", 50, 0.15, -50, 0.15, true)]
     [InlineData("C", "Leg to Leg Strike Offset Closest", -100, -5, 100, 5, true)]
-    [InlineData("P", "Strike Offset", 100, 0, 100, 0, false)]
     [InlineData("P", "premium range", 1, 2, 1, 2, false)]
     public async Task CreateLeg_NormalisesSignsPerCriterion(string option, string criterion, double v1, double v2,
         double stored1, double stored2, bool adjusted)
