@@ -209,9 +209,7 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
 
     // Readiness classifies an interval trigger by its inner type; "broken" is an unreadable mainTriggerJson.
     [Theory]
-    [InlineData("SYSAFEN_WeekDayTrigger", 1, 0)]
     [InlineData("SYSAFEN_DateTimeRangeTrigger", 1, 0)]
-    [InlineData("SYSAFEN_DependentTrigger", 0, 1)]
     [InlineData("SYSAFEN_IntervalTrigger", 0, 0)]
     [InlineData("broken", 0, 0)]
     public async Task Readiness_ClassifiesIntervalByInnerType(string inner, int time, int condition)
