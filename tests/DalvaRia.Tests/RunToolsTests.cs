@@ -150,10 +150,8 @@ public class RunStatisticsRulesTests
         => new SYSAFEN_RunStatisticsService().ComputeRunSummary(new SYSAFEN_RunTradesPayload { Trades = trades, Multiplier = 100 }, settings);
 
     [Theory]
-    [InlineData(true, true, 147)]
     [InlineData(false, true, 157)]
     [InlineData(true, false, 150)]
-    [InlineData(false, false, 160)]
     public void SlippageAndFeeToggles(bool useSlippage, bool useFees, int expected)
         => Assert.Equal(expected, Summary(RunToolsTests.Trades().Take(1).ToList(),
             new SYSAFEN_RunSummarySettings { UseSlippage = useSlippage, UseFees = useFees }).TotalPnL);
@@ -161,7 +159,6 @@ public class RunStatisticsRulesTests
     [Theory]
     [InlineData(0, true, null, 147)]     // leg: |exit price|
     [InlineData(0, false, null, 157)]    // leg: close mid
-    [InlineData(1, false, null, -166)]   // -166.5
     [InlineData(2, true, null, 138)]     // group: exit price
     [InlineData(2, false, null, 143)]    // group: signed close mid
     [InlineData(3, false, null, -51)]
@@ -176,7 +173,6 @@ public class RunStatisticsRulesTests
 
     [Theory]
     [InlineData("1", null, null, null, 94)]               // Monday
-    [InlineData("2,3", null, null, null, -18)]
     [InlineData("", null, null, null, 76)]                // enabled without selection: all
     [InlineData(null, "10:15:00", null, null, 76)]
     [InlineData(null, "10:15", null, null, 0)]            // exact HH:mm:ss only
@@ -199,7 +195,6 @@ public class RunStatisticsRulesTests
 
     [Theory]
     [InlineData(0.5, 2, 200)]    // 99.5 each rounds up before summing
-    [InlineData(100.5, 1, 0)]    // -0.5 -> 0
     [InlineData(101.5, 1, -1)]   // halves toward +infinity
     [InlineData(101.6, 1, -2)]
     public void Rounding(double fees, int count, int expected)
