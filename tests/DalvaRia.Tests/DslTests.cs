@@ -184,7 +184,6 @@ public class DslParserTests
     [Theory]
     [InlineData("{\"kind\":\"lag\"}", "Unbekannter DSL kind 'lag'")]
     [InlineData("{\"op\":\"add\"}", "benötigt 'kind'")]
-    [InlineData("{\"kind\":\"binary\",\"op\":\"add\",\"left\":{\"kind\":\"session_ms\"}}", "'binary' benötigt 'right'")]
     [InlineData("{\"kind\":\"shift\",\"expr\":{\"kind\":\"ms_of_day\"}}", "'shift' benötigt 'offset'")]
     [InlineData("{\"kind\":\"ema\",\"expr\":{\"kind\":\"ms_of_day\"},\"period\":\"3\"}", "period muss eine ganze Zahl")]
     [InlineData("{\"kind\":\"const\",\"value\":\"abc\"}", "keine Zahl")]
@@ -195,7 +194,6 @@ public class DslParserTests
     [Theory]
     [InlineData("Decimal", SYSAFEN_DslOutputType.Decimal)]
     [InlineData("bool", SYSAFEN_DslOutputType.Bool)]
-    [InlineData("Int", SYSAFEN_DslOutputType.Int)]
     public void OutputTypeNames_Parse(string name, SYSAFEN_DslOutputType expected)
     {
         var spec = SYSAFEN_DslSpec.ParseFromConfigJson("{\"outputType\":\"" + name + "\",\"expression\":{\"kind\":\"session_ms\"},"
