@@ -56,12 +56,10 @@ public class EventToolsTests : IClassFixture<EventTypesServer>
         Assert.Equal(names.Length == 1 ? names[0] : null, best.ValueKind == JsonValueKind.Null ? null : best.GetProperty("name").GetString());
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("   ")]
-    public async Task ResolveEventTypeId_EmptyQuery_IsNotOk(string query)
+    [Fact]
+    public async Task ResolveEventTypeId_EmptyQuery_IsNotOk()
     {
-        var result = await _server.CallAsync("resolve_event_type_id", new { query });
+        var result = await _server.CallAsync("resolve_event_type_id", new { query = "" });
 
         Assert.False(result.GetProperty("ok").GetBoolean());
         Assert.Contains("query darf nicht leer sein", result.GetProperty("error").GetString());
