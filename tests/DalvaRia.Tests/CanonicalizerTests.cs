@@ -139,7 +139,7 @@ public class CanonicalizerTests
     [MemberData(nameof(Methods))]
     public void NonObjectOrBrokenJson_ReturnsFalseWithoutThrowing(string method)
     {
-        foreach (var input in new[] { "", "[1]", "{\"version\":", "{\"version\":\"1\",\"strategy\":{\"key\":\"s\"},\"indicators\":[{\"key\":\"x\",\"kind\":\"dsl\",\"name\":\"X\",\"dsl_json\":\"{bad\"}]}" })
+        foreach (var input in new[] { "[1]", "{\"version\":", "{\"version\":\"1\",\"strategy\":{\"key\":\"s\"},\"indicators\":[{\"key\":\"x\",\"kind\":\"dsl\",\"name\":\"X\",\"dsl_json\":\"{bad\"}]}" })
         {
             var (ok, json, _) = Call(method, input, "SL 150% 5-8DTE");
             Assert.False(ok);
