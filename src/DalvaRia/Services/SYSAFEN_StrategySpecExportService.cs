@@ -122,7 +122,7 @@ public sealed class SYSAFEN_StrategySpecExportService
         var triggerNodes = new JsonArray();
         foreach (var ind in indicators)
         {
-            var isDsl = ind.Type.Contains("Dsl", StringComparison.OrdinalIgnoreCase) || ind.IndicatorType.Contains("Dsl", StringComparison.OrdinalIgnoreCase);
+            var isDsl = string.Equals(ind.Type, "SYSAFEN_DslIndicator", StringComparison.OrdinalIgnoreCase);
             var node = new JsonObject { ["key"] = indicatorKeys[ind.Id], ["kind"] = isDsl ? "dsl" : "data", ["name"] = ind.Name };
             Put(node, "accuracy_ms", ind.AccuracyMs);
             var indConfig = ParseObject(ind.ConfigJson);
