@@ -209,10 +209,10 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
 
     // Readiness classifies an interval trigger by its inner type; "broken" is an unreadable mainTriggerJson.
     [Theory]
-    [InlineData("SYSAFEN_DateTimeRangeTrigger", 1, 0)]
-    [InlineData("SYSAFEN_IntervalTrigger", 0, 0)]
-    [InlineData("broken", 0, 0)]
-    public async Task Readiness_ClassifiesIntervalByInnerType(string inner, int time, int condition)
+    [InlineData("SYSAFEN_DateTimeRangeTrigger", 1)]
+    [InlineData("SYSAFEN_IntervalTrigger", 0)]
+    [InlineData("broken", 0)]
+    public async Task Readiness_ClassifiesIntervalByInnerType(string inner, int time)
     {
         var sid = await StrategyAsync();
         var ind = await IndicatorAsync(sid);
@@ -223,7 +223,7 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
         var stats = (await ReadinessAsync(sid)).GetProperty("stats");
         Assert.Equal(1, stats.GetProperty("triggerCount").GetInt32());
         Assert.Equal(time, stats.GetProperty("timeTriggerCount").GetInt32());
-        Assert.Equal(condition, stats.GetProperty("conditionTriggerCount").GetInt32());
+        Assert.Equal(0, stats.GetProperty("conditionTriggerCount").GetInt32());
     }
 
     [Theory]
