@@ -206,6 +206,19 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         Assert.Equal(0, again.GetProperty("created").GetProperty("created").GetInt32());
     }
 
+    [Fact]
+    public async Task Export_OfEveryMinuteWhenTrueTrigger_ExportsInterval()
+    {
+        var id = (await _server.CallAsync("create_strategy", new { name = "Minute gate", backtest_start_date = "2024-01-02", backtest_end_date = "2024-01-03" })).GetProperty("entity").GetProperty("id").GetInt64();
+        var ind = (await _server.CallAsync("create_data_indicator", new { strategy_id = id, name = "SPX", data_source = "SPX_MINUTE" })).GetProperty("entity").GetProperty("id").GetInt64();
+        await _server.CallAsync("create_every_minute_when_true_trigger", new { indicator_id = ind, name = "Gate", min_gap_minutes = 5, session_start = "09:30", session_end = "09:35" });
+
+        var export = (await _server.CallAsync("export_strategy_spec", new { strategy_id = id })).GetProperty("details").GetProperty("spec");
+        var trigger = JsonNode.Parse(export.GetProperty("triggers")[0].GetRawText())!;
+        Assert.Equal(("interval", "weekday", 300000, 3), ((string?)trigger["type"], (string?)trigger["inner_type"], (int?)trigger["interval_ms"], (int?)trigger["fire_type"]));
+        Assert.True(JsonNode.DeepEquals(JsonNode.Parse("""{"from_date":"2024-01-02","to_date":"2024-01-03","times_of_day":["09:30-09:35"],"weekday_bitmask":62,"interval_minutes":1}"""), trigger["inner"]), trigger.ToJsonString());
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

@@ -237,8 +237,8 @@ public sealed class SYSAFEN_StrategySpecExportService
             {
                 // The minute grid over a session range: a weekday trigger with a "HH:mm-HH:mm" time
                 // range builds the same trigger again.
-                if (!DateTime.TryParse((string?)main["validFrom"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var from)
-                    || !DateTime.TryParse((string?)main["validTo"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var to))
+                if (!DateTime.TryParse((string?)(main["validFrom"] ?? main["fromDate"]), CultureInfo.InvariantCulture, DateTimeStyles.None, out var from)
+                    || !DateTime.TryParse((string?)(main["validTo"] ?? main["toDate"]), CultureInfo.InvariantCulture, DateTimeStyles.None, out var to))
                     return null;
                 var node = new JsonObject
                 {
@@ -247,8 +247,8 @@ public sealed class SYSAFEN_StrategySpecExportService
                     ["to_date"] = to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                     ["times_of_day"] = new JsonArray($"{from:HH:mm}-{to:HH:mm}")
                 };
-                Put(node, "weekday_bitmask", main["weekDayBitmask"]);
-                if ((int?)main["intervalTimeInMs"] is int ms && ms >= 60_000)
+                Put(node, "weekday_bitmask", main["weekDayBitmask"] ?? main["weekdayBitmask"]);
+                if ((int?)(main["intervalTimeInMs"] ?? main["intervalMs"]) is int ms && ms >= 60_000)
                     node["interval_minutes"] = ms / 60_000;
                 return node;
             }
