@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static DalvaRia.Tests.SysafenServer;
 
 namespace DalvaRia.Tests;
 
@@ -113,12 +114,12 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         var scheduled = PulseSpec("rejected");
         scheduled["triggers"]![1]!["from_date"] = "2024-01-02";
         var invalid = await ApplyAsync(scheduled);
-        Assert.Equal("SPEC_TRIGGER_FIELDS_INVALID_FOR_TYPE", invalid.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("SPEC_TRIGGER_FIELDS_INVALID_FOR_TYPE", Code(invalid));
 
         var deleting = Spec("deleting");
         deleting["delete_legs"] = new JsonArray("x");
         var denied = await ApplyAsync(deleting);
-        Assert.Equal("POLICY_DENIED", denied.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("POLICY_DENIED", Code(denied));
 
         Assert.Equal(keys, await KeyRowsAsync());
         Assert.Equal(0L, Convert.ToInt64(await _server.ScalarAsync("SELECT COUNT(*) FROM strategy WHERE name IN ('Pulse rejected','Put Spread deleting')")));
@@ -193,9 +194,9 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
     [Fact]
     public async Task Export_OfToolMadeStrategy_StoresFallbackKeys()
     {
-        var id = (await _server.CallAsync("create_strategy", new { name = "Tool made", backtest_start_date = "2024-01-02", backtest_end_date = "2024-01-03" })).GetProperty("entity").GetProperty("id").GetInt64();
-        var ind = (await _server.CallAsync("create_data_indicator", new { strategy_id = id, name = "SPX", data_source = "SPX_MINUTE" })).GetProperty("entity").GetProperty("id").GetInt64();
-        var trig = (await _server.CallAsync("create_weekday_trigger", new { indicator_id = ind, name = "10:15", from_date = "2024-01-02", to_date = "2024-01-03", weekday_bitmask = 62, times_of_day = "10:15" })).GetProperty("entity").GetProperty("id").GetInt64();
+        var id = Id(await _server.CallAsync("create_strategy", new { name = "Tool made", backtest_start_date = "2024-01-02", backtest_end_date = "2024-01-03" }));
+        var ind = Id(await _server.CallAsync("create_data_indicator", new { strategy_id = id, name = "SPX", data_source = "SPX_MINUTE" }));
+        var trig = Id(await _server.CallAsync("create_weekday_trigger", new { indicator_id = ind, name = "10:15", from_date = "2024-01-02", to_date = "2024-01-03", weekday_bitmask = 62, times_of_day = "10:15" }));
 
         var export = (await _server.CallAsync("export_strategy_spec", new { strategy_id = id })).GetProperty("details");
         Assert.Equal(new[] { $"strategy_{id}", $"indicator_{ind}", $"trigger_{trig}" }, export.GetProperty("generated_keys").EnumerateArray().Select(k => k.GetString()));
@@ -209,8 +210,8 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
     [Fact]
     public async Task Export_OfEveryMinuteWhenTrueTrigger_ExportsInterval()
     {
-        var id = (await _server.CallAsync("create_strategy", new { name = "Minute gate", backtest_start_date = "2024-01-02", backtest_end_date = "2024-01-03" })).GetProperty("entity").GetProperty("id").GetInt64();
-        var ind = (await _server.CallAsync("create_data_indicator", new { strategy_id = id, name = "SPX", data_source = "SPX_MINUTE" })).GetProperty("entity").GetProperty("id").GetInt64();
+        var id = Id(await _server.CallAsync("create_strategy", new { name = "Minute gate", backtest_start_date = "2024-01-02", backtest_end_date = "2024-01-03" }));
+        var ind = Id(await _server.CallAsync("create_data_indicator", new { strategy_id = id, name = "SPX", data_source = "SPX_MINUTE" }));
         await _server.CallAsync("create_every_minute_when_true_trigger", new { indicator_id = ind, name = "Gate", min_gap_minutes = 5, session_start = "09:30", session_end = "09:35" });
 
         var export = (await _server.CallAsync("export_strategy_spec", new { strategy_id = id })).GetProperty("details").GetProperty("spec");
@@ -230,7 +231,7 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         {
             var client = reachable ? _server.Client : await _server.ConnectAsync("Server=127.0.0.1;Port=1;User ID=x;Password=y;Connection Timeout=2");
             var result = await client.CallToolAsync("apply_strategy_spec", new Dictionary<string, object?> { ["spec_json"] = Spec("nomap").ToJsonString() });
-            var code = JsonDocument.Parse(((ModelContextProtocol.Protocol.TextContentBlock)result.Content[0]).Text).RootElement.GetProperty("error").GetProperty("code").GetString();
+            var code = Code(JsonDocument.Parse(((ModelContextProtocol.Protocol.TextContentBlock)result.Content[0]).Text).RootElement);
             Assert.Equal(reachable ? "SCHEMA_NOT_MIGRATED" : "DB_CONNECTION_FAILED", code);
         }
         finally
@@ -249,7 +250,7 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         spec["legs"]!.AsArray().RemoveAt(0);
 
         var denied = await ApplyAsync(spec);
-        Assert.Equal("POLICY_DENIED", denied.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("POLICY_DENIED", Code(denied));
 
         await ApplyAsync(spec, new { allow_deletes = true });
         Assert.Equal("short_put", string.Join(",", await ColumnAsync($"SELECT entity_key FROM strategy_mcp_entity_key WHERE strategy_id={id} AND entity_type='leg'")));
@@ -269,7 +270,7 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
         Assert.NotEqual(old, StrategyId(healed));
         Assert.Contains("auto-healed", healed.GetProperty("warnings").ToString());
 
-        var tool = (await _server.CallAsync("create_strategy", new { name = "Enforced" })).GetProperty("entity").GetProperty("id").GetInt64();
+        var tool = Id(await _server.CallAsync("create_strategy", new { name = "Enforced" }));
         var enforced = await ApplyAsync(Spec("ignored"), new { enforced_strategy_id = tool });
         Assert.Equal(tool, StrategyId(enforced));
         Assert.Equal($"strategy_{tool}", enforced.GetProperty("details").GetProperty("strategy_key").GetString());

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using MySql.Data.MySqlClient;
 using PelviTec;
+using static DalvaRia.Tests.SysafenServer;
 
 namespace DalvaRia.Tests;
 
@@ -74,7 +75,7 @@ public class DslTests : IClassFixture<SysafenServer>, IAsyncLifetime
     public async Task CreateDslIndicator_GenerateValues_OnePerSessionMinute()
     {
         var strategy = await _server.CallAsync("create_strategy", new { name = "Gap", backtest_start_date = "2024-01-02", backtest_end_date = "2024-01-03" });
-        var sid = strategy.GetProperty("entity").GetProperty("id").GetInt64();
+        var sid = Id(strategy);
 
         // Day 1 has no previous close; day 2: |4725.07 - 4742.83| = 17.76 > 15.
         var gap = await CreateAndGenerateAsync(sid, GapSpec);
@@ -126,7 +127,7 @@ public class DslTests : IClassFixture<SysafenServer>, IAsyncLifetime
     private async Task<long> CreateAndGenerateAsync(long strategyId, string spec)
     {
         var created = await _server.CallAsync("create_dsl_indicator", new { strategy_id = strategyId, name = "dsl", dsl_json = spec });
-        var id = created.GetProperty("entity").GetProperty("id").GetInt64();
+        var id = Id(created);
         var generated = await _server.CallAsync("generate_indicator_values", new { indicator_id = id });
         Assert.Equal(12, generated.GetProperty("rows").GetInt32());
         Assert.Equal(12, generated.GetProperty("rows_upserted").GetInt32());

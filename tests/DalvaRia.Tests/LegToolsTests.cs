@@ -1,4 +1,5 @@
 using System.Text.Json;
+using static DalvaRia.Tests.SysafenServer;
 
 namespace DalvaRia.Tests;
 
@@ -7,8 +8,6 @@ public class LegToolsTests : IClassFixture<SysafenServer>
     private readonly SysafenServer _server;
 
     public LegToolsTests(SysafenServer server) => _server = server;
-
-    private static long Id(JsonElement result) => result.GetProperty("entity").GetProperty("id").GetInt64();
 
     private async Task<long> NewStrategyAsync() => Id(await _server.CallAsync("create_strategy", new { name = "Legs" }));
 
@@ -137,7 +136,7 @@ public class LegToolsTests : IClassFixture<SysafenServer>
     {
         var result = await _server.CallAsync(tool, JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(args));
 
-        Assert.Equal(code, result.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal(code, Code(result));
     }
 
     [Fact]
@@ -149,8 +148,8 @@ public class LegToolsTests : IClassFixture<SysafenServer>
         var group = await _server.CallAsync("update_leg_group", new { group_id = gid });
         var leg = await _server.CallAsync("update_leg", new { leg_id = legId });
 
-        Assert.Equal("NO_CHANGES", group.GetProperty("error").GetProperty("code").GetString());
-        Assert.Equal("NO_CHANGES", leg.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("NO_CHANGES", Code(group));
+        Assert.Equal("NO_CHANGES", Code(leg));
     }
 
     [Theory]

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BacktestWorker;
 using DalvaRia.Services;
+using static DalvaRia.Tests.SysafenServer;
 
 namespace DalvaRia.Tests;
 
@@ -34,9 +35,7 @@ public class RunToolsTests : IClassFixture<SysafenServer>
     private static DateTime Day(string day) => DateTime.Parse(day + " 10:15:00", CultureInfo.InvariantCulture);
 
     private async Task<long> CreateStrategyAsync(string name)
-        => (await _server.CallAsync("create_strategy", new { name })).GetProperty("entity").GetProperty("id").GetInt64();
-
-    private static string Code(JsonElement e) => e.GetProperty("error").GetProperty("code").GetString()!;
+        => Id(await _server.CallAsync("create_strategy", new { name }));
 
     [Fact]
     public async Task Enqueue_Duplicate_ByName()
@@ -116,7 +115,7 @@ public class RunToolsTests : IClassFixture<SysafenServer>
     public async Task Portfolios_CrudAndRuns()
     {
         var runId = Convert.ToInt64(await _server.ScalarAsync("INSERT INTO strategy_run (strategy_id, status) VALUES (1, 'finished'); SELECT LAST_INSERT_ID()"));
-        var alpha = (await _server.CallAsync("create_portfolio", new { name = " Alpha ", description = "first" })).GetProperty("entity").GetProperty("id").GetInt64();
+        var alpha = Id(await _server.CallAsync("create_portfolio", new { name = " Alpha ", description = "first" }));
         await _server.CallAsync("create_portfolio", new { name = "Beta" });
 
         var names = (await _server.CallAsync("list_portfolios")).GetProperty("data").GetProperty("portfolios").EnumerateArray().Select(p => p.GetProperty("name").GetString());

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using static DalvaRia.Tests.SysafenServer;
 
 namespace DalvaRia.Tests;
 
@@ -44,11 +45,11 @@ public class StrategyToolsTests : IClassFixture<SysafenServer>
             backtest_end_date = "2023-06-30"
         });
         Assert.True(created.GetProperty("success").GetBoolean());
-        var id = created.GetProperty("entity").GetProperty("id").GetInt64();
+        var id = Id(created);
         Assert.Equal("SPY", created.GetProperty("created").GetProperty("symbol").GetString());
 
         var defaults = await _server.CallAsync("create_strategy", new { name = "Defaults" });
-        var defaultsId = defaults.GetProperty("entity").GetProperty("id").GetInt64();
+        var defaultsId = Id(defaults);
         var created2 = defaults.GetProperty("created");
         Assert.Equal("SPXW", created2.GetProperty("symbol").GetString());
         Assert.Equal("2022-07-01", created2.GetProperty("backtest_start_date").GetString());
@@ -80,7 +81,7 @@ public class StrategyToolsTests : IClassFixture<SysafenServer>
         var deleted = await _server.CallAsync("delete_strategy", new { strategy_id = defaultsId });
         Assert.True(deleted.GetProperty("data").GetProperty("deleted").GetBoolean());
         var again = await _server.CallAsync("delete_strategy", new { strategy_id = defaultsId });
-        Assert.Equal("NOT_FOUND", again.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("NOT_FOUND", Code(again));
     }
 
     [Fact]
@@ -89,6 +90,6 @@ public class StrategyToolsTests : IClassFixture<SysafenServer>
         var result = await _server.CallAsync("create_strategy", new { name = " " });
 
         Assert.False(result.GetProperty("success").GetBoolean());
-        Assert.Equal("VALIDATION_ERROR", result.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("VALIDATION_ERROR", Code(result));
     }
 }

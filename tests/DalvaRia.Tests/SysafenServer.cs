@@ -82,6 +82,12 @@ public class SysafenServer : IAsyncLifetime
         return text;
     }
 
+    /// <summary>The id of the entity in a tool's answer.</summary>
+    public static long Id(JsonElement result) => result.GetProperty("entity").GetProperty("id").GetInt64();
+
+    /// <summary>The error code in a tool's answer.</summary>
+    public static string? Code(JsonElement result) => result.GetProperty("error").GetProperty("code").GetString();
+
     /// <summary>The tool's JSON answer.</summary>
     public async Task<JsonElement> CallAsync(string tool, object? args = null)
         => JsonDocument.Parse(await CallTextAsync(tool, args)).RootElement;
@@ -100,9 +106,7 @@ public class SysafenServer : IAsyncLifetime
     private async Task CreateSchemaAsync(string schema, string file)
     {
         await ExecuteAsync(ServerConnection, $"CREATE DATABASE `{schema}`");
-        var path = Path.Combine(SchemaDir, file);
-        if (File.Exists(path))
-            await ExecuteAsync(ServerConnection + "Database=" + schema, await File.ReadAllTextAsync(path));
+        await ExecuteAsync(ServerConnection + "Database=" + schema, await File.ReadAllTextAsync(Path.Combine(SchemaDir, file)));
     }
 
     private static async Task ExecuteAsync(string connectionString, string sql)

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using static DalvaRia.Tests.SysafenServer;
 
 namespace DalvaRia.Tests;
 
@@ -7,10 +8,6 @@ public class TriggerToolsTests : IClassFixture<SysafenServer>
     private readonly SysafenServer _server;
 
     public TriggerToolsTests(SysafenServer server) => _server = server;
-
-    private static long Id(JsonElement r) => r.GetProperty("entity").GetProperty("id").GetInt64();
-
-    private static string? Code(JsonElement r) => r.TryGetProperty("error", out var e) ? e.GetProperty("code").GetString() : null;
 
     private static JsonElement Parse(string? json) => JsonDocument.Parse(json!).RootElement;
 
