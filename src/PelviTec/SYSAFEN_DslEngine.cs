@@ -2758,7 +2758,7 @@ ORDER BY index_date, ms_of_day;";
                         deque.AddLast(i);
                     }
 
-                    if (deque.Count == 0)
+                    if (deque.Count == 0 || windowPoints <= 0)
                     {
                         result[i] = null;
                     }
@@ -2805,7 +2805,7 @@ ORDER BY index_date, ms_of_day;";
                         deque.AddLast(i);
                     }
 
-                    if (deque.Count == 0)
+                    if (deque.Count == 0 || windowPoints <= 0)
                     {
                         result[i] = null;
                     }

@@ -12,42 +12,45 @@ namespace PelviTec
         /// </summary>
         public static SYSAFEN_DslSessionSpec Parse(JsonElement sessionElement)
         {
-            // These defaults stay only while no recognised key holds a string. A string that fails
-            // to parse resets the value to midnight, because TryParse writes default on failure.
+            // These defaults stay only while no recognised key holds a string. A string that is not
+            // a time of day is an error.
             TimeOnly open = new(9, 30);
             TimeOnly close = new(16, 0);
 
             if (sessionElement.TryGetProperty("open", out JsonElement openElem) && openElem.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(openElem.GetString(), out open);
+                open = ParseBound(openElem, "open");
             }
 
             if (sessionElement.TryGetProperty("close", out JsonElement closeElem) && closeElem.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(closeElem.GetString(), out close);
+                close = ParseBound(closeElem, "close");
             }
 
             // Keys are read in the order open, sessionOpen, session_open, so the last one present
             // wins. For example, open "10:00" with session_open "09:00" yields 09:00.
             if (sessionElement.TryGetProperty("sessionOpen", out JsonElement openElem2) && openElem2.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(openElem2.GetString(), out open);
+                open = ParseBound(openElem2, "sessionOpen");
             }
             if (sessionElement.TryGetProperty("sessionClose", out JsonElement closeElem2) && closeElem2.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(closeElem2.GetString(), out close);
+                close = ParseBound(closeElem2, "sessionClose");
             }
             if (sessionElement.TryGetProperty("session_open", out JsonElement openElem3) && openElem3.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(openElem3.GetString(), out open);
+                open = ParseBound(openElem3, "session_open");
             }
             if (sessionElement.TryGetProperty("session_close", out JsonElement closeElem3) && closeElem3.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(closeElem3.GetString(), out close);
+                close = ParseBound(closeElem3, "session_close");
             }
 
             return new SYSAFEN_DslSessionSpec(open, close);
         }
+
+        private static TimeOnly ParseBound(JsonElement element, string key) =>
+            TimeOnly.TryParse(element.GetString(), out TimeOnly time) ? time : throw new ArgumentException($"session.{key} ist keine gültige Uhrzeit: '{element.GetString()}'.");
 
         /// <summary>
         /// Same bounds as the fallbacks in Parse.

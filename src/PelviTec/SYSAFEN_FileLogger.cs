@@ -79,13 +79,13 @@ public static class SYSAFEN_FileLogger
 
     public static void Log(string message, LOGTYPE logType)
     {
-        // Critical: check if logging is enabled
-        if (!_isLogging)
-            return;
-
         // Check if logger is initialized
         if (!_isInit)
             InitFileLogger("default", LOGTYPE.ALL);
+
+        // Critical: check if logging is enabled
+        if (!_isLogging)
+            return;
 
         // Log only if the type is matching
         if ((_logTypeMask & (int)logType) != 0)
@@ -134,6 +134,8 @@ public static class SYSAFEN_FileLogger
         }
         catch (Exception ex)
         {
+            // Nobody drains the queue any more, so Log stops enqueuing.
+            _isLogging = false;
             // Fallback: write raw error to a minimal temp file so production diag not fully lost
             try
             {
@@ -149,8 +151,8 @@ public static class SYSAFEN_FileLogger
 
     public static void StopLogging()
     {
-        // Log checks this flag first, so messages are dropped as soon as it is false, even before
-        // the thread finishes.
+        // Log checks this flag after initialization, so messages are dropped as soon as it is
+        // false, even before the thread finishes.
         _isLogging = false;
         _logEvent.Set(); // Unblock the thread
         if (_loggerThread != null)

@@ -159,6 +159,17 @@ public class ApplySpecTests : IClassFixture<SysafenServer>
     }
 
     [Fact]
+    public async Task Apply_TrivialConstGraph_ConvertsTheRootNodeIdNode()
+    {
+        var spec = Spec("graph");
+        spec["indicators"]![0] = JsonNode.Parse("""{"key":"spx","kind":"dsl","name":"Graph","accuracy_ms":60000,"dsl_json":{"outputType":"Decimal","nodes":[{"id":"a","type":"const","value":1},{"id":"b","type":"const","value":2}],"rootNodeId":"b"}}""");
+
+        var applied = await ApplyAsync(spec);
+        Assert.True(applied.GetProperty("success").GetBoolean(), applied.ToString());
+        Assert.Contains("\"expression\":{\"kind\":\"const\",\"value\":2}", (string)(await _server.ScalarAsync($"SELECT config_json FROM strategy_indicator WHERE strategy_id={StrategyId(applied)}"))!);
+    }
+
+    [Fact]
     public async Task DryRun_ReportsPreflight_WritesNothing()
     {
         var keys = await KeyRowsAsync();

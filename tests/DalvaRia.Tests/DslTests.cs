@@ -51,6 +51,7 @@ public class DslTests : IClassFixture<SysafenServer>, IAsyncLifetime
     [InlineData(GapSpec, true, null)]
     [InlineData("{\"expression\":{\"kind\":\"shift\",\"expr\":" + Minute + ",\"offset\":{\"minutes\":0}}}", false, "offset")]
     [InlineData("{\"expression\":{\"kind\":\"lag\",\"expr\":" + Minute + "}}", false, "Unbekannter DSL kind 'lag'")]
+    [InlineData("{\"session\":{\"open\":\"9:3o\"},\"expression\":" + Minute + "}", false, "session.open")]
     public async Task LintDslJson_ReportsErrors(string spec, bool ok, string? error)
     {
         var result = await _server.CallAsync("lint_dsl_json", new { dsl_json = spec });
@@ -103,20 +104,20 @@ public class DslTests : IClassFixture<SysafenServer>, IAsyncLifetime
             + "{\"name\":\"mean3\",\"expression\":{\"kind\":\"rolling_mean\",\"expr\":" + Minute + ",\"window\":{\"unit\":\"minute\",\"size\":3}}},"
             + "{\"name\":\"ema3\",\"expression\":{\"kind\":\"ema\",\"expr\":" + Minute + ",\"period\":3}}]";
         var config = "{\"dslSpec\":" + PctSpec[..^1] + ",\"debugOutputs\":" + debug + "}}";
-        await _server.ExecuteUserSqlAsync("INSERT INTO strategy (id,name,option_symbol,config_json) VALUES (900,'Dbg','SPXW','{\"backtestStartDate\":\"2024-01-02\",\"backtestEndDate\":\"2024-01-03\"}');"
-            + $"INSERT INTO strategy_indicator (id,strategy_id,name,type,indicator_type,accuracy_ms,config_json) VALUES (901,900,'dbg','SYSAFEN_DslIndicator','DslIndicator',60000,'{config}')");
+        var sid = Id(await _server.CallAsync("create_strategy", new { name = "Dbg", backtest_start_date = "2024-01-02", backtest_end_date = "2024-01-03" }));
+        var id = Id(await _server.CallAsync("create_dsl_indicator", new { strategy_id = sid, name = "dbg", dsl_json = config }));
 
-        var generated = await _server.CallAsync("generate_indicator_values", new { indicator_id = 901 });
+        var generated = await _server.CallAsync("generate_indicator_values", new { indicator_id = id });
         Assert.Equal(36, generated.GetProperty("debug_rows_upserted").GetInt32());
 
-        var outputs = (await _server.CallAsync("list_indicator_debug_outputs", new { indicator_id = 901 })).GetProperty("outputs").EnumerateArray().ToList();
+        var outputs = (await _server.CallAsync("list_indicator_debug_outputs", new { indicator_id = id })).GetProperty("outputs").EnumerateArray().ToList();
         Assert.Equal(new[] { "ema3", "mean3", "prev_day" }, outputs.Select(o => o.GetProperty("debug_name").GetString()));
         Assert.All(outputs, o => Assert.Equal(12, o.GetProperty("count").GetInt32()));
 
         // Day 2 09:30-09:31: shift by one session gives day 1's values; mean over 3 points; ema with k=0.5 seeded at the first value.
         foreach (var (name, expected) in new[] { ("prev_day", new[] { 4746m, 4748.5m }), ("mean3", new[] { 4739m, 4736m }), ("ema3", new[] { 4737.1484375m, 4735.57421875m }) })
         {
-            var values = await _server.CallAsync("get_indicator_debug_values", new { indicator_id = 901, debug_name = $" {name} ", from_ts = "2024-01-03T09:30:00", to_ts = "2024-01-03T09:31:00" });
+            var values = await _server.CallAsync("get_indicator_debug_values", new { indicator_id = id, debug_name = $" {name} ", from_ts = "2024-01-03T09:30:00", to_ts = "2024-01-03T09:31:00" });
             Assert.Equal(expected, values.GetProperty("data").EnumerateArray().Select(d => d.GetProperty("value").GetDecimal()));
         }
 

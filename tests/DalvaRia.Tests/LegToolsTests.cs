@@ -74,7 +74,7 @@ public class LegToolsTests : IClassFixture<SysafenServer>
         Assert.Equal(-100m, legs[1].GetProperty("criterion_value1").GetDecimal());
         Assert.Equal(shortId, legs[1].GetProperty("depend_leg_id").GetInt64());
 
-        var updated = await _server.CallAsync("update_leg", new { leg_id = shortId, criterion_value1 = -0.15, stop_loss_pct = 2.0 });
+        var updated = await _server.CallAsync("update_leg", new { leg_id = shortId, criterion_value1 = 0.15, stop_loss_pct = 2.0 });
         Assert.True(updated.GetProperty("success").GetBoolean());
         legs = await ListLegsAsync(gid);
         Assert.Equal(-0.15m, legs[0].GetProperty("criterion_value1").GetDecimal());

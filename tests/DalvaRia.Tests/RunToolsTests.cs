@@ -192,6 +192,15 @@ public class RunStatisticsRulesTests
         Assert.Equal(expected, Summary(RunToolsTests.Trades(), settings).TotalPnL);
     }
 
+    [Fact]
+    public void LegCounts_ALegTradedOnTwoDaysIsOneLeg()
+    {
+        var trades = RunToolsTests.Trades().Take(1).Concat(RunToolsTests.Trades().Take(1)).ToList();
+        trades[1].OpenTs = trades[1].OpenTs!.Value.AddDays(1);
+        var summary = Summary(trades, new SYSAFEN_RunSummarySettings());
+        Assert.Equal((1, 1, 100.0), (summary.LegsTradedCount, summary.WinLegsCount, summary.LegWinRate));
+    }
+
     [Theory]
     [InlineData(0.5, 2, 200)]    // 99.5 each rounds up before summing
     [InlineData(101.5, 1, -1)]   // halves toward +infinity

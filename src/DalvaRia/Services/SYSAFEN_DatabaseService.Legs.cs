@@ -14,6 +14,9 @@ public partial class SYSAFEN_DatabaseService
     public Task<List<LegInfo>> ListLegsAsync(long legGroupId)
         => QueryAsync("SELECT * FROM strategy_leg WHERE leg_group_id=@gid ORDER BY id", null, ReadLeg, ("@gid", legGroupId));
 
+    public async Task<LegInfo?> GetLegByIdAsync(long id)
+        => (await QueryAsync("SELECT * FROM strategy_leg WHERE id=@id", null, ReadLeg, ("@id", id))).FirstOrDefault();
+
     public Task<long> CreateLegGroupAsync(long strategyId, string name, int quantity, int? minDteDays, int? maxDteDays,
         decimal? stopLossPct, decimal? takeProfitPct, bool stopLossUseHigh, int? earlyExitMs, decimal? slippage,
         string? dslExitJson = null, MySqlTransaction? tx = null)

@@ -600,7 +600,7 @@ namespace DalvaRia.Services
         private static (int legsTradedCount, int lossLegsCount, int winLegsCount, double legWinRate)
             ComputeLegCounts(List<SYSAFEN_RunTradeInfo> trades)
         {
-            var seenLegKeys = new HashSet<string>(StringComparer.Ordinal);
+            var legMap = new Dictionary<string, int>(StringComparer.Ordinal);
             var lossLegs = 0;
             var winLegs = 0;
 
@@ -613,21 +613,21 @@ namespace DalvaRia.Services
 
                 if (isLeg)
                 {
-                    // Several trades can share one key, so win and loss counts can exceed
-                    // legsTraded and the rate can pass 100.
+                    // Several trades can share one key; like a group, a leg wins or loses by the
+                    // sum of its trades.
                     var legKey = (trade.LegRunId ?? trade.LegId ?? trade.Id).ToString();
-                    if (!seenLegKeys.Contains(legKey))
-                    {
-                        seenLegKeys.Add(legKey);
-                    }
-
-                    var pnl = JsMathRound(trade.Pnl ?? 0);
-                    if (pnl > 0) winLegs++;
-                    if (pnl < 0) lossLegs++;
+                    var prev = legMap.TryGetValue(legKey, out var v) ? v : 0;
+                    legMap[legKey] = prev + JsMathRound(trade.Pnl ?? 0);
                 }
             }
 
-            var legsTraded = seenLegKeys.Count;
+            foreach (var kvp in legMap)
+            {
+                if (kvp.Value > 0) winLegs++;
+                if (kvp.Value < 0) lossLegs++;
+            }
+
+            var legsTraded = legMap.Count;
             var legWinRate = legsTraded > 0 ? ((double)winLegs / legsTraded) * 100.0 : 0;
 
             return (legsTraded, lossLegs, winLegs, legWinRate);

@@ -427,9 +427,8 @@ public sealed class SYSAFEN_StrategySpecApplyService
 
                 foreach (var w in repairWarn)
                 {
-                    // Repair warnings go both into the preflight warnings, which are returned as
-                    // general warnings, and into repairWarnings for the payload.
-                    pre.Warnings.Add(w);
+                    // Repair warnings go into repairWarnings for the payload and, once preflight
+                    // passes, into the general warnings.
                     repairWarnings.Add(w);
                 }
 
@@ -451,9 +450,9 @@ public sealed class SYSAFEN_StrategySpecApplyService
             }
         }
 
-        // Canonicalization warnings are merged only after preflight passes. Error results never
-        // carry them.
-        foreach (var w in canonicalizationWarnings)
+        // Repair and canonicalization warnings are merged only after preflight passes. Error
+        // results never carry them.
+        foreach (var w in repairWarnings.Concat(canonicalizationWarnings))
             pre.Warnings.Add(w);
 
         var warnings = pre.Warnings;
@@ -1342,9 +1341,9 @@ public sealed class SYSAFEN_StrategySpecApplyService
         if (!wantsDebugReport)
             return false;
 
-        // Intraday-Wochentage (de + en).
+        // Intraday-Wochentage (de + en); the two-letter ones only as words, not inside "indikator".
         var hasWeekdayPhrase =
-            m.Contains("mo") || m.Contains("di") || m.Contains("mi") || m.Contains("do") || m.Contains("fr")
+            System.Text.RegularExpressions.Regex.IsMatch(m, @"\b(mo|di|mi|do|fr)\b", System.Text.RegularExpressions.RegexOptions.CultureInvariant)
             || m.Contains("mon") || m.Contains("tue") || m.Contains("wed") || m.Contains("thu") || m.Contains("fri")
             || m.Contains("montag") || m.Contains("dienstag") || m.Contains("mittwoch") || m.Contains("donnerstag")
             || m.Contains("freitag");

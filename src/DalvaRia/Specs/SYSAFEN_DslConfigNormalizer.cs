@@ -101,9 +101,7 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
 {
     bool hasEdgesKey = specElement.TryGetProperty("edges", out _);
     bool hasGraphRootKey = specElement.TryGetProperty("root", out _);
-    // Note rootNodeId, outputNodeId and rootNodeKey count as a root here, but the converter only
-    // reads rootNodeKey, outputNodeKey and outputNode; with only an id key it takes the first
-    // object node.
+    // The converter reads each of these keys to find the root node.
     bool hasRoot = specElement.TryGetProperty("rootNodeKey", out _) || specElement.TryGetProperty("rootNodeKey", out _) || specElement.TryGetProperty("rootNodeId", out _)
                     || specElement.TryGetProperty("outputNodeId", out _) || specElement.TryGetProperty("outputNodeKey", out _) || specElement.TryGetProperty("outputNode", out _);
 
@@ -197,8 +195,14 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
             if (specElement.TryGetProperty("rootNodeKey", out var rkEl) && rkEl.ValueKind == JsonValueKind.String)
                 rootKey = rkEl.GetString();
 
-            // Fallback order: rootNodeKey, then outputNodeKey, then outputNode; the first
-            // non-blank string wins.
+            // Fallback order: rootNodeKey, then rootNodeId, outputNodeId, outputNodeKey and
+            // outputNode; the first non-blank string wins.
+            if (string.IsNullOrWhiteSpace(rootKey) && specElement.TryGetProperty("rootNodeId", out var ridEl) && ridEl.ValueKind == JsonValueKind.String)
+                rootKey = ridEl.GetString();
+
+            if (string.IsNullOrWhiteSpace(rootKey) && specElement.TryGetProperty("outputNodeId", out var oidEl) && oidEl.ValueKind == JsonValueKind.String)
+                rootKey = oidEl.GetString();
+
             if (string.IsNullOrWhiteSpace(rootKey) && specElement.TryGetProperty("outputNodeKey", out var orkEl) && orkEl.ValueKind == JsonValueKind.String)
                 rootKey = orkEl.GetString();
 

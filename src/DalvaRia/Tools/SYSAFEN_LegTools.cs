@@ -205,9 +205,9 @@ BEISPIEL: StopLoss entfernen
         [Description("Slippage auf NULL setzen")] bool clear_slippage = false,
         [Description("DSL Exit JSON auf NULL setzen")] bool clear_dsl_exit_json = false)
     {
-        // UpdateLeg validates only execution_type and option_type and applies no sign adjustment.
-        // A criterion_value1 of 0.15 on a put is passed to the database as 0.15, and
-        // criterion_name is not checked against the list used by CreateLeg.
+        // criterion_name is checked against the list used by CreateLeg, and new criterion values
+        // get CreateLeg's sign adjustment for the leg's option type and criterion: a
+        // criterion_value1 of 0.15 on a put Delta leg is stored as -0.15.
         if (execution_type != null)
         {
             execution_type = execution_type.Trim();
@@ -221,6 +221,21 @@ BEISPIEL: StopLoss entfernen
             option_type = option_type.Trim().ToUpper();
             if (option_type != "P" && option_type != "C")
                 return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "option_type muss 'P' oder 'C' sein.", new { option_type });
+        }
+        var validCriteria = new[] { "Delta", "Percentage (OTM)", "Fixed Premium", "Premium Range", "Strike Offset", "Leg to Leg Strike Offset", "Leg to Leg Strike Offset Closest", "Leg to Leg Strike MaxOffset maxPrice" };
+        if (criterion_name != null && !validCriteria.Any(c => c.Equals(criterion_name, StringComparison.OrdinalIgnoreCase)))
+            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", $"Ungültiges Kriterium '{criterion_name}'.", new { criterion_name, validCriteria });
+        var storedLeg = criterion_value1.HasValue || criterion_value2.HasValue ? await _db.GetLegByIdAsync(leg_id) : null;
+        var effectiveOption = option_type ?? storedLeg?.OptionType;
+        var effectiveCriterion = criterion_name ?? storedLeg?.CriterionName ?? "";
+        if (new[] { "Delta", "Leg to Leg Strike Offset", "Leg to Leg Strike Offset Closest", "Leg to Leg Strike MaxOffset maxPrice" }
+            .Any(c => c.Equals(effectiveCriterion, StringComparison.OrdinalIgnoreCase)) && effectiveOption is "P" or "C")
+        {
+            // Put values negative, call values positive; a put's maxPrice premium keeps its sign.
+            var sign = effectiveOption == "P" ? -1 : 1;
+            if (criterion_value1.HasValue) criterion_value1 = sign * Math.Abs(criterion_value1.Value);
+            if (criterion_value2.HasValue && !(sign < 0 && effectiveCriterion.Equals("Leg to Leg Strike MaxOffset maxPrice", StringComparison.OrdinalIgnoreCase)))
+                criterion_value2 = sign * Math.Abs(criterion_value2.Value);
         }
         
         // Each clear_* flag is passed next to its value so the database layer can tell "set to

@@ -1,6 +1,7 @@
 using DalvaRia.Services;
 using ModelContextProtocol.Server;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 
@@ -66,12 +67,11 @@ ENTERPRISE:
         if (string.IsNullOrWhiteSpace(symbol))
             return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Symbol darf nicht leer sein.", null);
 
-        // DateTime.TryParse follows the current culture and accepts more than 'YYYY-MM-DD'; the
-        // string stored in config is the trimmed input, not a normalized date.
-        if (!DateTime.TryParse(backtest_start_date, out var startDate))
+        // Only 'YYYY-MM-DD' passes, so the trimmed input stored in config is a normalized date.
+        if (!TryParseDate(backtest_start_date, out var startDate))
             return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "backtest_start_date muss im Format 'YYYY-MM-DD' sein.", new { backtest_start_date });
 
-        if (!DateTime.TryParse(backtest_end_date, out var endDate))
+        if (!TryParseDate(backtest_end_date, out var endDate))
             return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "backtest_end_date muss im Format 'YYYY-MM-DD' sein.", new { backtest_end_date });
 
         // Equal dates are rejected too: a range of one day, e.g. 2023-01-01 to 2023-01-01, fails
@@ -91,9 +91,7 @@ ENTERPRISE:
             record_timeseries = record_timeseries
         });
 
-        // The symbol is stored with culture-sensitive ToUpper but echoed with ToUpperInvariant;
-        // under some cultures (for example Turkish 'i') the two can differ.
-        var id = await _db.CreateStrategyAsync(name, symbol.ToUpper(), configJson);
+        var id = await _db.CreateStrategyAsync(name, symbol.ToUpperInvariant(), configJson);
 
         return SYSAFEN_ToolResult.Ok("strategy", id, name, new
         {
@@ -187,20 +185,21 @@ BEISPIEL: Name und Trade Fee ändern
             // Update with new values
             if (backtest_start_date != null)
             {
-                // Each date is checked on its own, so unlike create_strategy no end-after-start
-                // rule is applied here; a start moved past the stored end is accepted.
-                if (!DateTime.TryParse(backtest_start_date, out var _))
+                if (!TryParseDate(backtest_start_date, out var _))
                     return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "backtest_start_date muss im Format 'YYYY-MM-DD' sein.", new { backtest_start_date });
-                // The original string is stored, not the parsed DateTime, so the text keeps
-                // whatever form the caller used as long as DateTime.TryParse accepts it.
                 configDict["backtestStartDate"] = backtest_start_date;
             }
             if (backtest_end_date != null)
             {
-                if (!DateTime.TryParse(backtest_end_date, out var _))
+                if (!TryParseDate(backtest_end_date, out var _))
                     return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "backtest_end_date muss im Format 'YYYY-MM-DD' sein.", new { backtest_end_date });
                 configDict["backtestEndDate"] = backtest_end_date;
             }
+            // As in create_strategy the end must lie after the start; a date not given is the stored one.
+            if ((backtest_start_date != null || backtest_end_date != null)
+                && TryParseDate(configDict.GetValueOrDefault("backtestStartDate")?.ToString(), out var newStart)
+                && TryParseDate(configDict.GetValueOrDefault("backtestEndDate")?.ToString(), out var newEnd) && newEnd <= newStart)
+                return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "backtest_end_date muss nach backtest_start_date liegen.", new { backtest_start_date, backtest_end_date });
             if (trade_fee.HasValue)
                 configDict["trade_fee"] = trade_fee.Value;
             if (use_margin.HasValue)
@@ -212,7 +211,7 @@ BEISPIEL: Name und Trade Fee ändern
         }
 
         // Update
-        var updated = await _db.UpdateStrategyAsync(strategy_id, name, symbol?.ToUpper(), newConfigJson);
+        var updated = await _db.UpdateStrategyAsync(strategy_id, name, symbol?.ToUpperInvariant(), newConfigJson);
         // A false result is reported as NO_CHANGES, the same error for "nothing supplied" and
         // "values identical"; the change list below is never built in that case.
         if (!updated)
@@ -221,7 +220,7 @@ BEISPIEL: Name und Trade Fee ändern
         // Build response message
         var changed = new List<string>();
         if (name != null) changed.Add($"Name: '{name}'");
-        if (symbol != null) changed.Add($"Symbol: '{symbol.ToUpper()}'");
+        if (symbol != null) changed.Add($"Symbol: '{symbol.ToUpperInvariant()}'");
         if (backtest_start_date != null) changed.Add($"Start: {backtest_start_date}");
         if (backtest_end_date != null) changed.Add($"Ende: {backtest_end_date}");
         // The list repeats the inputs as given, not the values actually stored; the symbol is
@@ -339,4 +338,8 @@ BEISPIEL: Name und Trade Fee ändern
         // structured fields.
         return SYSAFEN_ToolResult.Ok("strategy_details", strategy_id, null, null, null, null, new { details = result });
     }
+
+    /// <summary>A backtest date in the format 'YYYY-MM-DD', whatever the server's culture.</summary>
+    private static bool TryParseDate(string? value, out DateTime date)
+        => DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
 }

@@ -1425,8 +1425,8 @@ public class SYSAFEN_TriggerTools
     /// <summary>
     /// Accepts a bare spec or one wrapped in dslSpec or dsl_spec, and always returns
     /// {"dslSpec":{...}}. Only engineVersion, outputType, nullHandling, forceRecompute,
-    /// persistValuesToDatabase, expression and session are copied. Any other property at spec level
-    /// is not carried into the result.
+    /// persistValuesToDatabase, expression, debugOutputs and session are copied. Any other property
+    /// at spec level is not carried into the result.
     /// </summary>
     private static string NormalizeDslConfigJson(JsonElement inputRoot)
     {
@@ -1471,6 +1471,10 @@ public class SYSAFEN_TriggerTools
         // The expression is kept as a JsonElement and written out verbatim by the serializer. This
         // relies on inputRoot having been cloned out of its document.
         normalized["expression"] = expressionEl;
+        if (root.TryGetProperty("debugOutputs", out var debugOutputsEl) || root.TryGetProperty("debug_outputs", out debugOutputsEl))
+        {
+            normalized["debugOutputs"] = debugOutputsEl;
+        }
 
         // The session block is only written when the input session is an object. For each end, the
         // first string among open/sessionOpen/session_open (or close/sessionClose/session_close)
@@ -1759,6 +1763,14 @@ public class SYSAFEN_TriggerTools
         }
 
         var timesList = times_of_day.Split(',').Select(t => t.Trim()).ToList();
+        // As in create_weekday_trigger, an empty entry (e.g. from a trailing comma) fails too.
+        foreach (var t in timesList)
+        {
+            if (!TimeOnly.TryParse(t, out _))
+            {
+                return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", $"Ungültiges Zeitformat '{t}'. Verwende 'HH:mm' (z.B. '10:15').", new { Time = t });
+            }
+        }
 
         var mainTriggerJson = JsonSerializer.Serialize(new
         {
@@ -2960,14 +2972,15 @@ public class SYSAFEN_TriggerTools
                     continue;
                 }
 
-                // Here the Interval wrapper counts as a schedule trigger whatever its inner type,
-                // because IsScheduleMainTriggerType includes it. validate_strategy_readiness
-                // instead classifies interval triggers by their inner type. The two tools can
-                // therefore report different time-trigger counts for the same strategy.
-                var isTime = IsScheduleMainTriggerType(parsed.mainTriggerType);
+                // As in validate_strategy_readiness, an Interval wrapper around a dependent trigger
+                // is a condition trigger, checked on its inner config; any other is a schedule.
+                var innerType = SYSAFEN_UniversalTriggerInspector.TryGetIntervalInnerTriggerType(t.TriggerJson);
+                var isTime = IsScheduleMainTriggerType(parsed.mainTriggerType) && innerType != "SYSAFEN_DependentTrigger";
                 // This is an exact-case comparison, matching the spelling that
                 // create_condition_trigger writes.
-                var isCond = parsed.mainTriggerType == "SYSAFEN_DependentTrigger";
+                var isCond = parsed.mainTriggerType == "SYSAFEN_DependentTrigger" || innerType == "SYSAFEN_DependentTrigger";
+                if (innerType == "SYSAFEN_DependentTrigger")
+                    parsed.mainTriggerJson = System.Text.Json.Nodes.JsonNode.Parse(parsed.mainTriggerJson)?["innerTriggerJson"]?.GetValue<string>() ?? "";
 
                 if (isTime) timeTriggers++;
                 if (isCond) condTriggers++;
@@ -3288,7 +3301,8 @@ public class SYSAFEN_TriggerTools
 
     /// <summary>
     /// Returns true as soon as one trigger on the indicator parses as universal with a schedule
-    /// main type. An indicator that is not in the dictionary returns false.
+    /// main type (an Interval wrapper around a dependent trigger is none). An indicator that is not
+    /// in the dictionary returns false.
     /// </summary>
     internal static bool HasTimeTriggerOnIndicator(long indicatorId, IDictionary<long, List<TriggerInfo>> triggersByIndicator)
     {
@@ -3299,7 +3313,8 @@ public class SYSAFEN_TriggerTools
 
         foreach (var t in triggers)
         {
-            if (TryParseUniversal(t.TriggerJson, out var parsed) && IsScheduleMainTriggerType(parsed.mainTriggerType))
+            if (TryParseUniversal(t.TriggerJson, out var parsed) && IsScheduleMainTriggerType(parsed.mainTriggerType)
+                && SYSAFEN_UniversalTriggerInspector.TryGetIntervalInnerTriggerType(t.TriggerJson) != "SYSAFEN_DependentTrigger")
             {
                 return true;
             }
