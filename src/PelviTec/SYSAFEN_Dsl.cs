@@ -13,9 +13,9 @@ public sealed record SYSAFEN_DslSourceSpec(string Id, string Kind, string? DataS
         var id = element.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String ? (idEl.GetString() ?? "") : "";
         var kind = element.TryGetProperty("kind", out var kindEl) && kindEl.ValueKind == JsonValueKind.String ? (kindEl.GetString() ?? "") : "";
         // Unlike id and kind, these stay null when absent.
-        var data_source = element.TryGetProperty("data_source", out var dsEl) && dsEl.ValueKind == JsonValueKind.String ? dsEl.GetString() : null;
+        var dataSource = element.TryGetProperty("data_source", out var dsEl) && dsEl.ValueKind == JsonValueKind.String ? dsEl.GetString() : null;
         var field = element.TryGetProperty("field", out var fEl) && fEl.ValueKind == JsonValueKind.String ? fEl.GetString() : null;
-        return new SYSAFEN_DslSourceSpec(id, kind, data_source, field);
+        return new SYSAFEN_DslSourceSpec(id, kind, dataSource, field);
     }
 }
 

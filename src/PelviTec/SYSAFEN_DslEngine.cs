@@ -416,7 +416,7 @@ WHERE granularity = @granularity
                 list.Add((c.ContractId, c.StrikePrice));
             }
 
-            // Expiry-Efficiency: alle verfügbaren Expiry-Dates sortiert vorhalten (ermöglicht schnelle min/max-Suche pro Day).
+            // Alle verfügbaren Expiry-Dates sortiert vorhalten (ermöglicht schnelle min/max-Suche pro Day).
             List<DateOnly> expiryDatesSorted = contractsByExpiry.Keys.OrderBy(d => d).ToList();
 
             // Sortieren pro Expiry nach Strike: ermöglicht binäre Suche für den nähsten Strike-Kandidaten.
@@ -439,7 +439,7 @@ WHERE granularity = @granularity
 
                 (DateOnly minExpDate, DateOnly maxExpDate) = GetExpiryRange(day, rule.ExpirySelection);
 
-                // Only the at-the-moneys case and unknown selections depend on the underlying.
+                // Only the at-the-money case and unknown selections depend on the underlying.
                 // Fixed and nearest use the price from the rule, so for them the underlying only
                 // decides whether a day is skipped.
                 decimal targetStrike = rule.StrikeSelection switch
@@ -450,7 +450,7 @@ WHERE granularity = @granularity
                     _ => underlyingValue.Value
                 };
 
-                // Expiry-Efficiency: binary search für den ersten Exp >= minExpDate, verworfen wenn > maxExpDate.
+                // Binary search für den ersten Exp >= minExpDate, verworfen wenn > maxExpDate.
                 DateOnly? firstExpiry = TryGetFirstExpiryInRange(expiryDatesSorted, minExpDate, maxExpDate);
                 if (firstExpiry is null)
                 {
@@ -463,7 +463,7 @@ WHERE granularity = @granularity
                     continue;
                 }
 
-                // Nearest-Strike Efficiency: statt per-Day Loop über alle Kontrakte -> binary search im sortierten Array.
+                // Binary search in der nach Strike sortierten Kontraktliste dieses Expiry nach dem nächsten Strike.
                 (long ContractId, decimal Strike)? pick = TryPickNearestStrike(contractsForExpiry, targetStrike);
                 if (pick is null)
                 {
@@ -759,8 +759,8 @@ ORDER BY index_date;";
             {
                 SYSAFEN_DslTimestampMode.DbMsOfDay => mapping.MillisecondsColumn
                                                   ?? throw new InvalidOperationException("Mapping für '" + dataSource + "' benötigt MillisecondsColumn."),
-                SYSAFEN_DslTimestampMode.SessionOpen => ((int)session.SessionOpen.ToTimeSpan().TotalMilliseconds).ToString(),
-                SYSAFEN_DslTimestampMode.SessionClose => ((int)session.SessionClose.ToTimeSpan().TotalMilliseconds).ToString(),
+                SYSAFEN_DslTimestampMode.SessionOpen => msOpen.ToString(),
+                SYSAFEN_DslTimestampMode.SessionClose => msClose.ToString(),
                 _ => "0"
             };
 
@@ -1216,7 +1216,7 @@ ORDER BY index_date;";
             }
 
             // Session-Open-Wert pro Tag (index_open, sonst index_value); Tage ohne Wert entfallen
-            Dictionary<DateOnly, decimal> intradayCloseMinusOpenByDay = new(capacity: 1200);
+            Dictionary<DateOnly, decimal> sessionOpenByDay = new(capacity: 1200);
 
             using (MySqlConnection connection = new(dataConnectionString))
             {
@@ -1255,8 +1255,8 @@ ORDER BY index_date;";
                             }
                         }
 
-                        decimal? open = reader.IsDBNull(1) ? (decimal?)null : Convert.ToDecimal(reader.GetValue(1));
-                        decimal? value = reader.IsDBNull(2) ? (decimal?)null : Convert.ToDecimal(reader.GetValue(2));
+                        decimal? open = reader.IsDBNull(1) ? null : Convert.ToDecimal(reader.GetValue(1));
+                        decimal? value = reader.IsDBNull(2) ? null : Convert.ToDecimal(reader.GetValue(2));
 
                         // Analog zu anderen Mappings: 0 als "invalid" behandeln
                         if (open.HasValue && open.Value == 0m) open = null;
@@ -1264,8 +1264,8 @@ ORDER BY index_date;";
 
                         // index_open is preferred. index_value is used when the open is missing or
                         // 0.
-                        decimal? open0 = open ?? value;
-                        if (open0.HasValue) intradayCloseMinusOpenByDay[tradingDay] = open0.Value;
+                        decimal? sessionOpenValue = open ?? value;
+                        if (sessionOpenValue.HasValue) sessionOpenByDay[tradingDay] = sessionOpenValue.Value;
                     }
                 }
             }
@@ -1311,7 +1311,7 @@ ORDER BY index_date, ms_of_day;";
                         }
 
                         // Days with no usable open contribute nothing.
-                        if (!intradayCloseMinusOpenByDay.TryGetValue(tradingDay, out decimal intradayCloseMinusOpen))
+                        if (!sessionOpenByDay.TryGetValue(tradingDay, out decimal sessionOpenValue))
                         {
                             continue;
                         }
@@ -1327,21 +1327,21 @@ ORDER BY index_date, ms_of_day;";
                             continue;
                         }
 
-                        decimal? close = reader.IsDBNull(2) ? (decimal?)null : Convert.ToDecimal(reader.GetValue(2));
-                        decimal? value = reader.IsDBNull(3) ? (decimal?)null : Convert.ToDecimal(reader.GetValue(3));
+                        decimal? close = reader.IsDBNull(2) ? null : Convert.ToDecimal(reader.GetValue(2));
+                        decimal? value = reader.IsDBNull(3) ? null : Convert.ToDecimal(reader.GetValue(3));
 
                         if (close.HasValue && close.Value == 0m) close = null;
                         if (value.HasValue && value.Value == 0m) value = null;
 
                         // index_close is preferred, with index_value as the fallback. A value of 0
                         // counts as missing for both.
-                        decimal? close0 = close ?? value;
-                        if (!close0.HasValue)
+                        decimal? effectiveClose = close ?? value;
+                        if (!effectiveClose.HasValue)
                         {
                             continue;
                         }
 
-                        decimal diff = close0.Value - intradayCloseMinusOpen;
+                        decimal diff = effectiveClose.Value - sessionOpenValue;
                         sumByMinuteSlot[slot] += diff;
                         countByMinuteSlot[slot]++;
                     }
@@ -1428,9 +1428,9 @@ ORDER BY index_date, ms_of_day;";
                         continue;
                     }
 
-                    decimal? open = reader.IsDBNull(2) ? (decimal?)null : Convert.ToDecimal(reader.GetValue(2));
-                    decimal? close = reader.IsDBNull(3) ? (decimal?)null : Convert.ToDecimal(reader.GetValue(3));
-                    decimal? value = reader.IsDBNull(4) ? (decimal?)null : Convert.ToDecimal(reader.GetValue(4));
+                    decimal? open = reader.IsDBNull(2) ? null : Convert.ToDecimal(reader.GetValue(2));
+                    decimal? close = reader.IsDBNull(3) ? null : Convert.ToDecimal(reader.GetValue(3));
+                    decimal? value = reader.IsDBNull(4) ? null : Convert.ToDecimal(reader.GetValue(4));
 
                     if (open.HasValue && open.Value == 0m) open = null;
                     if (close.HasValue && close.Value == 0m) close = null;
@@ -1438,15 +1438,14 @@ ORDER BY index_date, ms_of_day;";
 
                     // No fallback for the open, so a row without index_open is skipped even when
                     // index_value exists.
-                    decimal? open0 = open;
-                    decimal? close0 = close ?? value;
+                    decimal? effectiveClose = close ?? value;
 
-                    if (!open0.HasValue || !close0.HasValue)
+                    if (!open.HasValue || !effectiveClose.HasValue)
                     {
                         continue;
                     }
 
-                    decimal diff = close0.Value - open0.Value;
+                    decimal diff = effectiveClose.Value - open.Value;
                     sumByMinuteSlot[slot] += diff;
                     countByMinuteSlot[slot]++;
                 }
@@ -1566,8 +1565,8 @@ ORDER BY index_date, ms_of_day;";
                 // longer.
                 List<DateTime> allTimestamps = new(tradingDays.Count * 400);
 
-                DateTime sessionOpen = DateTime.Today.Date.Add(session.SessionOpen.ToTimeSpan());
-                DateTime sessionClose = DateTime.Today.Date.Add(session.SessionClose.ToTimeSpan());
+                DateTime sessionOpen = DateTime.Today.Add(session.SessionOpen.ToTimeSpan());
+                DateTime sessionClose = DateTime.Today.Add(session.SessionClose.ToTimeSpan());
                 // The +1 counts both the open and the close minute. Example: 09:30 to 16:00 is 390
                 // minutes, so 391 slots. Using today's date only serves to subtract the two times.
                 int sessionMinutes = (int)Math.Round((sessionClose - sessionOpen).TotalMinutes) + 1;
@@ -1596,13 +1595,12 @@ ORDER BY index_date, ms_of_day;";
             public decimal?[] Align(IReadOnlyDictionary<DateTime, decimal?> valuesByTimestamp)
             {
                 // Für große Zeitintervalle (z.B. mehrere SPX_MINUTE Rules über viele Jahre)
-                // wird über die Quellwerte iteriert statt pro Raster-Timestamp nachzuschlagen.
+                // wird über die Quellwerte iteriert.
                 return AlignFast(valuesByTimestamp);
             }
 
             /// <summary>
-            /// Performance-Update: statt pro Timestamp `Dictionary.TryGetValue` auf den Quellwerten zu machen,
-            /// iterieren wir über das Dictionary und setzen die Werte über ein Timestamp->Index Dictionary.
+            /// Iteriert über das Dictionary der Quellwerte und setzt die Werte über ein Timestamp->Index Dictionary.
             /// </summary>
             public decimal?[] AlignFast(IReadOnlyDictionary<DateTime, decimal?> valuesByTimestamp)
             {
@@ -2159,20 +2157,20 @@ ORDER BY index_date, ms_of_day;";
             }
 
             /// <summary>
-            /// Looks back: result[i] = value[i - n]. The first n points of the whole series are
+            /// Looks back: result[i] = values[i - n]. The first n points of the whole series are
             /// null. A session shift uses n = sessions × session length, so it lands on the same
             /// minute of an earlier trading day, skipping weekends.
             /// </summary>
             private decimal?[] EvaluateShift(SYSAFEN_DslShiftExpression shift)
             {
-                decimal?[] value = Evaluate(shift.Expression);
+                decimal?[] values = Evaluate(shift.Expression);
                 int shiftPoints = GetShiftPoints(shift.Offset);
 
-                decimal?[] result = new decimal?[value.Length];
-                for (int i = 0; i < value.Length; i++)
+                decimal?[] result = new decimal?[values.Length];
+                for (int i = 0; i < values.Length; i++)
                 {
                     int fromIndex = i - shiftPoints;
-                    result[i] = fromIndex < 0 ? null : value[fromIndex];
+                    result[i] = fromIndex < 0 ? null : values[fromIndex];
                 }
 
                 return result;
@@ -2184,17 +2182,17 @@ ORDER BY index_date, ms_of_day;";
             /// </summary>
             private decimal?[] EvaluateRolling(SYSAFEN_DslRollingExpression rolling)
             {
-                decimal?[] value = Evaluate(rolling.Expression);
+                decimal?[] values = Evaluate(rolling.Expression);
                 int windowPoints = GetWindowPoints(rolling.Window);
 
                 string op = rolling.Operator.Trim().ToLowerInvariant();
                 return op switch
                 {
-                    "sum" => RollingSum(value, windowPoints),
-                    "max" => RollingMax(value, windowPoints),
-                    "min" => RollingMin(value, windowPoints),
-                    "mean" or "avg" or "average" => RollingMean(value, windowPoints),
-                    "std" or "stdev" or "stddev" => RollingStd(value, windowPoints),
+                    "sum" => RollingSum(values, windowPoints),
+                    "max" => RollingMax(values, windowPoints),
+                    "min" => RollingMin(values, windowPoints),
+                    "mean" or "avg" or "average" => RollingMean(values, windowPoints),
+                    "std" or "stdev" or "stddev" => RollingStd(values, windowPoints),
                     _ => throw new ArgumentException("Unbekannter rolling op '" + rolling.Operator + "'.")
                 };
             }
@@ -2205,15 +2203,15 @@ ORDER BY index_date, ms_of_day;";
             /// </summary>
             private decimal?[] EvaluatePctChange(SYSAFEN_DslPctChangeExpression pctChange)
             {
-                decimal?[] value = Evaluate(pctChange.Expression);
+                decimal?[] values = Evaluate(pctChange.Expression);
                 int shiftPoints = GetShiftPoints(pctChange.Offset);
 
-                decimal?[] result = new decimal?[value.Length];
-                for (int i = 0; i < value.Length; i++)
+                decimal?[] result = new decimal?[values.Length];
+                for (int i = 0; i < values.Length; i++)
                 {
-                    decimal? current = value[i];
+                    decimal? current = values[i];
                     int prevIndex = i - shiftPoints;
-                    decimal? previous = prevIndex < 0 ? null : value[prevIndex];
+                    decimal? previous = prevIndex < 0 ? null : values[prevIndex];
 
                     if (current is null || previous is null)
                     {
@@ -2265,10 +2263,10 @@ ORDER BY index_date, ms_of_day;";
                         continue;
                     }
 
-                    bool current = l.Value > r.Value;
+                    bool currentAbove = l.Value > r.Value;
                     bool previousNotAbove = lp.Value <= rp.Value;
 
-                    result[i] = (current && previousNotAbove) ? 1m : 0m;
+                    result[i] = (currentAbove && previousNotAbove) ? 1m : 0m;
                 }
 
                 return result;
@@ -2304,10 +2302,10 @@ ORDER BY index_date, ms_of_day;";
                         continue;
                     }
 
-                    bool current = l.Value < r.Value;
+                    bool currentBelow = l.Value < r.Value;
                     bool previousNotBelow = lp.Value >= rp.Value;
 
-                    result[i] = (current && previousNotBelow) ? 1m : 0m;
+                    result[i] = (currentBelow && previousNotBelow) ? 1m : 0m;
                 }
 
                 return result;
@@ -2326,7 +2324,7 @@ ORDER BY index_date, ms_of_day;";
                 int period = ema.Period;
                 // Period -1 would divide by zero here.
                 decimal k = 2m / (period + 1m);
-                decimal one_minus_k = 1m - k;
+                decimal oneMinusK = 1m - k;
 
                 decimal? currentEma = null;
 
@@ -2353,7 +2351,7 @@ ORDER BY index_date, ms_of_day;";
                     else
                     {
                         // EMA_t = k * Price_t + (1 - k) * EMA_{t-1}
-                        currentEma = k * v.Value + one_minus_k * currentEma.Value;
+                        currentEma = k * v.Value + oneMinusK * currentEma.Value;
                         result[i] = currentEma;
                     }
                 }
@@ -2371,7 +2369,7 @@ ORDER BY index_date, ms_of_day;";
                 decimal?[] result = new decimal?[input.Length];
 
                 int sessionLen = _grid.SessionLengthInMinutes;
-                int tradingDays = _grid.TradingDays.Count;
+                int tradingDayCount = _grid.TradingDays.Count;
 
                 // N is clamped to the range [1, session length].
                 int minutes = Math.Max(1, openingRange.Minutes);
@@ -2381,17 +2379,17 @@ ORDER BY index_date, ms_of_day;";
                 string mode = (openingRange.Mode ?? "points").Trim().ToLowerInvariant();
 
                 // OpenSeries pro Tag: erstes gesetztes Session-Open (0/NULL bleiben ausgeschlossen via Missing-Value Handling der Quelle)
-                decimal?[] openByDay = new decimal?[tradingDays];
-                for (int d = 0; d < tradingDays; d++)
+                decimal?[] openByDay = new decimal?[tradingDayCount];
+                for (int d = 0; d < tradingDayCount; d++)
                 {
                     int sessionStart = d * sessionLen;
-                    int sessionEnd = Math.Min(sessionStart + sessionLen - 1, input.Length - 1);
+                    int sessionEndInclusive = Math.Min(sessionStart + sessionLen - 1, input.Length - 1);
                     // The open is the first non-null of the day anywhere in the session, not
                     // necessarily the session-open minute.
-                    openByDay[d] = FirstNonNullInRange(input, sessionStart, sessionEnd);
+                    openByDay[d] = FirstNonNullInRange(input, sessionStart, sessionEndInclusive);
                 }
 
-                for (int d = 0; d < tradingDays; d++)
+                for (int d = 0; d < tradingDayCount; d++)
                 {
                     int sessionStart = d * sessionLen;
                     int sessionEnd = Math.Min(sessionStart + sessionLen, input.Length); // exclusive
@@ -2415,20 +2413,20 @@ ORDER BY index_date, ms_of_day;";
                         low = !low.HasValue ? v : Math.Min(low.Value, v.Value);
                     }
 
-                    decimal? mask = (high.HasValue && low.HasValue) ? (high.Value - low.Value) : null;
+                    decimal? range = (high.HasValue && low.HasValue) ? (high.Value - low.Value) : null;
 
                     decimal? metric;
                     switch (mode)
                     {
                         case "points":
-                            metric = mask;
+                            metric = range;
                             break;
 
                         case "percent_of_open":
                         {
                             decimal? open = openByDay[d];
                             // Example: high 4010, low 4000 and open 4005 give 10 / 4005 ≈ 0.0025.
-                            metric = (mask.HasValue && open.HasValue && open.Value != 0m) ? (mask.Value / open.Value) : null;
+                            metric = (range.HasValue && open.HasValue && open.Value != 0m) ? (range.Value / open.Value) : null;
                             break;
                         }
 
@@ -2458,13 +2456,13 @@ ORDER BY index_date, ms_of_day;";
                 // A null Mode would throw here. Unlike opening_range, there is no default.
                 string mode = sessionValue.Mode.Trim().ToLowerInvariant();
                 int sessionLen = _grid.SessionLengthInMinutes;
-                int tradingDays = _grid.TradingDays.Count;
+                int tradingDayCount = _grid.TradingDays.Count;
 
                 // Pre-berechnung pro Tag (weniger Scans im Haupt-Loop)
-                decimal?[] sessionOpenByDay = new decimal?[tradingDays];
-                decimal?[] sessionCloseByDay = new decimal?[tradingDays];
+                decimal?[] sessionOpenByDay = new decimal?[tradingDayCount];
+                decimal?[] sessionCloseByDay = new decimal?[tradingDayCount];
 
-                for (int d = 0; d < tradingDays; d++)
+                for (int d = 0; d < tradingDayCount; d++)
                 {
                     int sessionStart = d * sessionLen;
                     int sessionEndInclusive = Math.Min(sessionStart + sessionLen - 1, input.Length - 1);
@@ -2473,14 +2471,14 @@ ORDER BY index_date, ms_of_day;";
                     sessionCloseByDay[d] = LastNonNullInRange(input, sessionStart, sessionEndInclusive);
                 }
 
-                for (int d = 0; d < tradingDays; d++)
+                for (int d = 0; d < tradingDayCount; d++)
                 {
                     decimal? valueForDay = mode switch
                     {
                         "session_open" => sessionOpenByDay[d],
                         "session_close" => sessionCloseByDay[d],
-                        "prev_session_close" => d > 0 ? sessionCloseByDay[d - 1] : (decimal?)null,
-                        "next_session_open" => d < tradingDays - 1 ? sessionOpenByDay[d + 1] : (decimal?)null,
+                        "prev_session_close" => d > 0 ? sessionCloseByDay[d - 1] : null,
+                        "next_session_open" => d < tradingDayCount - 1 ? sessionOpenByDay[d + 1] : null,
                         _ => throw new ArgumentException("Unbekannter session_value mode '" + sessionValue.Mode + "'.")
                     };
 

@@ -14,8 +14,8 @@ namespace PelviTec
         {
             // These defaults stay only while no recognised key holds a string. A string that is not
             // a time of day is an error.
-            TimeOnly open = new(9, 30);
-            TimeOnly close = new(16, 0);
+            TimeOnly open = DefaultUsEquitiesSession.SessionOpen;
+            TimeOnly close = DefaultUsEquitiesSession.SessionClose;
 
             if (sessionElement.TryGetProperty("open", out JsonElement openElem) && openElem.ValueKind == JsonValueKind.String)
             {
@@ -29,21 +29,21 @@ namespace PelviTec
 
             // Keys are read in the order open, sessionOpen, session_open, so the last one present
             // wins. For example, open "10:00" with session_open "09:00" yields 09:00.
-            if (sessionElement.TryGetProperty("sessionOpen", out JsonElement openElem2) && openElem2.ValueKind == JsonValueKind.String)
+            if (sessionElement.TryGetProperty("sessionOpen", out JsonElement sessionOpenElem) && sessionOpenElem.ValueKind == JsonValueKind.String)
             {
-                open = ParseBound(openElem2, "sessionOpen");
+                open = ParseBound(sessionOpenElem, "sessionOpen");
             }
-            if (sessionElement.TryGetProperty("sessionClose", out JsonElement closeElem2) && closeElem2.ValueKind == JsonValueKind.String)
+            if (sessionElement.TryGetProperty("sessionClose", out JsonElement sessionCloseElem) && sessionCloseElem.ValueKind == JsonValueKind.String)
             {
-                close = ParseBound(closeElem2, "sessionClose");
+                close = ParseBound(sessionCloseElem, "sessionClose");
             }
-            if (sessionElement.TryGetProperty("session_open", out JsonElement openElem3) && openElem3.ValueKind == JsonValueKind.String)
+            if (sessionElement.TryGetProperty("session_open", out JsonElement sessionOpenSnakeElem) && sessionOpenSnakeElem.ValueKind == JsonValueKind.String)
             {
-                open = ParseBound(openElem3, "session_open");
+                open = ParseBound(sessionOpenSnakeElem, "session_open");
             }
-            if (sessionElement.TryGetProperty("session_close", out JsonElement closeElem3) && closeElem3.ValueKind == JsonValueKind.String)
+            if (sessionElement.TryGetProperty("session_close", out JsonElement sessionCloseSnakeElem) && sessionCloseSnakeElem.ValueKind == JsonValueKind.String)
             {
-                close = ParseBound(closeElem3, "session_close");
+                close = ParseBound(sessionCloseSnakeElem, "session_close");
             }
 
             return new SYSAFEN_DslSessionSpec(open, close);
@@ -53,7 +53,7 @@ namespace PelviTec
             TimeOnly.TryParse(element.GetString(), out TimeOnly time) ? time : throw new ArgumentException($"session.{key} ist keine gültige Uhrzeit: '{element.GetString()}'.");
 
         /// <summary>
-        /// Same bounds as the fallbacks in Parse.
+        /// The US equities regular session, 09:30-16:00.
         /// </summary>
         public static SYSAFEN_DslSessionSpec DefaultUsEquitiesSession { get; } = new(new TimeOnly(9, 30), new TimeOnly(16, 0));
     }

@@ -141,9 +141,9 @@ public static class SYSAFEN_FileLogger
             {
                 // Any exception in the writer thread ends logging for the process; only this fixed
                 // temp file records why.
-                string tmp = Path.Combine(Path.GetTempPath(), "SYSAFEN_FileLogger_FATAL.log");
+                string fatalLogPath = Path.Combine(Path.GetTempPath(), "SYSAFEN_FileLogger_FATAL.log");
                 string line = $"LOGGER_FATAL {DateTime.Now:yyyy-MM-dd HH:mm:ss} :: {ex}{Environment.NewLine}";
-                File.AppendAllText(tmp, line, Encoding.UTF8);
+                File.AppendAllText(fatalLogPath, line, Encoding.UTF8);
             }
             catch { /* swallow */ }
         }
