@@ -1,7 +1,6 @@
 using System.Text.Json;
 
 namespace DalvaRia.Specs;
-#pragma warning disable SYSLIB0014
 /// <summary>
 /// Server-seitig vom MCP-Client gesetzter Mutationskontext.
 /// Der LLM kann diese Werte nicht ändern.
@@ -46,7 +45,7 @@ public sealed class SYSAFEN_ApplyContext
     public long? EnforcedStrategyId { get; init; }
 
     /// <summary>
-    /// ALIGN-FIX: User-originale Chat-Nachricht aus Open-WebUI.
+    /// User-originale Chat-Nachricht aus Open-WebUI.
     /// Wird im MCP-Client aus messages[] extrahiert und an runAgenticRequest weitergereicht.
     /// Ermöglicht User-Wording-Scan und Guards für explizite Modellanweisungen.
     /// </summary>
@@ -117,7 +116,7 @@ public sealed class SYSAFEN_ApplyContext
                 StrategyApplyIntent = strategyApplyIntent,
                 EnforcedStrategyId = enforcedStrategyId,
 
-                // ALIGN-FIX: User-original Chat-Nachricht aus Open-WebUI extrahieren
+                // User-original Chat-Nachricht aus Open-WebUI extrahieren
                 UserMessage = userMessage
             };
         }

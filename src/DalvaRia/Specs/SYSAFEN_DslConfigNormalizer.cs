@@ -7,8 +7,6 @@ using System.Text.Json.Nodes;
 using System.Collections.Generic;
 using PelviTec;
 
-#pragma warning disable SYSLIB0014
-
 /// <summary>
 /// Normalizer + Guardrails für DSL-Configs.
 ///
@@ -83,7 +81,6 @@ public static class SYSAFEN_DslConfigNormalizer
         // Wenn das Objekt Graph-Keys enthält, ist es sehr wahrscheinlich ein LLM-Workflow-Dump.
         // DSL muss ein AST mit `expression` (kind: ...) sein.
 // ============================
-// COMPAT FIX (Phase 2):
 // Autoconvert "Trivial Const Graph" input into valid DSL AST
 //
 // Why:
@@ -102,12 +99,12 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
     bool hasEdgesKey = specElement.TryGetProperty("edges", out _);
     bool hasGraphRootKey = specElement.TryGetProperty("root", out _);
     // The converter reads each of these keys to find the root node.
-    bool hasRoot = specElement.TryGetProperty("rootNodeKey", out _) || specElement.TryGetProperty("rootNodeKey", out _) || specElement.TryGetProperty("rootNodeId", out _)
+    bool hasRootNodeRef = specElement.TryGetProperty("rootNodeKey", out _) || specElement.TryGetProperty("rootNodeId", out _)
                     || specElement.TryGetProperty("outputNodeId", out _) || specElement.TryGetProperty("outputNodeKey", out _) || specElement.TryGetProperty("outputNode", out _);
 
     // Conversion is tried only for graphs with nodes and a root reference but no edges or root;
     // anything else keeps its nodes key and is rejected just below.
-    if (!hasEdgesKey && !hasGraphRootKey && hasRoot && TryConvertTrivialConstGraphToAst(specElement, out var convertedSpec))
+    if (!hasEdgesKey && !hasGraphRootKey && hasRootNodeRef && TryConvertTrivialConstGraphToAst(specElement, out var convertedSpec))
     {
         specElement = convertedSpec;
     }
@@ -125,7 +122,6 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
         }
 }
 
-        // ALIGN-FIX:
         // Falls der Agent (oder Replay) ein legacy-Feld `debugValueSeries` an das DSL hängt,
         // bekommt man den generischen DSL-Fehler
         //   'expression' wird benötigt ...
@@ -175,7 +171,6 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
     }
 
     // ============================
-    // COMPAT-FIX:
     // Convert trivial Graph-JSON (nodes + rootNodeKey) into DSL AST.
     // This lets LLMs keep sending a legacy "Trivial Const Graph" while our MCP only accepts AST.
     // Only works when referenced node is type=const/constant and has `value`.
@@ -211,15 +206,15 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
 
             // find root node entry (prefer nodes[] entry with key == rootKey)
             JsonElement? rootEntry = null;
-            foreach (var n in nodesEl.EnumerateArray())
+            foreach (var nodeEl in nodesEl.EnumerateArray())
             {
-                if (n.ValueKind != JsonValueKind.Object)
+                if (nodeEl.ValueKind != JsonValueKind.Object)
                     continue;
 
                 // A node is matched by "key" first, then "id"; matching ignores case, e.g. "Root"
                 // matches rootKey "root".
-                var k = n.TryGetProperty("key", out var kEl) && kEl.ValueKind == JsonValueKind.String ? kEl.GetString()
-                       : n.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String ? idEl.GetString()
+                var nodeKey = nodeEl.TryGetProperty("key", out var kEl) && kEl.ValueKind == JsonValueKind.String ? kEl.GetString()
+                       : nodeEl.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String ? idEl.GetString()
                        : null;
 
                 // With no usable root key the first object node is used, even if the array holds
@@ -227,13 +222,13 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
                 if (string.IsNullOrWhiteSpace(rootKey))
                 {
                     // no root key => first object node is taken
-                    rootEntry = n;
+                    rootEntry = nodeEl;
                     break;
                 }
 
-                if (!string.IsNullOrWhiteSpace(k) && string.Equals(k, rootKey, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(nodeKey) && string.Equals(nodeKey, rootKey, StringComparison.OrdinalIgnoreCase))
                 {
-                    rootEntry = n;
+                    rootEntry = nodeEl;
                     break;
                 }
             }
@@ -242,14 +237,14 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
                 return false;
 
             var root = rootEntry.Value;
-            if (!root.TryGetProperty("type", out var tEl) || tEl.ValueKind != JsonValueKind.String)
+            if (!root.TryGetProperty("type", out var typeEl) || typeEl.ValueKind != JsonValueKind.String)
                 return false;
 
-            var tType = (tEl.GetString() ?? "").Trim();
+            var nodeType = (typeEl.GetString() ?? "").Trim();
             // Only "const" or "constant" (any case, surrounding spaces ignored) qualify; every
             // other node type keeps the graph form.
-            if (!tType.Equals("const", StringComparison.OrdinalIgnoreCase) &&
-                !tType.Equals("constant", StringComparison.OrdinalIgnoreCase))
+            if (!nodeType.Equals("const", StringComparison.OrdinalIgnoreCase) &&
+                !nodeType.Equals("constant", StringComparison.OrdinalIgnoreCase))
                 return false;
 
             // value is REQUIRED
@@ -283,8 +278,7 @@ if (specElement.TryGetProperty("nodes", out var nodesEl) && nodesEl.ValueKind ==
             };
 
             // Re-parse to JsonElement
-            var converted = node.ToJsonString();
-            using var doc = System.Text.Json.JsonDocument.Parse(converted);
+            using var doc = System.Text.Json.JsonDocument.Parse(node.ToJsonString());
             // Clone keeps the element valid after the using-disposed document goes away.
             convertedSpecElement = doc.RootElement.Clone();
             return true;

@@ -32,18 +32,18 @@ public static class SYSAFEN_StrategySpecAutoRepair
         // mode stays off.
         try
         {
-            var sroot = spec.RootRaw;
+            var specRoot = spec.RootRaw;
 
-            var pol = SYSAFEN_StrategySpecJsonReader.ReadObject(sroot, "enterprise_policy");
-            if (pol.HasValue)
+            var policy = SYSAFEN_StrategySpecJsonReader.ReadObject(specRoot, "enterprise_policy");
+            if (policy.HasValue)
             {
-                disableAutorepair = SYSAFEN_StrategySpecJsonReader.ReadBool(pol.Value, "disable_autorepair") ?? false;
-                singleEntryIndicator = SYSAFEN_StrategySpecJsonReader.ReadBool(pol.Value, "single_entry_indicator") ?? false;
+                disableAutorepair = SYSAFEN_StrategySpecJsonReader.ReadBool(policy.Value, "disable_autorepair") ?? false;
+                singleEntryIndicator = SYSAFEN_StrategySpecJsonReader.ReadBool(policy.Value, "single_entry_indicator") ?? false;
             }
 
             if (singleEntryIndicator)
             {
-                foreach (var ind in SYSAFEN_StrategySpecJsonReader.EnumerateArray(sroot, "indicators"))
+                foreach (var ind in SYSAFEN_StrategySpecJsonReader.EnumerateArray(specRoot, "indicators"))
                 {
                     var key = SYSAFEN_StrategySpecJsonReader.ReadString(ind, "key");
                     if (string.IsNullOrWhiteSpace(key)) continue;
@@ -146,23 +146,23 @@ public static class SYSAFEN_StrategySpecAutoRepair
         bool changed = false;
         foreach (var node in requiredTriggers)
         {
-            if (node is not JsonObject ctx)
+            if (node is not JsonObject trigger)
                 continue;
 
             // The key is assigned before the signature check, since keys play no part in the
             // signature.
-            EnsureTriggerKey(ctx, existingKeys);
+            EnsureTriggerKey(trigger, existingKeys);
 
             // Semantic dedupe: same indicator + same trigger configuration (schedule/condition/etc.)
             // must NOT be added twice even if the fix_suggestion strings use different key aliases.
-            var sig = BuildTriggerSignature(ctx);
+            var sig = BuildTriggerSignature(trigger);
             if (sig.Length > 0 && existingSignatures.Contains(sig))
                 continue;
 
             // The node comes from a fresh parse, so adding it to this tree does not clash with
             // another parent.
-            triggersArray.Add(ctx);
-            existingKeys.Add(ctx["key"]!.GetValue<string>());
+            triggersArray.Add(trigger);
+            existingKeys.Add(trigger["key"]!.GetValue<string>());
             if (sig.Length > 0)
                 existingSignatures.Add(sig);
             changed = true;
@@ -195,8 +195,7 @@ public static class SYSAFEN_StrategySpecAutoRepair
         {
             // Convert object to JSON then parse into JsonElement
             var json = JsonSerializer.Serialize(preflight.ErrorDetails);
-            var doc = JsonSerializer.Deserialize<JsonElement>(json);
-            return doc;
+            return JsonSerializer.Deserialize<JsonElement>(json);
         }
         catch
         {

@@ -66,43 +66,43 @@ public static class SYSAFEN_StrategySpecCanonicalizer
             var pulses = Items(root, "indicators").Where(IsPulse).Select(Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var gate in Items(root, "indicators").Where(i => IsKind(i, "dsl")))
             {
-                var e = Expr(gate);
-                if (!Eq(S(Dsl(gate), "outputType"), "Bool") || Kind(e) != "binary" || Lc(e, "op") is not ("eq" or "=="))
+                var gateExpr = Expr(gate);
+                if (!Eq(S(Dsl(gate), "outputType"), "Bool") || Kind(gateExpr) != "binary" || Lc(gateExpr, "op") is not ("eq" or "=="))
                     continue;
-                var p = GateTarget(P(e, "left"), P(e, "right")) ?? GateTarget(P(e, "right"), P(e, "left"));
-                var g = Key(gate);
-                if (p is null || !pulses.Contains(p) || Eq(p, g))
+                var pulseKey = GateTarget(P(gateExpr, "left"), P(gateExpr, "right")) ?? GateTarget(P(gateExpr, "right"), P(gateExpr, "left"));
+                var gateKey = Key(gate);
+                if (pulseKey is null || !pulses.Contains(pulseKey) || Eq(pulseKey, gateKey))
                     continue;
 
                 var hadCondition = false;
                 foreach (var t in Items(root, "triggers"))
                 {
-                    if (Eq(S(t, "dependent_indicator_key"), g))
-                        t["dependent_indicator_key"] = p;
-                    if (!Eq(S(t, "indicator_key"), g))
+                    if (Eq(S(t, "dependent_indicator_key"), gateKey))
+                        t["dependent_indicator_key"] = pulseKey;
+                    if (!Eq(S(t, "indicator_key"), gateKey))
                         continue;
-                    if (IsCondition(t) || HasSchedule(root, p))
+                    if (IsCondition(t) || HasSchedule(root, pulseKey))
                     {
                         hadCondition |= IsCondition(t);
                         Drop(root, "triggers", x => x == t);
                     }
                     else
-                        t["indicator_key"] = p;
+                        t["indicator_key"] = pulseKey;
                 }
-                if (hadCondition && !Items(root, "triggers").Any(t => IsPulseCondition(t, p)))
+                if (hadCondition && !Items(root, "triggers").Any(t => IsPulseCondition(t, pulseKey)))
                     (P(root, "triggers") as JsonArray)!.Add(new JsonObject
                     {
-                        ["key"] = $"auto_{Sanitize(g)}_pulse_condition_equals_1",
+                        ["key"] = $"auto_{Sanitize(gateKey)}_pulse_condition_equals_1",
                         ["type"] = "condition",
-                        ["indicator_key"] = p,
-                        ["dependent_indicator_key"] = p,
+                        ["indicator_key"] = pulseKey,
+                        ["dependent_indicator_key"] = pulseKey,
                         ["condition"] = "Equals",
                         ["compare_to_value"] = true,
                         ["target_value"] = 1,
                         ["fire_type"] = 1
                     });
                 Drop(root, "indicators", i => i == gate);
-                w.Add($"Redundanter Gate-Indikator '{g}' (eq(source INDICATOR '{p}', 1)) entfernt; Trigger auf Pulse '{p}' umgehängt");
+                w.Add($"Redundanter Gate-Indikator '{gateKey}' (eq(source INDICATOR '{pulseKey}', 1)) entfernt; Trigger auf Pulse '{pulseKey}' umgehängt");
             }
         });
 
@@ -258,7 +258,7 @@ public static class SYSAFEN_StrategySpecCanonicalizer
                 foreach (var member in group)
                 {
                     var mask = (int?)D(Expr(member), "weekday_bitmask");
-                    var day = mask is int m && m > 0 && (m & (m - 1)) == 0 ? DayNames[BitLength(m)][0] : Sanitize(Key(member));
+                    var day = mask is int m && m > 0 && (m & (m - 1)) == 0 ? DayNames[BitIndex(m)][0] : Sanitize(Key(member));
                     debug.Add(new JsonObject { ["name"] = $"dbg_{day}", ["outputType"] = "Decimal", ["expression"] = Expr(member)!.DeepClone() });
                 }
                 spec["expression"] = WithoutWeekday(Expr(keep)!);
@@ -396,14 +396,14 @@ public static class SYSAFEN_StrategySpecCanonicalizer
             var groups = Items(root, "leg_groups");
             if (groups.Count == 0 || groups.Any(HasExit) || Items(root, "legs").Any(HasExit))
                 return;
-            static bool ExitName(string? s) => (s ?? "").Contains("exit", StringComparison.OrdinalIgnoreCase);
+            static bool MentionsExit(string? s) => (s ?? "").Contains("exit", StringComparison.OrdinalIgnoreCase);
             foreach (var ind in Items(root, "indicators").Where(i => IsKind(i, "dsl") && Key(i).Length > 0))
             {
                 var k = Key(ind);
                 var expr = Expr(ind);
                 var crossDown = Kind(expr) == "cross_down" || (Eq(S(Dsl(ind), "outputType"), "Bool") && Nodes(expr).Any(n => Kind(n) == "cross_down"));
-                var isExit = ExitName(k) || ExitName(S(ind, "name"))
-                             || Items(root, "triggers").Any(t => Eq(S(t, "indicator_key"), k) && (Key(t).StartsWith("exit", StringComparison.OrdinalIgnoreCase) || Key(t).Contains("_exit", StringComparison.OrdinalIgnoreCase) || ExitName(S(t, "name"))));
+                var isExit = MentionsExit(k) || MentionsExit(S(ind, "name"))
+                             || Items(root, "triggers").Any(t => Eq(S(t, "indicator_key"), k) && (Key(t).StartsWith("exit", StringComparison.OrdinalIgnoreCase) || Key(t).Contains("_exit", StringComparison.OrdinalIgnoreCase) || MentionsExit(S(t, "name"))));
                 if (!crossDown || !isExit || UsedByDsl(root, k) || Items(root, "triggers").Any(t => Eq(S(t, "dependent_indicator_key"), k) && !Eq(S(t, "indicator_key"), k)))
                     continue;
                 var exitSpec = new JsonObject { ["engineVersion"] = S(Dsl(ind), "engineVersion") ?? "1", ["outputType"] = "Bool", ["expression"] = expr!.DeepClone() };
@@ -539,7 +539,7 @@ public static class SYSAFEN_StrategySpecCanonicalizer
 
     private static int Day(string s) => Array.FindIndex(DayNames, n => n.Contains(s.Trim().TrimEnd('.').ToLowerInvariant()));
 
-    private static int BitLength(int singleBit) => System.Numerics.BitOperations.Log2((uint)singleBit);
+    private static int BitIndex(int singleBit) => System.Numerics.BitOperations.Log2((uint)singleBit);
 
     private static string? FindTime(string? text)
     {

@@ -39,11 +39,11 @@ public sealed class SYSAFEN_StrategySpecParser
         if (R.ReadAny(root, "apply_mode") is { ValueKind: not JsonValueKind.Null } && applyMode?.Trim().ToLowerInvariant() is not ("merge" or "desired_state"))
             return Fail("SPEC_APPLY_MODE_INVALID", "apply_mode muss 'merge' oder 'desired_state' sein.", new { apply_mode = R.ReadAny(root, "apply_mode")!.Value.GetRawText() }, out code, out message, out details);
 
-        var s = R.ReadObject(root, "strategy");
-        var key = s is null ? null : R.ReadString(s.Value, "key")?.Trim();
+        var strategyEl = R.ReadObject(root, "strategy");
+        var key = strategyEl is null ? null : R.ReadString(strategyEl.Value, "key")?.Trim();
         if (string.IsNullOrEmpty(key))
             return Fail("SPEC_STRATEGY_KEY_MISSING", "strategy muss ein Objekt mit nicht-leerem 'key' sein.", null, out code, out message, out details);
-        var st = s!.Value;
+        var strategy = strategyEl!.Value;
 
         spec = new SYSAFEN_StrategySpecV1
         {
@@ -53,14 +53,14 @@ public sealed class SYSAFEN_StrategySpecParser
             Strategy = new SYSAFEN_StrategySpecV1.StrategyItem
             {
                 Key = key,
-                Name = R.ReadString(st, "name"),
-                Symbol = R.ReadString(st, "symbol"),
-                BacktestStartDate = R.ReadString(st, "backtest_start_date"),
-                BacktestEndDate = R.ReadString(st, "backtest_end_date"),
-                TradeFee = R.ReadDecimal(st, "trade_fee"),
-                UseMargin = R.ReadBool(st, "use_margin"),
-                MarginValue = R.ReadDecimal(st, "margin_value"),
-                RecordTimeseries = R.ReadBool(st, "record_timeseries")
+                Name = R.ReadString(strategy, "name"),
+                Symbol = R.ReadString(strategy, "symbol"),
+                BacktestStartDate = R.ReadString(strategy, "backtest_start_date"),
+                BacktestEndDate = R.ReadString(strategy, "backtest_end_date"),
+                TradeFee = R.ReadDecimal(strategy, "trade_fee"),
+                UseMargin = R.ReadBool(strategy, "use_margin"),
+                MarginValue = R.ReadDecimal(strategy, "margin_value"),
+                RecordTimeseries = R.ReadBool(strategy, "record_timeseries")
             },
             LegGroups = R.EnumerateArray(root, "leg_groups").Select(x => new SYSAFEN_StrategySpecV1.LegGroupItem(x, Key(x), R.ReadString(x, "name"))).ToList(),
             Legs = R.EnumerateArray(root, "legs").Select(x => new SYSAFEN_StrategySpecV1.LegItem(x, Key(x))).ToList(),

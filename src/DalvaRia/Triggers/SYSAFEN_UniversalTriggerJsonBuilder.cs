@@ -24,24 +24,24 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
         // Zero means no time span. The every_minute branch rejects any other value.
         var allowedTimeSpanMs = SYSAFEN_StrategySpecJsonReader.ReadInt(triggerSpecElement, "allowed_time_span_ms") ?? 0;
 
-        var t = (triggerType ?? string.Empty).Trim().ToLowerInvariant();
-        var scheduleStr = (string?)null;
+        var normalizedType = (triggerType ?? string.Empty).Trim().ToLowerInvariant();
+        string? scheduleStr = null;
         // For schedule-style types the actual kind comes from "schedule", falling back to
-        // "schedule_type". An empty value leaves t empty, and the input ends at the unknown-type
+        // "schedule_type". An empty value leaves normalizedType empty, and the input ends at the unknown-type
         // throw.
-        if (t == "schedule" || t == "universal_schedule")
+        if (normalizedType == "schedule" || normalizedType == "universal_schedule")
         {
             scheduleStr = (SYSAFEN_StrategySpecJsonReader.ReadString(triggerSpecElement, "schedule")
                            ?? SYSAFEN_StrategySpecJsonReader.ReadString(triggerSpecElement, "schedule_type")
                            ?? "")
                 .Trim();
-            t = (scheduleStr ?? "").ToLowerInvariant();
+            normalizedType = (scheduleStr ?? "").ToLowerInvariant();
         }
 
         // These are the schedule forms of the weekday trigger. Unlike the plain "weekday" type,
         // they fall back to the strategy backtest dates and never attempt the range or grid
         // shortcuts.
-        if (t is "weekday_at_times" or "daily_at_times" or "weekday_at_time" or "daily_at_time")
+        if (normalizedType is "weekday_at_times" or "daily_at_times" or "weekday_at_time" or "daily_at_time")
         {
             var from = SYSAFEN_StrategySpecJsonReader.ReadString(triggerSpecElement, "from_date") ?? backtestStartDate ?? "";
             var to = SYSAFEN_StrategySpecJsonReader.ReadString(triggerSpecElement, "to_date") ?? backtestEndDate ?? "";
@@ -58,7 +58,7 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
 
         // Continuous-minute schedules reject the point-in-time modifiers, because closest,
         // floating and time span only make sense for discrete firing slots.
-        if (t is "every_minute_in_backtest_range" or "every_minute_when_true" or "every_minute")
+        if (normalizedType is "every_minute_in_backtest_range" or "every_minute_when_true" or "every_minute")
         {
             if (useFloating)
                 throw new InvalidOperationException(
@@ -147,7 +147,7 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
             {
                 // This result is serialized as a flat trigger object with type and json. The
                 // modifiers are forced off, since they were rejected above.
-                var directJson = JsonSerializer.Serialize(new
+                return JsonSerializer.Serialize(new
                 {
                     fireType,
                     useClosest = false,
@@ -156,8 +156,6 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
                     type = "SYSAFEN_DateTimeRangeTrigger",
                     json = condJson
                 });
-
-                return directJson;
             }
 
             // Every configuration with a throttle ends here.
@@ -167,7 +165,7 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
                 "Nutze grid_interval_minutes für ein grobes Raster oder entferne Throttle-Felder.");
         }
 
-        // The type checks from here on compare the raw triggerType rather than t. So "schedule"
+        // The type checks from here on compare the raw triggerType rather than normalizedType. So "schedule"
         // inputs never reach these branches, even when their schedule value is "weekday".
         if (string.Equals(triggerType, "weekday", StringComparison.OrdinalIgnoreCase))
         {
@@ -178,17 +176,16 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
             if (string.IsNullOrWhiteSpace(from) || string.IsNullOrWhiteSpace(to) || times.Length == 0)
                 throw new InvalidOperationException("weekday trigger benötigt from_date, to_date und times_of_day.");
 
-            // Despite its name, this value is in minutes until it is multiplied below.
             // interval_minutes takes precedence over grid_interval_minutes.
-            var intervalMs = SYSAFEN_StrategySpecJsonReader.ReadInt(triggerSpecElement, "interval_minutes")
+            var intervalMinutes = SYSAFEN_StrategySpecJsonReader.ReadInt(triggerSpecElement, "interval_minutes")
                              ?? SYSAFEN_StrategySpecJsonReader.ReadInt(triggerSpecElement, "grid_interval_minutes")
                              ?? 1;
-            if (intervalMs <= 0)
+            if (intervalMinutes <= 0)
                 throw new InvalidOperationException("interval_minutes muss >= 1 sein.");
 
             // For example, 1 minute gives 60000 ms and 15 minutes gives 900000 ms. Very large
             // minute counts overflow int.
-            var minuteGridIntervalMs = intervalMs * 60_000;
+            var minuteGridIntervalMs = intervalMinutes * 60_000;
 
             // Performance optimization:
             // If times_of_day contains a session range (e.g. "09:30-16:00"),
@@ -224,7 +221,7 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
                         weekDayBitmask = bitmask
                     });
 
-                    var mainJsonRange = JsonSerializer.Serialize(new
+                    return JsonSerializer.Serialize(new
                     {
                         fireType,
                         useClosest = false,
@@ -233,8 +230,6 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
                         type = "SYSAFEN_DateTimeRangeTrigger",
                         json = condJson
                     });
-
-                    return mainJsonRange;
                 }
             }
 
@@ -269,9 +264,9 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
                     // reached 30 only through repeated times.
                     if (set.Count >= 30)
                     {
-                        var mn = set.Min();
-                        var mx = set.Max();
-                        var span = mx - mn;
+                        var firstMinute = set.Min();
+                        var lastMinute = set.Max();
+                        var span = lastMinute - firstMinute;
                         // The list counts as a full grid only when it holds every minute from the
                         // earliest to the latest with no gaps. For example, 09:30..10:29 gives
                         // span 59 and needs exactly 60 distinct minutes. Duplicates collapse in
@@ -280,9 +275,9 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
 
                         if (full)
                         {
-                            // Rebuilding from minutes works because mn and mx lie in 0..1439.
-                            var startTime = new TimeOnly(mn / 60, mn % 60);
-                            var endTime = new TimeOnly(mx / 60, mx % 60);
+                            // Rebuilding from minutes works because firstMinute and lastMinute lie in 0..1439.
+                            var startTime = new TimeOnly(firstMinute / 60, firstMinute % 60);
+                            var endTime = new TimeOnly(lastMinute / 60, lastMinute % 60);
 
                             var rangeStart = df.ToDateTime(startTime);
                             var rangeEnd = dt.ToDateTime(endTime);
@@ -301,7 +296,7 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
                                 weekDayBitmask = bitmask
                             });
 
-                            var mainJson = JsonSerializer.Serialize(new
+                            return JsonSerializer.Serialize(new
                             {
                                 fireType,
                                 useClosest = false,
@@ -310,8 +305,6 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
                                 type = "SYSAFEN_DateTimeRangeTrigger",
                                 json = condJson
                             });
-
-                            return mainJson;
                         }
                     }
                 }
@@ -350,8 +343,8 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
 
             // The date-range trigger keeps the snake_case times_of_day key, while the weekday
             // trigger uses usTimesOfDayInBacktestZone.
-            var mainJson2 = JsonSerializer.Serialize(new { from, to, times_of_day = times });
-            return JsonSerializer.Serialize(BuildWrapperDict("SYSAFEN_DateRangeTrigger", mainJson2));
+            var dateRangeJson = JsonSerializer.Serialize(new { from, to, times_of_day = times });
+            return JsonSerializer.Serialize(BuildWrapperDict("SYSAFEN_DateRangeTrigger", dateRangeJson));
         }
 
         if (string.Equals(triggerType, "simple", StringComparison.OrdinalIgnoreCase))
@@ -537,7 +530,7 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
             }
 
             // Serialize directly as SYSAFEN_IntervalTrigger (root trigger) wrapping the inner trigger.
-            var ivJson = JsonSerializer.Serialize(new
+            var intervalJson = JsonSerializer.Serialize(new
             {
                 interval_ms = intervalMs,
                 max_hits_per_day = maxHitsPerDay,
@@ -548,17 +541,15 @@ public static class SYSAFEN_UniversalTriggerJsonBuilder
             // Unlike the other flat outputs, the interval trigger passes the spec's modifiers
             // through unchanged. No floating parameters are added, because BuildWrapperDict is not
             // used.
-            var mainJson = JsonSerializer.Serialize(new
+            return JsonSerializer.Serialize(new
             {
                 fireType,
                 useClosest,
                 useFloating,
                 allowedTimeSpanMs,
                 type = "SYSAFEN_IntervalTrigger",
-                json = ivJson
+                json = intervalJson
             });
-
-            return mainJson;
         }
 
         throw new InvalidOperationException($"Unknown trigger.type '{triggerType}'.");

@@ -218,7 +218,7 @@ namespace DalvaRia.Specs.Validation
 
                 // Exit config: dsl_exit_json is only validated when clear_dsl_exit is not set.
                 var clearExit = (SYSAFEN_StrategySpecJsonReader.ReadBool(lg, "clear_dsl_exit") ?? false);
-                var dslExitAny = SYSAFEN_StrategySpecJsonReader.ReadAny(lg, "dsl_exit_json");  // JsonElement?
+                var dslExitAny = SYSAFEN_StrategySpecJsonReader.ReadAny(lg, "dsl_exit_json");
                 // A JSON null dsl_exit_json counts as not set, so clear_dsl_exit=true combined
                 // with dsl_exit_json=null is not a conflict.
                 if (clearExit && dslExitAny.HasValue && dslExitAny.Value.ValueKind != JsonValueKind.Null)
@@ -462,8 +462,7 @@ namespace DalvaRia.Specs.Validation
                 // validation error for this trigger instead of aborting the preflight.
                 try
                 {
-                    var triggerType = (SYSAFEN_StrategySpecJsonReader.ReadString(trg, "type") ?? string.Empty).Trim();
-                    if (IsUniversalIntervalMainTriggerRequested(triggerType, trg))
+                    if (IsUniversalIntervalMainTriggerRequested(rawType, trg))
                     {
                         result.ValidationErrors.Add(new
                         {
@@ -472,7 +471,7 @@ namespace DalvaRia.Specs.Validation
                             error = "UI unterstützt UniversalTrigger(main=SYSAFEN_IntervalTrigger) nicht; nutze DateTimeRangeTrigger oder WeekDayTrigger (ohne Interval-Wrapper).",
                             details = new
                             {
-                                type = triggerType,
+                                type = rawType,
                                 main_trigger = "SYSAFEN_IntervalTrigger",
                                 schedule = SYSAFEN_StrategySpecJsonReader.ReadString(trg, "schedule") ?? SYSAFEN_StrategySpecJsonReader.ReadString(trg, "schedule_type"),
                                 min_gap_minutes = SYSAFEN_StrategySpecJsonReader.ReadInt(trg, "min_gap_minutes") ?? SYSAFEN_StrategySpecJsonReader.ReadInt(trg, "interval_minutes"),
@@ -837,20 +836,20 @@ namespace DalvaRia.Specs.Validation
                     });
                 }
 
-                var ttype = SYSAFEN_StrategySpecJsonReader.ReadString(trg, "type");
-                if (string.IsNullOrWhiteSpace(ttype))
+                var triggerType = SYSAFEN_StrategySpecJsonReader.ReadString(trg, "type");
+                if (string.IsNullOrWhiteSpace(triggerType))
                 {
                     result.ValidationErrors.Add(new { field = "trigger", key, error = "Missing triggers[].type." });
                     continue;
                 }
 
-                var normalized = ttype.Trim().ToLowerInvariant();
+                var normalized = triggerType.Trim().ToLowerInvariant();
                 // "universal_schedule" is allowed by the floating checks above but is not in this
                 // list, so it is rejected here as an unknown type.
                 var supported = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "weekday", "date_range", "simple", "condition", "interval", "schedule" };
                 if (!supported.Contains(normalized))
                 {
-                    result.ValidationErrors.Add(new { field = "trigger", key, error = $"Unbekannter triggers[].type '{ttype}'. Erlaubt: weekday|date_range|simple|condition|interval|schedule." });
+                    result.ValidationErrors.Add(new { field = "trigger", key, error = $"Unbekannter triggers[].type '{triggerType}'. Erlaubt: weekday|date_range|simple|condition|interval|schedule." });
                     continue;
                 }
 
@@ -892,12 +891,12 @@ namespace DalvaRia.Specs.Validation
                     var cond = (SYSAFEN_StrategySpecJsonReader.ReadString(trg, "condition") ?? "").Trim();
                     // An empty condition defaults to GreaterThan, which then fails the Equals rule
                     // for Bool indicators.
-                    var condEff = string.IsNullOrWhiteSpace(cond) ? "GreaterThan" : cond;
+                    var effectiveCondition = string.IsNullOrWhiteSpace(cond) ? "GreaterThan" : cond;
                     var allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     {
                         "Equals", "GreaterThan", "GreaterEqualThan", "LessThan", "LessEqualThan", "InRange", "OutsideRange"
                     };
-                    if (!allowed.Contains(condEff))
+                    if (!allowed.Contains(effectiveCondition))
                     {
                         result.ValidationErrors.Add(new
                         {
@@ -925,13 +924,13 @@ namespace DalvaRia.Specs.Validation
                         && indOutType == SYSAFEN_DslOutputType.Bool)
                     {
                         // Bool-Indicators must be “triggered” with Equals 1 (pure 0/1 series), per enterprise constraint.
-                        if (!string.Equals(condEff, "Equals", StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(effectiveCondition, "Equals", StringComparison.OrdinalIgnoreCase))
                         {
                             result.ValidationErrors.Add(new
                             {
                                 field = "trigger",
                                 key,
-                                error = $"Bool-Condition-Trigger muss condition='Equals' verwenden (nicht '{condEff}').",
+                                error = $"Bool-Condition-Trigger muss condition='Equals' verwenden (nicht '{effectiveCondition}').",
                                 DslIndicatorKey = indKey
                             });
                         }
@@ -962,14 +961,14 @@ namespace DalvaRia.Specs.Validation
                     }
                     else
                     {
-                        if (string.Equals(condEff, "InRange", StringComparison.OrdinalIgnoreCase)
-                            || string.Equals(condEff, "OutsideRange", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(effectiveCondition, "InRange", StringComparison.OrdinalIgnoreCase)
+                            || string.Equals(effectiveCondition, "OutsideRange", StringComparison.OrdinalIgnoreCase))
                         {
                             result.ValidationErrors.Add(new
                             {
                                 field = "trigger",
                                 key,
-                                error = $"condition trigger: '{condEff}' wird aktuell im Spec nicht unterstützt (kein min/max im Trigger-JSON). Modellier das als Bool-DSL (>= && <=) und triggere dann Equals 1."
+                                error = $"condition trigger: '{effectiveCondition}' wird aktuell im Spec nicht unterstützt (kein min/max im Trigger-JSON). Modellier das als Bool-DSL (>= && <=) und triggere dann Equals 1."
                             });
                         }
 
@@ -1016,8 +1015,8 @@ namespace DalvaRia.Specs.Validation
                         var isThrottled = minGap > 0 || maxHits > 0;
 
                         var name = (SYSAFEN_StrategySpecJsonReader.ReadString(trg, "name") ?? "").Trim();
-                        var key2 = (SYSAFEN_StrategySpecJsonReader.ReadString(trg, "key") ?? "").Trim();
-                        var hasTimeInNameOrKey = TryFindTimeOfDayPattern(name, out _) || TryFindTimeOfDayPattern(key2, out _);
+                        var trimmedKey = (SYSAFEN_StrategySpecJsonReader.ReadString(trg, "key") ?? "").Trim();
+                        var hasTimeInNameOrKey = TryFindTimeOfDayPattern(name, out _) || TryFindTimeOfDayPattern(trimmedKey, out _);
 
                         if (hasTimeInNameOrKey && !isThrottled)
                         {
@@ -1031,7 +1030,7 @@ namespace DalvaRia.Specs.Validation
                                     key,
                                     schedule,
                                     name,
-                                    trigger_key = key2,
+                                    trigger_key = trimmedKey,
                                     min_gap_minutes = minGap,
                                     max_hits_per_day = maxHits
                                 }
@@ -1063,7 +1062,7 @@ namespace DalvaRia.Specs.Validation
             // Enterprise check: pulse_01 gate indicators must have a condition trigger Equals 1.
             foreach (var indKey in pulse01IndicatorKeys)
             {
-                if (!conditionTriggersByIndicator.TryGetValue(indKey, out var conds) || conds.Count == 0)
+                if (!conditionTriggersByIndicator.TryGetValue(indKey, out var conditionTriggers) || conditionTriggers.Count == 0)
                 {
                     result.ValidationErrors.Add(new
                     {
@@ -1077,25 +1076,25 @@ namespace DalvaRia.Specs.Validation
                 }
 
                 // Condition must be Equals 1 with compare_to_value=true
-                var okCond = false;
-                foreach (var c in conds)
+                var hasEqualsOneCondition = false;
+                foreach (var conditionTrigger in conditionTriggers)
                 {
-                    var cond = SYSAFEN_StrategySpecJsonReader.ReadString(c, "condition");
-                    var compVal = SYSAFEN_StrategySpecJsonReader.ReadBool(c, "compare_to_value") ?? false;
-                    var targetVal = SYSAFEN_StrategySpecJsonReader.ReadDecimalWithOptionalUnit(c, "target_value", "target_value_unit")
-                                   ?? SYSAFEN_StrategySpecJsonReader.ReadDecimalWithOptionalUnit(c, "value", "value_unit");
+                    var cond = SYSAFEN_StrategySpecJsonReader.ReadString(conditionTrigger, "condition");
+                    var compareToValue = SYSAFEN_StrategySpecJsonReader.ReadBool(conditionTrigger, "compare_to_value") ?? false;
+                    var targetVal = SYSAFEN_StrategySpecJsonReader.ReadDecimalWithOptionalUnit(conditionTrigger, "target_value", "target_value_unit")
+                                   ?? SYSAFEN_StrategySpecJsonReader.ReadDecimalWithOptionalUnit(conditionTrigger, "value", "value_unit");
 
                     // This check needs compare_to_value to be explicitly true. A trigger that
                     // became a constant compare only through target_value, as the earlier rule
                     // allows, does not satisfy it.
-                    if (string.Equals(cond, "Equals", StringComparison.OrdinalIgnoreCase) && compVal && targetVal == 1m)
+                    if (string.Equals(cond, "Equals", StringComparison.OrdinalIgnoreCase) && compareToValue && targetVal == 1m)
                     {
-                        okCond = true;
+                        hasEqualsOneCondition = true;
                         break;
                     }
                 }
 
-                if (!okCond)
+                if (!hasEqualsOneCondition)
                 {
                     result.ValidationErrors.Add(new
                     {
@@ -1247,7 +1246,7 @@ namespace DalvaRia.Specs.Validation
                 // uses it, either as host or as compare target. It must also be a bare SPX_MINUTE
                 // or SPX_SECOND data indicator, or a constant-true DSL indicator while another DSL
                 // indicator exists.
-                var unusedDataSeriesKeys = scheduleHostIndicatorKeys
+                var redundantScheduleHostKeys = scheduleHostIndicatorKeys
                     .Where(key =>
                     {
                         if (!indicatorDataSource.TryGetValue(key, out var meta))
@@ -1277,7 +1276,7 @@ namespace DalvaRia.Specs.Validation
                         return false;
                     })
                     .ToList();
-                if (unusedDataSeriesKeys.Count > 0)
+                if (redundantScheduleHostKeys.Count > 0)
                 {
                     // The suggested host is the first DSL entry of the dictionary. Its choice is
                     // arbitrary and can even be the redundant indicator itself.
@@ -1289,7 +1288,7 @@ namespace DalvaRia.Specs.Validation
                     result.ErrorMessage = "Spec enthält einen redundanten Schedule-Host DataIndicator (typischer Placeholder). Lege den Zeitplan auf einen vorhandenen DSL-Indikator und entferne den extra Host.";
                     result.ErrorDetails = new
                     {
-                        unused_indicator_keys = unusedDataSeriesKeys,
+                        unused_indicator_keys = redundantScheduleHostKeys,
                         suggested_host_indicator_key = fallbackDslKey,
                         fix = new
                         {
@@ -1332,7 +1331,7 @@ namespace DalvaRia.Specs.Validation
                 return result;
             }
 
-            // Exit detection now broader (key, name, indicator_key DSL)
+            // Exit detection by key, name and DSL indicator_key
             foreach (var trg in SYSAFEN_StrategySpecJsonReader.EnumerateArray(root, "triggers"))
             {
                 var key = SYSAFEN_StrategySpecJsonReader.ReadString(trg, "key") ?? "";
@@ -1388,7 +1387,7 @@ namespace DalvaRia.Specs.Validation
         {
             referencedIndicatorKey = null;
 
-            // eq(<dependedIndicator>, const(1))  or eq(const(1), <dependedIndicator>)
+            // eq(<indicator source>, const(1))  or eq(const(1), <indicator source>)
             if (expression is not SYSAFEN_DslBinaryExpression bin)
                 return false;
 
@@ -1412,8 +1411,8 @@ namespace DalvaRia.Specs.Validation
             if (expression is not SYSAFEN_DslSourceExpression src)
                 return false;
 
-            var ds = (src.DataSource ?? "").Trim();
-            if (!string.Equals(ds, "INDICATOR", StringComparison.OrdinalIgnoreCase))
+            var dataSource = (src.DataSource ?? "").Trim();
+            if (!string.Equals(dataSource, "INDICATOR", StringComparison.OrdinalIgnoreCase))
                 return false;
 
             if (string.IsNullOrWhiteSpace(src.Field))
@@ -1608,7 +1607,7 @@ namespace DalvaRia.Specs.Validation
             }
 
             var andCount = 0;
-            var atoms = 0;
+            var atomCount = 0;
             var atomExpressions = new List<SYSAFEN_DslExpression>();
             // Only "and" nodes are descended into; an "or" node or any other expression counts as
             // a single atom, however deep it is.
@@ -1622,7 +1621,7 @@ namespace DalvaRia.Specs.Validation
                     return;
                 }
 
-                atoms++;
+                atomCount++;
                 atomExpressions.Add(expr);
             }
 
@@ -1659,7 +1658,7 @@ namespace DalvaRia.Specs.Validation
             // Each signature counts once here, whether it carries only ">=", only "<=" or both.
             var boundPairs = signatureBounds.Count;
             var baseGateCount = nonBoundAtoms + boundPairs;
-            analysis = new SYSAFEN_GateAnalysis(andCount, atoms, baseGateCount);
+            analysis = new SYSAFEN_GateAnalysis(andCount, atomCount, baseGateCount);
             return baseGateCount >= 2;
         }
 
@@ -1687,7 +1686,7 @@ namespace DalvaRia.Specs.Validation
             }
             if (expr is SYSAFEN_DslSessionValueExpression sessionValue)
             {
-                return $"session_value:{((sessionValue.Mode ?? "").Trim().ToLowerInvariant())}|{BuildShallowSignature(sessionValue.Expression)}";
+                return $"session_value:{(sessionValue.Mode ?? "").Trim().ToLowerInvariant()}|{BuildShallowSignature(sessionValue.Expression)}";
             }
             return expr.GetType().Name;
         }
@@ -1808,7 +1807,7 @@ namespace DalvaRia.Specs.Validation
 
         /// <summary>
         /// Scans for the first "DD:DD" window whose text parses as a time of day. The loop
-        /// condition start + 4 &lt; t.Length needs one character after the window, so a string that
+        /// condition start + 4 &lt; trimmed.Length needs one character after the window, so a string that
         /// ends exactly in "HH:mm" (for example "entry 10:05") is not matched, while
         /// "entry_10:05_x" is. "25:00" is skipped by TimeOnly.TryParse and the scan moves on to the
         /// next position.
@@ -1819,16 +1818,16 @@ namespace DalvaRia.Specs.Validation
             if (string.IsNullOrWhiteSpace(text))
                 return false;
 
-            var t = text.Trim();
+            var trimmed = text.Trim();
             // Very small, dependency-free parser for "HH:mm" inside arbitrary strings.
             // Avoids Regex and keeps preflight deterministic.
-            for (var start = 0; start + 4 < t.Length; start++)
+            for (var start = 0; start + 4 < trimmed.Length; start++)
             {
-                var c0 = t[start];
-                var c1 = t[start + 1];
-                var c2 = t[start + 2];
-                var c3 = t[start + 3];
-                var c4 = t[start + 4];
+                var c0 = trimmed[start];
+                var c1 = trimmed[start + 1];
+                var c2 = trimmed[start + 2];
+                var c3 = trimmed[start + 3];
+                var c4 = trimmed[start + 4];
 
                 if (!char.IsDigit(c0) || !char.IsDigit(c1) || c2 != ':' || !char.IsDigit(c3) || !char.IsDigit(c4))
                     continue;
