@@ -44,10 +44,10 @@ namespace DalvaRia.Services
             var totalPnL = recalculatedTrades.Sum(t => JsMathRound(t.Pnl ?? 0));
             // Premium can sum to zero or negative when bought legs outweigh sold ones; the ratio
             // is then reported as 0 instead of dividing.
-            var pcr = premiumSold > 0 ? (double)totalPnL / premiumSold : 0;
+            var pcr = premiumSold > 0 ? totalPnL / premiumSold : 0;
             // if no start capital provided, use 10000
             var startCapital = settings.StartCapital > 0 ? settings.StartCapital : 10000.0;
-            var returnPercent = startCapital > 0 ? ((double)totalPnL / startCapital * 100) : 0;
+            var returnPercent = startCapital > 0 ? (totalPnL / startCapital * 100) : 0;
             // The annualized figure replaces the simple return, so returnPercent is per year of
             // traded span, not over the whole run.
             returnPercent = AnnualizeReturnPercent(returnPercent, dailyData);
@@ -121,10 +121,9 @@ namespace DalvaRia.Services
                         // Parse date as UTC
                         if (!TryParseIsoDateUtc(dateStr, out var utcDate)) return false;
 
-                        // Convert to 0 (Sunday) - 6 (Saturday) format
-                        var weekdayNum = (int)utcDate.DayOfWeek;
                         // DayOfWeek counts from Sunday, so 0 is Sunday and 6 is Saturday, as in
                         // the settings.
+                        var weekdayNum = (int)utcDate.DayOfWeek;
                         return selectedWeekdays.Contains(weekdayNum);
                     })
                     .ToList();
@@ -197,11 +196,10 @@ namespace DalvaRia.Services
                 var isGroup = string.Equals(trade.ExitType ?? "leg", "group",
                     StringComparison.OrdinalIgnoreCase);
 
-                var storedPnl = trade.Pnl ?? 0;
+                var rawPnl = trade.Pnl ?? 0;
                 var slippage = trade.Slippage ?? 0;
                 var fees = trade.Fees ?? 0;
 
-                var rawPnl = storedPnl;
                 var appliedSlippage = settings.UseSlippage ? slippage : 0.0;
                 var appliedFees = settings.UseFees ? fees : 0.0;
 
@@ -372,11 +370,9 @@ namespace DalvaRia.Services
 
             // Ordinal order is date order only for yyyy-MM-dd keys; drawdown and recovery depend
             // on this order.
-            var result = dailyMap.Values
+            return dailyMap.Values
                 .OrderBy(d => d.Date, StringComparer.Ordinal)
                 .ToList();
-
-            return result;
         }
 
         private static double AnnualizeReturnPercent(double returnPercent,
@@ -440,7 +436,7 @@ namespace DalvaRia.Services
                 : 0;
 
             // Drawdown relative to peak equity
-            var ddPctStart = 0.0;
+            var ddPctPeak = 0.0;
             // Here equity starts at initial capital, so the percentage is measured against the
             // equity peak.
             var ddAbs = 0.0;
@@ -455,7 +451,7 @@ namespace DalvaRia.Services
                 var dateHistory = new List<string>();
                 // -1 means equity has not risen above the starting capital; the date then falls
                 // back to the current day.
-                var peak = -1;
+                var peakIndex = -1;
 
                 for (var i = 0; i < dailyData.Count; i++)
                 {
@@ -467,7 +463,7 @@ namespace DalvaRia.Services
                     if (equity > peakEquity)
                     {
                         peakEquity = equity;
-                        peak = i;
+                        peakIndex = i;
                     }
 
                     // A non-positive peak would make the percentage meaningless, so those days are
@@ -479,10 +475,10 @@ namespace DalvaRia.Services
                         if (dAbs > ddAbs)
                         {
                             ddAbs = dAbs;
-                            ddPctStart = dPct;
+                            ddPctPeak = dPct;
                             // The reported date is the date of the peak that started the deepest
                             // drawdown, not its low point.
-                            ddDate = peak >= 0 ? dateHistory[peak] : day.Date;
+                            ddDate = peakIndex >= 0 ? dateHistory[peakIndex] : day.Date;
                         }
                     }
                 }
@@ -531,7 +527,7 @@ namespace DalvaRia.Services
                 daysToRecover = recoveryDays;
             }
 
-            return (maxDrawdown, maxDrawdownPctStart, ddPctStart, ddAbs, ddDate, daysToRecover);
+            return (maxDrawdown, maxDrawdownPctStart, ddPctPeak, ddAbs, ddDate, daysToRecover);
         }
 
         private static double ComputeSharpeRatio(List<SYSAFEN_RunDailyAggregation> dailyData)
@@ -570,14 +566,14 @@ namespace DalvaRia.Services
             {
                 // Trades with neither id are left out of the group counts and the rate's
                 // denominator.
-                var gid = trade.GroupRunId ?? trade.LegGroupId;
-                if (gid.HasValue)
+                var groupId = trade.GroupRunId ?? trade.LegGroupId;
+                if (groupId.HasValue)
                 {
-                    var gkey = gid.Value.ToString(CultureInfo.InvariantCulture);
-                    allGroupKeys.Add(gkey);
+                    var groupKey = groupId.Value.ToString(CultureInfo.InvariantCulture);
+                    allGroupKeys.Add(groupKey);
 
-                    var prev = groupMap.TryGetValue(gkey, out var v) ? v : 0;
-                    groupMap[gkey] = prev + JsMathRound(trade.Pnl ?? 0);
+                    var prev = groupMap.TryGetValue(groupKey, out var v) ? v : 0;
+                    groupMap[groupKey] = prev + JsMathRound(trade.Pnl ?? 0);
                 }
             }
 

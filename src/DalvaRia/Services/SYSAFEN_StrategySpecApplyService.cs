@@ -14,7 +14,7 @@ using DalvaRia.Triggers;
 namespace DalvaRia.Services;
 
 /// <summary>
-/// Phase D: Apply einer strukturierten Strategy-Spec über die vorhandene DB-Domain (aiStrategy*).
+/// Apply einer strukturierten Strategy-Spec über die vorhandene DB-Domain (aiStrategy*).
 /// Minimaler 1-Call Produktkern: apply_strategy_spec (idempotent via strategy.key/leg_group.key/leg.key/indicator.key/trigger.key).
 /// </summary>
 public sealed class SYSAFEN_StrategySpecApplyService
@@ -268,7 +268,7 @@ public sealed class SYSAFEN_StrategySpecApplyService
             }
 
             rootJsonForCanon = spec.RootRaw.GetRawText();
-            // Canonicalization A (best-effort): einzelne Wochentags-Indikatoren → ein Indikator mit debug_outputs.
+            // Canonicalization (best-effort): einzelne Wochentags-Indikatoren → ein Indikator mit debug_outputs.
             // Nur wenn die user_message explizit einen einzelnen Indikator mit Debug-Reihen verlangt (keine Änderung für andere Specs).
             if (ShouldPreferSingleIntradayIndicatorWithDebugOutputs(context?.UserMessage)
                 && SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeIntradayBucketStat_ConsolidateWeekdayIndicatorsToDebugOutputs(
@@ -413,14 +413,14 @@ public sealed class SYSAFEN_StrategySpecApplyService
         }
 
         phase = "preflight";
-        var pre = _preflightValidator.Validate(spec);
-        if (!pre.IsOk)
+        var preflight = _preflightValidator.Validate(spec);
+        if (!preflight.IsOk)
         {
             // Auto-repair (best-effort): apply known fix_suggestions deterministically, then re-validate.
             // Bounded attempts to avoid loops.
-            for (var attempt = 1; attempt <= 2 && !pre.IsOk; attempt++)
+            for (var attempt = 1; attempt <= 2 && !preflight.IsOk; attempt++)
             {
-                if (!SYSAFEN_StrategySpecAutoRepair.TryApplyFixSuggestions(spec, pre, out var repairedJson, out var repairWarn))
+                if (!SYSAFEN_StrategySpecAutoRepair.TryApplyFixSuggestions(spec, preflight, out var repairedJson, out var repairWarn))
                     break;
                 if (!_parser.TryParseV1(repairedJson, out var repairedSpec, out _, out _, out _))
                     break;
@@ -433,36 +433,36 @@ public sealed class SYSAFEN_StrategySpecApplyService
                 }
 
                 spec = repairedSpec;
-                pre = _preflightValidator.Validate(spec);
+                preflight = _preflightValidator.Validate(spec);
             }
 
-            if (!pre.IsOk)
+            if (!preflight.IsOk)
             {
                 _logger.LogWarning(
                     "apply_strategy_spec preflight failed: code={Code} strategy_key={StrategyKey}",
-                    pre.ErrorCode ?? "VALIDATION_ERROR",
+                    preflight.ErrorCode ?? "VALIDATION_ERROR",
                     spec.Strategy.Key);
 
                 return SYSAFEN_ToolResult.Error(
-                    pre.ErrorCode ?? "VALIDATION_ERROR",
-                    pre.ErrorMessage ?? "Spec ist ungültig (Preflight). Nichts wurde geschrieben.",
-                    pre.ErrorDetails);
+                    preflight.ErrorCode ?? "VALIDATION_ERROR",
+                    preflight.ErrorMessage ?? "Spec ist ungültig (Preflight). Nichts wurde geschrieben.",
+                    preflight.ErrorDetails);
             }
         }
 
         // Repair and canonicalization warnings are merged only after preflight passes. Error
         // results never carry them.
         foreach (var w in repairWarnings.Concat(canonicalizationWarnings))
-            pre.Warnings.Add(w);
+            preflight.Warnings.Add(w);
 
-        var warnings = pre.Warnings;
-        var warningObjects = pre.WarningObjects;
+        var warnings = preflight.Warnings;
+        var warningObjects = preflight.WarningObjects;
         // Mode compare is case-insensitive and whitespace-tolerant. Example: " Desired_State "
         // becomes "desired_state". A missing or blank mode becomes "merge".
         var applyMode = (spec.ApplyMode ?? "merge").Trim().ToLowerInvariant();
         if (string.IsNullOrWhiteSpace(applyMode)) applyMode = "merge";
 
-        // Phase F: Strategy-Key ist User-sichtbar. MCP-Keys werden in der Symbol-Tabelle *_mcp_entity_key gespeichert.
+        // Strategy-Key ist User-sichtbar. MCP-Keys werden in der Symbol-Tabelle *_mcp_entity_key gespeichert.
         // Bei erzwungener Strategy-ID erzeugen wir (wenn nötig) einen Key aus der ID (strategy_<id>).
         var strategyKey = spec.Strategy.Key;
         // The key mapping for an enforced id is looked up and, if it is missing, written before
@@ -504,7 +504,7 @@ public sealed class SYSAFEN_StrategySpecApplyService
 
                 var configJson = "{}";
 
-                // Phase-D Semantik-Regel: desired_state ist bei Updates nur zulässig wenn allow_deletes explizit true ist.
+                // Semantik-Regel: desired_state ist bei Updates nur zulässig wenn allow_deletes explizit true ist.
                 if (strategyId is not null && applyMode == "desired_state")
                 {
                     if (!(context?.AllowDeletes ?? false))
@@ -581,10 +581,10 @@ public sealed class SYSAFEN_StrategySpecApplyService
                             // then holds only the fields supplied by this spec.
                             try
                             {
-                                var existingElement = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(existingStrategy.ConfigJson);
-                                if (existingElement is not null)
+                                var existingConfig = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(existingStrategy.ConfigJson);
+                                if (existingConfig is not null)
                                 {
-                                    foreach (var kvp in existingElement)
+                                    foreach (var kvp in existingConfig)
                                     {
                                         configDict[kvp.Key] = kvp.Value;
                                     }
@@ -629,12 +629,11 @@ public sealed class SYSAFEN_StrategySpecApplyService
 
                 if (strategyId is not null && !strategyCreated)
                 {
-                    var id = strategyId.Value;
                     // Blank name or symbol is passed as null and keeps the stored value. On update
                     // the symbol is upper-cased but not trimmed, whereas on create it is both
                     // trimmed and upper-cased.
                     strategyUpdated = await _databaseService.UpdateStrategyAsync(
-                        id,
+                        strategyId.Value,
                         string.IsNullOrWhiteSpace(strategyName) ? null : strategyName,
                         string.IsNullOrWhiteSpace(strategySymbol) ? null : strategySymbol.ToUpperInvariant(),
                         configJson,
@@ -655,8 +654,8 @@ public sealed class SYSAFEN_StrategySpecApplyService
                     strategyCreated = true;
                 }
 
-                var outLegGroups = new Dictionary<string, object>();
-                outLegGroups["strategy"] = new { key = strategyKey, id = strategyId.Value };
+                var entities = new Dictionary<string, object>();
+                entities["strategy"] = new { key = strategyKey, id = strategyId.Value };
                 // The counters count entities actually written. An update call that returns false
                 // adds nothing to updatedCount.
                 var createdCount = strategyCreated ? 1 : 0;
@@ -740,7 +739,7 @@ public sealed class SYSAFEN_StrategySpecApplyService
                     }
                 }
 
-                outLegGroups["leg_groups"] = legGroupIds.Select(kvp => new { key = kvp.Key, id = kvp.Value }).ToArray();
+                entities["leg_groups"] = legGroupIds.Select(kvp => new { key = kvp.Key, id = kvp.Value }).ToArray();
 
                 phase = "upsert_legs";
                 var legIds = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
@@ -788,15 +787,14 @@ public sealed class SYSAFEN_StrategySpecApplyService
                         // Leg-to-leg criteria require depend_leg_key. This check fires only when
                         // the loop reaches the leg, which may be after other legs were already
                         // written. The return leaves the transaction uncommitted.
-                        var dependLegKeyEarly = SYSAFEN_StrategySpecJsonReader.ReadString(legElement, "depend_leg_key");
+                        var dependLegKey = SYSAFEN_StrategySpecJsonReader.ReadString(legElement, "depend_leg_key");
 
-                        if (IsLegDependencyCriterion(criterionName) && string.IsNullOrWhiteSpace(dependLegKeyEarly))
+                        if (IsLegDependencyCriterion(criterionName) && string.IsNullOrWhiteSpace(dependLegKey))
                         {
                             return SYSAFEN_ToolResult.Error("VALIDATION_ERROR",
                                 $"Leg '{legKey}': criterion_name='{criterionName}' benötigt 'depend_leg_key' (Key des Referenz-Legs).");
                         }
 
-                        var dependLegKey = SYSAFEN_StrategySpecJsonReader.ReadString(legElement, "depend_leg_key");
                         long? dependLegId = null;
                         if (!string.IsNullOrWhiteSpace(dependLegKey))
                         {
@@ -878,13 +876,11 @@ public sealed class SYSAFEN_StrategySpecApplyService
                         {
                             var executionRaw = SYSAFEN_StrategySpecJsonReader.ReadString(legElement, "execution_type");
                             var optionRaw = SYSAFEN_StrategySpecJsonReader.ReadString(legElement, "option_type");
-                            var criterionName2 = SYSAFEN_StrategySpecJsonReader.ReadString(legElement, "criterion_name");
-                            var decValue1 = SYSAFEN_StrategySpecJsonReader.ReadDecimal(legElement, "criterion_value1");
-                            var decValue2 = SYSAFEN_StrategySpecJsonReader.ReadDecimal(legElement, "criterion_value2");
+                            var criterionValue1 = SYSAFEN_StrategySpecJsonReader.ReadDecimal(legElement, "criterion_value1");
                             // Create defaults: criterion_value2 becomes 0 and highest_in_range
                             // becomes true when they are omitted.
-                            var decValue2Final = decValue2 ?? 0m;
-                            var boolHighestFinal = SYSAFEN_StrategySpecJsonReader.ReadBool(legElement, "highest_in_range") ?? true;
+                            var criterionValue2 = SYSAFEN_StrategySpecJsonReader.ReadDecimal(legElement, "criterion_value2") ?? 0m;
+                            var highestInRange = SYSAFEN_StrategySpecJsonReader.ReadBool(legElement, "highest_in_range") ?? true;
 
                             var normalizedExecution = NormalizeLegExecutionType(executionRaw);
                             var normalizedOption = NormalizeLegOptionType(optionRaw);
@@ -893,23 +889,23 @@ public sealed class SYSAFEN_StrategySpecApplyService
                             // name and criterion_value1. Update has no such requirements.
                             if (string.IsNullOrWhiteSpace(normalizedExecution)
                                 || string.IsNullOrWhiteSpace(normalizedOption)
-                                || string.IsNullOrWhiteSpace(criterionName2)
-                                || decValue1 is null)
+                                || string.IsNullOrWhiteSpace(criterionName)
+                                || criterionValue1 is null)
                             {
                                 return SYSAFEN_ToolResult.Error(
                                     "VALIDATION_ERROR",
                                     $"Leg '{legKey}' ist ungültig (execution_type muss Buy|Sell (Aliases: LONG|SHORT), option_type muss P|C (Aliases: PUT|CALL), criterion_name + criterion_value1 erforderlich).",
-                                    new { leg = legKey, execution_type = executionRaw, option_type = optionRaw, criterion_name = criterionName2 });
+                                    new { leg = legKey, execution_type = executionRaw, option_type = optionRaw, criterion_name = criterionName });
                             }
 
                             var createdId = await _databaseService.CreateLegAsync(
                                 legGroupId,
                                 normalizedExecution,
                                 normalizedOption,
-                                criterionName2,
-                                decValue1.Value,
-                                decValue2Final,
-                                boolHighestFinal,
+                                criterionName,
+                                criterionValue1.Value,
+                                criterionValue2,
+                                highestInRange,
                                 dependLegId,
                                 SYSAFEN_StrategySpecJsonReader.ReadDecimal(legElement, "stop_loss_pct"),
                                 SYSAFEN_StrategySpecJsonReader.ReadDecimal(legElement, "take_profit_pct"),
@@ -942,7 +938,7 @@ public sealed class SYSAFEN_StrategySpecApplyService
                     }
                 }
 
-                outLegGroups["legs"] = legIds.Select(kvp => new { key = kvp.Key, id = kvp.Value }).ToArray();
+                entities["legs"] = legIds.Select(kvp => new { key = kvp.Key, id = kvp.Value }).ToArray();
 
                 phase = "optional_deletes_and_pruning";
                 var allowDeletes = context?.AllowDeletes ?? false;
@@ -966,7 +962,7 @@ public sealed class SYSAFEN_StrategySpecApplyService
                 var deleteLegGroups = spec.DeleteLegGroups.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                 var deleteLegs = spec.DeleteLegs.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
-                // Phase D: desired_state = Strategy wird exakt auf den Spec-Inhalt gezogen.
+                // desired_state = Strategy wird exakt auf den Spec-Inhalt gezogen.
                 // Dazu löschen wir nach dem Upsert alles, was in der DB zur Strategy gehört, aber im Spec nicht mehr vorkommt.
                 if (applyMode == "desired_state")
                 {
@@ -1056,7 +1052,7 @@ public sealed class SYSAFEN_StrategySpecApplyService
                     }
                 }
 
-                // Phase F: Auch ohne deklarierte delete_* Elemente kann es stale Mappings geben.
+                // Auch ohne deklarierte delete_* Elemente kann es stale Mappings geben.
                 var cleaned = await _databaseService.CleanupMcpEntityKeysForStrategyAsync(strategyId.Value, tx);
                 if (cleaned > 0)
                 {
@@ -1139,13 +1135,13 @@ public sealed class SYSAFEN_StrategySpecApplyService
                     }
 
                     string entityClass;
-                    string kindNs;
-                    string configJson2;
+                    string indicatorType;
+                    string indicatorConfigJson;
 
                     if (string.Equals(kind, "data", StringComparison.OrdinalIgnoreCase))
                     {
                         entityClass = "SYSAFEN_DataIndicator";
-                        kindNs = "DataIndicator";
+                        indicatorType = "DataIndicator";
                         var dataSrc = SYSAFEN_StrategySpecJsonReader.ReadString(indicatorElement, "data_source");
                         if (string.IsNullOrWhiteSpace(dataSrc))
                         {
@@ -1160,22 +1156,22 @@ public sealed class SYSAFEN_StrategySpecApplyService
                             dataConfig["ema_field"] = emaField;
                         if (!string.IsNullOrWhiteSpace(smaField))
                             dataConfig["sma_field"] = smaField;
-                        configJson2 = JsonSerializer.Serialize(dataConfig);
+                        indicatorConfigJson = JsonSerializer.Serialize(dataConfig);
                     }
                     else if (string.Equals(kind, "dsl", StringComparison.OrdinalIgnoreCase))
                     {
                         entityClass = "SYSAFEN_DslIndicator";
-                        kindNs = "DslIndicator";
+                        indicatorType = "DslIndicator";
                         var dslEl = SYSAFEN_StrategySpecJsonReader.ReadAny(indicatorElement, "dsl_json");
                         if (dslEl is null)
                         {
                             return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", $"DSL-Indikator '{indicatorKey}' benötigt dsl_json.");
                         }
 
-                        configJson2 = SYSAFEN_DslConfigNormalizer.NormalizeDslConfigJson(dslEl.Value);
+                        indicatorConfigJson = SYSAFEN_DslConfigNormalizer.NormalizeDslConfigJson(dslEl.Value);
                         // Same validation-only call as in the update path. A DSL config that fails
                         // to parse aborts the whole apply.
-                        PelviTec.SYSAFEN_DslSpec.ParseFromConfigJson(configJson2);
+                        PelviTec.SYSAFEN_DslSpec.ParseFromConfigJson(indicatorConfigJson);
                     }
                     else
                     {
@@ -1183,13 +1179,13 @@ public sealed class SYSAFEN_StrategySpecApplyService
                     }
 
                     // Indicators are bound to the strategy id directly, not to a leg group.
-                    var createdId = await _databaseService.CreateIndicatorAsync(strategyId.Value, indicatorName, entityClass, kindNs, accuracy ?? 60000, configJson2, tx);
+                    var createdId = await _databaseService.CreateIndicatorAsync(strategyId.Value, indicatorName, entityClass, indicatorType, accuracy ?? 60000, indicatorConfigJson, tx);
                     await _databaseService.UpsertMcpEntityKeyAsync("indicator", strategyId.Value, indicatorKey, createdId, tx);
                     createdCount++;
                     indicatorIds[indicatorKey] = createdId;
                 }
 
-                outLegGroups["indicators"] = indicatorIds.Select(kvp => new { key = kvp.Key, id = kvp.Value }).ToArray();
+                entities["indicators"] = indicatorIds.Select(kvp => new { key = kvp.Key, id = kvp.Value }).ToArray();
 
                 phase = "upsert_triggers";
                 var triggerIds = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
@@ -1212,13 +1208,13 @@ public sealed class SYSAFEN_StrategySpecApplyService
                     }
 
                     // Resolve keys referenced by the trigger type (indicator/operand/variable references) to real DB ids.
-                    string configJson3;
+                    string triggerConfigJson;
                     try
                     {
                         // The backtest dates passed here come from the spec. They are not the
                         // merged strategy config, so on a merge update that omits them they are
                         // null, even though the stored strategy still has dates.
-                        configJson3 = SYSAFEN_UniversalTriggerJsonBuilder.BuildUniversalTriggerJson(
+                        triggerConfigJson = SYSAFEN_UniversalTriggerJsonBuilder.BuildUniversalTriggerJson(
                             type,
                             triggerElement,
                             indicatorIds,
@@ -1238,19 +1234,19 @@ public sealed class SYSAFEN_StrategySpecApplyService
                         // An update rewrites only the name and config. The indicator the trigger
                         // was created under is not changed, even if indicator_key now points
                         // elsewhere.
-                        var ok = await _databaseService.UpdateTriggerAsync(existingTriggerId.Value, triggerName, configJson3, tx);
+                        var ok = await _databaseService.UpdateTriggerAsync(existingTriggerId.Value, triggerName, triggerConfigJson, tx);
                         if (ok) updatedCount++;
                         triggerIds[triggerKey] = existingTriggerId.Value;
                         continue;
                     }
 
-                    var createdId = await _databaseService.CreateTriggerAsync(indicatorId, triggerName, "SYSAFEN_UniversalTrigger", configJson3, tx);
+                    var createdId = await _databaseService.CreateTriggerAsync(indicatorId, triggerName, "SYSAFEN_UniversalTrigger", triggerConfigJson, tx);
                     await _databaseService.UpsertMcpEntityKeyAsync("trigger", strategyId.Value, triggerKey, createdId, tx);
                     createdCount++;
                     triggerIds[triggerKey] = createdId;
                 }
 
-                outLegGroups["triggers"] = triggerIds.Select(kvp => new { key = kvp.Key, id = kvp.Value }).ToArray();
+                entities["triggers"] = triggerIds.Select(kvp => new { key = kvp.Key, id = kvp.Value }).ToArray();
 
                 phase = "commit";
                 // Commit happens only after every phase succeeds. Any early return before it
@@ -1269,7 +1265,7 @@ public sealed class SYSAFEN_StrategySpecApplyService
                     spec_version = spec.Version,
                     apply_mode = applyMode,
                     strategy_key = strategyKey,
-                    entities = outLegGroups,
+                    entities,
                     warning_objects = warningObjects,
                     enterprise_policy = TryReadEnterprisePolicyJson(spec.RootRaw),
                     canonicalization_warnings = canonicalizationWarnings.Distinct().ToArray(),
@@ -1308,45 +1304,45 @@ public sealed class SYSAFEN_StrategySpecApplyService
         if (string.IsNullOrWhiteSpace(userMessage))
             return false;
 
-        var m = userMessage.Trim().ToLowerInvariant();
+        var message = userMessage.Trim().ToLowerInvariant();
 
         // Explizit mehrere Indikatoren angefordert → keine Konsolidierung.
-        if (m.Contains("5 indikator") || m.Contains("fünf indikator") || m.Contains("fuenf indikator") || m.Contains("5 indikatoren")
-            || m.Contains("fünf indikatoren") || m.Contains("fuenf indikatoren"))
+        if (message.Contains("5 indikator") || message.Contains("fünf indikator") || message.Contains("fuenf indikator") || message.Contains("5 indikatoren")
+            || message.Contains("fünf indikatoren") || message.Contains("fuenf indikatoren"))
             return false;
 
         // Singular number word within 40 characters of the indicator word, in either order.
         // Example: "nur einen dsl" and "indikator, ein" both match. The reverse order does not
         // accept "genau" or "nur".
         var hasSingularIndicatorPhrase =
-            System.Text.RegularExpressions.Regex.IsMatch(m, @"\b(1|ein|eine|einen|genau|nur)\b.{0,40}\b(dsl|indik\w*|indicator\w*)\b",
+            System.Text.RegularExpressions.Regex.IsMatch(message, @"\b(1|ein|eine|einen|genau|nur)\b.{0,40}\b(dsl|indik\w*|indicator\w*)\b",
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant)
-            || System.Text.RegularExpressions.Regex.IsMatch(m, @"\b(dsl|indik\w*|indicator\w*)\b.{0,40}\b(1|ein|eine|einen)\b",
+            || System.Text.RegularExpressions.Regex.IsMatch(message, @"\b(dsl|indik\w*|indicator\w*)\b.{0,40}\b(1|ein|eine|einen)\b",
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
-        var hasIndicatorWord = m.Contains("indik") || m.Contains("indicator");
-        var hasDslWord = m.Contains("dsl");
+        var hasIndicatorWord = message.Contains("indik") || message.Contains("indicator");
+        var hasDslWord = message.Contains("dsl");
 
         // Fallback test with space-bounded tokens. A lone " ein " anywhere in the message counts
         // when the message also contains "indik", "indicator" or "dsl".
         if (!hasSingularIndicatorPhrase
-            && !(hasIndicatorWord && (m.Contains(" 1 ") || m.Contains(" ein ") || m.Contains(" eine ") || m.Contains(" einen ")))
-            && !(hasDslWord && (m.Contains(" 1 ") || m.Contains(" ein ") || m.Contains(" eine ") || m.Contains(" einen "))))
+            && !(hasIndicatorWord && (message.Contains(" 1 ") || message.Contains(" ein ") || message.Contains(" eine ") || message.Contains(" einen ")))
+            && !(hasDslWord && (message.Contains(" 1 ") || message.Contains(" ein ") || message.Contains(" eine ") || message.Contains(" einen "))))
         {
             return false;
         }
 
         // "reihe" already covers "reihen". Both words are listed.
-        var wantsDebugReport = m.Contains("debug") && (m.Contains("reihe") || m.Contains("reihen") || m.Contains("series") || m.Contains("value"));
+        var wantsDebugReport = message.Contains("debug") && (message.Contains("reihe") || message.Contains("reihen") || message.Contains("series") || message.Contains("value"));
         if (!wantsDebugReport)
             return false;
 
         // Intraday-Wochentage (de + en); the two-letter ones only as words, not inside "indikator".
         var hasWeekdayPhrase =
-            System.Text.RegularExpressions.Regex.IsMatch(m, @"\b(mo|di|mi|do|fr)\b", System.Text.RegularExpressions.RegexOptions.CultureInvariant)
-            || m.Contains("mon") || m.Contains("tue") || m.Contains("wed") || m.Contains("thu") || m.Contains("fri")
-            || m.Contains("montag") || m.Contains("dienstag") || m.Contains("mittwoch") || m.Contains("donnerstag")
-            || m.Contains("freitag");
+            System.Text.RegularExpressions.Regex.IsMatch(message, @"\b(mo|di|mi|do|fr)\b", System.Text.RegularExpressions.RegexOptions.CultureInvariant)
+            || message.Contains("mon") || message.Contains("tue") || message.Contains("wed") || message.Contains("thu") || message.Contains("fri")
+            || message.Contains("montag") || message.Contains("dienstag") || message.Contains("mittwoch") || message.Contains("donnerstag")
+            || message.Contains("freitag");
 
         return hasWeekdayPhrase;
     }

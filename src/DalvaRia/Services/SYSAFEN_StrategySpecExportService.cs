@@ -63,21 +63,21 @@ public sealed class SYSAFEN_StrategySpecExportService
         var legGroups = new JsonArray();
         var legs = new List<(LegInfo Leg, string GroupKey)>();
         var legKeys = new Dictionary<long, string>();
-        foreach (var g in await _db.ListLegGroupsAsync(strategyId))
+        foreach (var legGroup in await _db.ListLegGroupsAsync(strategyId))
         {
-            var groupKey = await KeyAsync("leg_group", strategyId, g.Id);
-            var node = new JsonObject { ["key"] = groupKey, ["name"] = g.Name, ["quantity"] = g.Quantity };
-            Put(node, "min_dte_days", g.MinDteDays);
-            Put(node, "max_dte_days", g.MaxDteDays);
-            Put(node, "stop_loss_pct", g.StopLossPct);
-            Put(node, "take_profit_pct", g.TakeProfitPct);
-            Put(node, "stop_loss_use_high", g.StopLossUseHigh);
-            Put(node, "early_exit_ms", g.EarlyExitMs);
-            Put(node, "slippage", g.Slippage);
-            Put(node, "dsl_exit_json", ParseObject(g.DslExitJson));
+            var groupKey = await KeyAsync("leg_group", strategyId, legGroup.Id);
+            var node = new JsonObject { ["key"] = groupKey, ["name"] = legGroup.Name, ["quantity"] = legGroup.Quantity };
+            Put(node, "min_dte_days", legGroup.MinDteDays);
+            Put(node, "max_dte_days", legGroup.MaxDteDays);
+            Put(node, "stop_loss_pct", legGroup.StopLossPct);
+            Put(node, "take_profit_pct", legGroup.TakeProfitPct);
+            Put(node, "stop_loss_use_high", legGroup.StopLossUseHigh);
+            Put(node, "early_exit_ms", legGroup.EarlyExitMs);
+            Put(node, "slippage", legGroup.Slippage);
+            Put(node, "dsl_exit_json", ParseObject(legGroup.DslExitJson));
             legGroups.Add(node);
 
-            foreach (var leg in await _db.ListLegsAsync(g.Id))
+            foreach (var leg in await _db.ListLegsAsync(legGroup.Id))
             {
                 legKeys[leg.Id] = await KeyAsync("leg", strategyId, leg.Id);
                 legs.Add((leg, groupKey));
@@ -133,25 +133,25 @@ public sealed class SYSAFEN_StrategySpecExportService
                     Put(node, name, indConfig?[name]);
             indicatorNodes.Add(node);
 
-            foreach (var t in await _db.ListTriggersAsync(ind.Id))
+            foreach (var storedTrigger in await _db.ListTriggersAsync(ind.Id))
             {
-                var triggerKey = await KeyAsync("trigger", strategyId, t.Id);
-                var trigger = ExportTrigger(ParseObject(t.TriggerJson), indicatorKeys, out var problem);
+                var triggerKey = await KeyAsync("trigger", strategyId, storedTrigger.Id);
+                var trigger = ExportTrigger(ParseObject(storedTrigger.TriggerJson), indicatorKeys, out var problem);
                 if (trigger == null)
                 {
-                    warnings.Add($"Trigger '{triggerKey}' ({t.TriggerName}): {problem}; nicht exportiert.");
+                    warnings.Add($"Trigger '{triggerKey}' ({storedTrigger.TriggerName}): {problem}; nicht exportiert.");
                     continue;
                 }
                 if (problem != null)
                     warnings.Add($"Trigger '{triggerKey}': {problem}");
 
-                var head = new JsonObject { ["key"] = triggerKey, ["indicator_key"] = indicatorKeys[ind.Id], ["name"] = t.TriggerName };
+                var triggerNode = new JsonObject { ["key"] = triggerKey, ["indicator_key"] = indicatorKeys[ind.Id], ["name"] = storedTrigger.TriggerName };
                 foreach (var (k, v) in trigger.ToList())
                 {
                     trigger.Remove(k);
-                    head[k] = v;
+                    triggerNode[k] = v;
                 }
-                triggerNodes.Add(head);
+                triggerNodes.Add(triggerNode);
             }
         }
 
