@@ -75,8 +75,7 @@ public sealed class SYSAFEN_ApplySpecTools
         }
 
         // Parsing has succeeded at this point, so spec is non-null.
-        var resultJson = await _applyService.ApplyAsync(spec!, ctx);
-        return resultJson;
+        return await _applyService.ApplyAsync(spec!, ctx);
     }
 
     /// <summary>
@@ -92,8 +91,7 @@ public sealed class SYSAFEN_ApplySpecTools
             return SYSAFEN_ToolResult.Error(code ?? "VALIDATION_ERROR", message ?? "Spec ist ungültig.", details);
         }
 
-        var resultJson = await _applyService.ApplyAsync(spec!, ctx);
-        return resultJson;
+        return await _applyService.ApplyAsync(spec!, ctx);
     }
 
     /// <summary>
@@ -305,7 +303,6 @@ public sealed class SYSAFEN_ApplySpecTools
     public async Task<string> ExportStrategySpec(
         [Description("ID der Strategie")] long strategy_id)
     {
-        var resultJson = await _exportService.ExportAsync(strategy_id);
-        return resultJson;
+        return await _exportService.ExportAsync(strategy_id);
     }
 }

@@ -49,9 +49,9 @@ public sealed class SYSAFEN_EventTools
             // missing value.
             int    id   = reader.IsDBNull(reader.GetOrdinal("id")) ? 0 : reader.GetInt32("id");
             string name = reader.IsDBNull(reader.GetOrdinal("name")) ? "" : reader.GetString("name");
-            int impRaw  = reader.IsDBNull(reader.GetOrdinal("importance")) ? 0 : reader.GetInt32("importance");
-            int expRaw  = reader.IsDBNull(reader.GetOrdinal("expectation")) ? 0 : reader.GetInt32("expectation");
-            items.Add(new { id, name, importance = impRaw, expectation = expRaw });
+            int importance  = reader.IsDBNull(reader.GetOrdinal("importance")) ? 0 : reader.GetInt32("importance");
+            int expectation = reader.IsDBNull(reader.GetOrdinal("expectation")) ? 0 : reader.GetInt32("expectation");
+            items.Add(new { id, name, importance, expectation });
         }
 
         return System.Text.Json.JsonSerializer.Serialize(new { ok = true, count = items.Count, items }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
@@ -95,14 +95,14 @@ public sealed class SYSAFEN_EventTools
             {
                 int    id   = reader.IsDBNull(reader.GetOrdinal("id")) ? 0 : reader.GetInt32("id");
                 string name = reader.IsDBNull(reader.GetOrdinal("name")) ? "" : reader.GetString("name");
-                int impRaw  = reader.IsDBNull(reader.GetOrdinal("importance")) ? 0 : reader.GetInt32("importance");
-                int expRaw  = reader.IsDBNull(reader.GetOrdinal("expectation")) ? 0 : reader.GetInt32("expectation");
+                int importance  = reader.IsDBNull(reader.GetOrdinal("importance")) ? 0 : reader.GetInt32("importance");
+                int expectation = reader.IsDBNull(reader.GetOrdinal("expectation")) ? 0 : reader.GetInt32("expectation");
                 candidates.Add(new
                 {
                     id,
                     name,
-                    importance  = impRaw,
-                    expectation = expRaw
+                    importance,
+                    expectation
                 });
             }
         }

@@ -113,7 +113,7 @@ Hinweis:
                 PelviTec.SYSAFEN_FileLogger.Log("[SQL_EXECUTE] GenerateIndicatorValues:LoadStrategy", PelviTec.SYSAFEN_FileLogger.LOGTYPE.SQL_EXECUTE);
                 // A missing strategy row yields null here, which the range parser reports as an
                 // empty config.
-                strategyConfig = obj is DBNull ? null : obj as string;
+                strategyConfig = obj as string;
             }
 
             if (!TryParseBacktestRange(strategyConfig, out var start, out var end, out var rangeError))

@@ -132,11 +132,11 @@ Du gibst immer den POSITIVEN Wert an (z.B. 100 für 100 Punkte).")]
                 if (adjustedValue1 > 0) adjustedValue1 = -adjustedValue1;
                 
                 // criterion_value2 ist bei "maxPrice" die Prämie - NICHT negieren!
-                var isMaxPricePream = criterion_name.Equals("Leg to Leg Strike MaxOffset maxPrice", StringComparison.OrdinalIgnoreCase);
+                var isMaxPriceCriterion = criterion_name.Equals("Leg to Leg Strike MaxOffset maxPrice", StringComparison.OrdinalIgnoreCase);
                 // For puts criterion_value2 is negated too, except in the maxPrice criterion,
                 // where it holds a premium limit and keeps its sign. A put with 'Leg to Leg Strike
                 // MaxOffset maxPrice', 50 and 0.15 is stored as -50 and 0.15.
-                if (!isMaxPricePream && adjustedValue2 > 0) adjustedValue2 = -adjustedValue2;
+                if (!isMaxPriceCriterion && adjustedValue2 > 0) adjustedValue2 = -adjustedValue2;
             }
             else if (option_type == "C")
             {

@@ -86,8 +86,8 @@ public class SYSAFEN_PortfolioTools
             );
         }
 
-        // The positional arguments are kind, id, label, and three slots left null; the fourth
-        // positional slot suggests follow-up tools, here list_portfolio_runs.
+        // The positional arguments are kind, id, label, two slots left null (created, warnings),
+        // and the sixth slot (nextActions), which suggests follow-up tools, here list_portfolio_runs.
         return SYSAFEN_ToolResult.Ok(
             "portfolio",
             portfolio.Id,

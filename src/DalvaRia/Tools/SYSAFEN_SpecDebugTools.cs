@@ -79,19 +79,19 @@ public sealed class SYSAFEN_SpecDebugTools
         }
 
         // 3) Preflight validate -> AutoRepair suggestions -> reparse -> revalidate
-        var v = _validator.Validate(spec);
+        var validation = _validator.Validate(spec);
         // This stays null unless at least one repair pass yields JSON that parses. In that case
         // the canonical JSON is reported as the repaired spec.
         string? repairedJson = null;
 
-        if (!v.IsOk)
+        if (!validation.IsOk)
         {
             // At most two repair rounds run. Each round revalidates, so a repair that only clears
             // part of the errors gets a second pass. A repair that keeps failing cannot loop
             // forever.
-            for (int i = 0; i < 2 && !v.IsOk; i++)
+            for (int i = 0; i < 2 && !validation.IsOk; i++)
             {
-                if (!SYSAFEN_StrategySpecAutoRepair.TryApplyFixSuggestions(spec, v, out var newJson, out var fixes))
+                if (!SYSAFEN_StrategySpecAutoRepair.TryApplyFixSuggestions(spec, validation, out var newJson, out var fixes))
                 {
                     break;
                 }
@@ -107,21 +107,21 @@ public sealed class SYSAFEN_SpecDebugTools
 
                 spec = repairedSpec;
                 repairedJson = newJson;
-                v = _validator.Validate(spec);
+                validation = _validator.Validate(spec);
             }
         }
 
-        var ok = v.IsOk;
-        var errCode = v.ErrorCode;
-        var errMsg = v.ErrorMessage;
-        var errDetails = v.ErrorDetails;
+        var ok = validation.IsOk;
+        var errCode = validation.ErrorCode;
+        var errMsg = validation.ErrorMessage;
+        var errDetails = validation.ErrorDetails;
 
-        var warnings = v.Warnings;
-        var warningObjects = v.WarningObjects;
+        var warnings = validation.Warnings;
+        var warningObjects = validation.WarningObjects;
 
         // Several rounds can emit the same fix message, so duplicates are removed.
-        var fixesAnyCanon = canonFixes.Distinct().ToArray();
-        var fixesAnyRepair = repairFixes.Distinct().ToArray();
+        var distinctCanonFixes = canonFixes.Distinct().ToArray();
+        var distinctRepairFixes = repairFixes.Distinct().ToArray();
 
         // The full spec texts are only returned on request because they can be large.
         var canonicalOut = include_specs ? canonicalJson : null;
@@ -136,8 +136,8 @@ public sealed class SYSAFEN_SpecDebugTools
             warnings = warnings,
             warning_objects = warningObjects,
 
-            fixes_canonicalize_preflight = fixesAnyCanon,
-            fixes_autorepair = fixesAnyRepair,
+            fixes_canonicalize_preflight = distinctCanonFixes,
+            fixes_autorepair = distinctRepairFixes,
 
             // Optional full normalized specs
             canonical_spec_json = canonicalOut,

@@ -160,8 +160,8 @@ BEISPIEL: Name und Trade Fee ändern
         // Build new config JSON - preserve existing settings and only update what's provided
         string? newConfigJson = null;
         // Reading the stored config and re-serializing it happens only when a config field is
-        // supplied; a call that changes just name or symbol passes null for the config, which is
-        // presumably read as "leave config_json unchanged".
+        // supplied; a call that changes just name or symbol passes null for the config, which
+        // leaves config_json unchanged because the update skips columns whose value is null.
         if (backtest_start_date != null || backtest_end_date != null || trade_fee.HasValue || use_margin.HasValue || record_timeseries.HasValue)
         {
             // Parse existing config
@@ -265,8 +265,8 @@ BEISPIEL: Name und Trade Fee ändern
                     result += $"Trade Fee: ${fee.GetDecimal()}\n";
                 if (config.TryGetProperty("use_margin", out var margin))
                     result += $"Use Margin: {margin.GetBoolean()}\n";
-                if (config.TryGetProperty("record_timeseries", out var ts))
-                    result += $"Record Timeseries: {ts.GetBoolean()}\n";
+                if (config.TryGetProperty("record_timeseries", out var recordTimeseries))
+                    result += $"Record Timeseries: {recordTimeseries.GetBoolean()}\n";
             }
             catch
             {

@@ -466,12 +466,12 @@ public class SYSAFEN_TriggerTools
             if (root.ValueKind != JsonValueKind.Object) return false;
 
             // wrapper: { ok: true, schema: {...} }
-            if (root.TryGetProperty("ok", out _) && root.TryGetProperty("schema", out var s) && s.ValueKind == JsonValueKind.Object)
+            if (root.TryGetProperty("ok", out _) && root.TryGetProperty("schema", out var schema) && schema.ValueKind == JsonValueKind.Object)
             {
                 // The get_dsl_schema output, {ok, schema:{engineVersion, nodes, data_sources,
                 // ...}}, matches here. Both ok and an object-valued schema are required, plus one
                 // schema key.
-                var hasSchemaShape = s.TryGetProperty("nodes", out _) || s.TryGetProperty("data_sources", out _) || s.TryGetProperty("engineVersion", out _);
+                var hasSchemaShape = schema.TryGetProperty("nodes", out _) || schema.TryGetProperty("data_sources", out _) || schema.TryGetProperty("engineVersion", out _);
                 if (hasSchemaShape)
                 {
                     details = new { kind = "schema_wrapper", keys = root.EnumerateObject().Select(p => p.Name).ToArray() };
@@ -518,9 +518,9 @@ public class SYSAFEN_TriggerTools
             {
                 root = wrapped;
             }
-            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var wrapped2))
+            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var wrappedSnake))
             {
-                root = wrapped2;
+                root = wrappedSnake;
             }
 
             if (root.ValueKind != JsonValueKind.Object)
@@ -647,9 +647,9 @@ public class SYSAFEN_TriggerTools
             {
                 root = wrapped;
             }
-            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var wrapped2))
+            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var wrappedSnake))
             {
-                root = wrapped2;
+                root = wrappedSnake;
             }
 
             if (root.ValueKind != JsonValueKind.Object)
@@ -979,9 +979,9 @@ public class SYSAFEN_TriggerTools
                     WalkHard(o.Expression);
                     break;
                 // For bucket stats only the data source is checked.
-                case PelviTec.SYSAFEN_DslIntradayBucketStatExpression tod:
+                case PelviTec.SYSAFEN_DslIntradayBucketStatExpression bucketStat:
                 {
-                    var id = (tod.DataSource ?? "").Trim();
+                    var id = (bucketStat.DataSource ?? "").Trim();
                     if (!allowedSources.Contains(id) && !string.IsNullOrWhiteSpace(id))
                     {
                         unknownSources.Add(id);
@@ -1007,7 +1007,7 @@ public class SYSAFEN_TriggerTools
 
         switch (expression)
         {
-            case PelviTec.SYSAFEN_DslIntradayBucketStatExpression todExpr:
+            case PelviTec.SYSAFEN_DslIntradayBucketStatExpression:
                 // no warnings here (ok), but keep the explicit case for completeness
                 break;
             case PelviTec.SYSAFEN_DslIfExpression i:
@@ -1060,13 +1060,13 @@ public class SYSAFEN_TriggerTools
                     // constant.
                     if (LooksLikePctChangeOrAbsPctChange(b.Left) || LooksLikePctChangeOrAbsPctChange(b.Right))
                     {
-                        if (TryGetConstantDecimal(b.Left, out var c) || TryGetConstantDecimal(b.Right, out var d))
+                        if (TryGetConstantDecimal(b.Left, out _) || TryGetConstantDecimal(b.Right, out _))
                         {
                             // If both sides are constants, the left one is used.
-                            var c2 = TryGetConstantDecimal(b.Left, out var c3) ? c3 : (TryGetConstantDecimal(b.Right, out var d3) ? d3 : 0m);
+                            var constant = TryGetConstantDecimal(b.Left, out var leftConstant) ? leftConstant : (TryGetConstantDecimal(b.Right, out var rightConstant) ? rightConstant : 0m);
                             // Any constant strictly between 0 and 1 triggers the hint. Both 0.2
                             // and 0.002 produce it, while 0 and 1 do not.
-                            if (c2 > 0m && c2 < 1m)
+                            if (constant > 0m && constant < 1m)
                             {
                                 warnings.Add("Hinweis zu Prozent: pct_change liefert einen BRUCH (z.B. 0.001 = 0.1%). Wenn du im Text Prozent meinst, nutze '0.1%' (String) oder const.unit='percent' bzw. teile durch 100.");
                             }
@@ -1496,12 +1496,10 @@ public class SYSAFEN_TriggerTools
             normalized["session"] = sessionObj;
         }
 
-        var outer = new Dictionary<string, object>
+        return JsonSerializer.Serialize(new Dictionary<string, object>
         {
             ["dslSpec"] = normalized
-        };
-
-        return JsonSerializer.Serialize(outer);
+        });
     }
 
     private static string ReadString(JsonElement obj, string name)
@@ -2223,14 +2221,14 @@ public class SYSAFEN_TriggerTools
 
             // The dates are read only as JSON strings. Other types, blank values or unparsable
             // text leave them null, and the check below rejects that.
-            if (root.TryGetProperty("backtestStartDate", out var bs) && bs.ValueKind == JsonValueKind.String)
+            if (root.TryGetProperty("backtestStartDate", out var startDateEl) && startDateEl.ValueKind == JsonValueKind.String)
             {
-                var s = bs.GetString();
+                var s = startDateEl.GetString();
                 if (!string.IsNullOrWhiteSpace(s) && DateOnly.TryParse(s, out var d)) backtestStart = d;
             }
-            if (root.TryGetProperty("backtestEndDate", out var be) && be.ValueKind == JsonValueKind.String)
+            if (root.TryGetProperty("backtestEndDate", out var endDateEl) && endDateEl.ValueKind == JsonValueKind.String)
             {
-                var s = be.GetString();
+                var s = endDateEl.GetString();
                 if (!string.IsNullOrWhiteSpace(s) && DateOnly.TryParse(s, out var d)) backtestEnd = d;
             }
         }
@@ -2795,17 +2793,17 @@ public class SYSAFEN_TriggerTools
             foreach (var t in triggers)
             {
                 triggerCount++;
-                var tType = t.TriggerType ?? string.Empty;
+                var triggerType = t.TriggerType ?? string.Empty;
 
                 // Triggers stored with a plain schedule type, rather than inside a
                 // UniversalTrigger, count as time triggers directly.
-                if (IsTimeBasedTriggerType(tType))
+                if (IsTimeBasedTriggerType(triggerType))
                 {
                     timeTriggerCount++;
                     continue;
                 }
 
-                if (string.Equals(tType, "SYSAFEN_UniversalTrigger", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(triggerType, "SYSAFEN_UniversalTrigger", StringComparison.OrdinalIgnoreCase))
                 {
                     // A UniversalTrigger is classified by its mainTriggerType. If that type is
                     // missing or unreadable, the trigger falls through both branches and adds only
@@ -2894,9 +2892,9 @@ public class SYSAFEN_TriggerTools
         // criteria need a reference leg.
         var legGroups = await _db.ListLegGroupsAsync(strategy_id);
         int legsTotal = 0;
-        foreach (var g in legGroups)
+        foreach (var legGroup in legGroups)
         {
-            var legs = await _db.ListLegsAsync(g.Id);
+            var legs = await _db.ListLegsAsync(legGroup.Id);
             legsTotal += legs.Count;
             if (legs.Count == 0)
             {
@@ -2904,18 +2902,18 @@ public class SYSAFEN_TriggerTools
                 {
                     code = "LEGGROUP_EMPTY",
                     message = "LegGroup hat keine Legs.",
-                    legGroupId = g.Id,
-                    legGroupName = g.Name
+                    legGroupId = legGroup.Id,
+                    legGroupName = legGroup.Name
                 });
             }
 
             // Gate: Leg-to-Leg criteria require a valid depend leg.
             // This is critical for Iron Condors/Spreads where the short/long leg must reference the other leg.
-            foreach (var l in legs)
+            foreach (var leg in legs)
             {
                 try
                 {
-                    var critName = l.CriterionName ?? string.Empty;
+                    var critName = leg.CriterionName ?? string.Empty;
                     // Leg-to-leg is recognised by substring in the criterion name, in either
                     // spelling and ignoring case. A null name counts as empty and never matches.
                     var isLegToLeg = critName.Contains("Leg to Leg", StringComparison.OrdinalIgnoreCase)
@@ -2923,16 +2921,16 @@ public class SYSAFEN_TriggerTools
 
                     if (isLegToLeg)
                     {
-                        if (l.DependLegId == null)
+                        if (leg.DependLegId == null)
                         {
                             violations.Add(new
                             {
                                 code = "LEG_LEG_TO_LEG_MISSING_DEPEND_LEG",
                                 message = "Leg verwendet ein Leg-to-Leg Kriterium, aber depend_leg_id ist NULL. Für Spreads/Iron Condor muss ein Referenz-Leg gesetzt sein.",
-                                legGroupId = g.Id,
-                                legGroupName = g.Name,
-                                legId = l.Id,
-                                criterion = l.CriterionName
+                                legGroupId = legGroup.Id,
+                                legGroupName = legGroup.Name,
+                                legId = leg.Id,
+                                criterion = leg.CriterionName
                             });
                         }
                     }
@@ -2952,8 +2950,7 @@ public class SYSAFEN_TriggerTools
 
         foreach (var ind in indicators)
         {
-            var triggers = await _db.ListTriggersAsync(ind.Id);
-            triggersByIndicator[ind.Id] = triggers;
+            triggersByIndicator[ind.Id] = await _db.ListTriggersAsync(ind.Id);
         }
 
         int timeTriggers = 0;
@@ -3047,14 +3044,14 @@ public class SYSAFEN_TriggerTools
                         {
                             // mainTriggerJson is read again here to check that compareTo="value"
                             // and a numeric value appear together.
-                            var docTs = JsonSerializer.Deserialize<JsonElement>(parsed.mainTriggerJson);
-                            if (docTs.ValueKind == JsonValueKind.Object)
+                            var conditionConfig = JsonSerializer.Deserialize<JsonElement>(parsed.mainTriggerJson);
+                            if (conditionConfig.ValueKind == JsonValueKind.Object)
                             {
-                                var hasCompareTo = docTs.TryGetProperty("compareTo", out var compToEl) && compToEl.ValueKind == JsonValueKind.String;
-                                var compareToVal = hasCompareTo && string.Equals(compToEl.GetString(), "value", StringComparison.OrdinalIgnoreCase);
-                                var hasValue = docTs.TryGetProperty("value", out var valEl) && valEl.ValueKind == JsonValueKind.Number;
+                                var hasCompareTo = conditionConfig.TryGetProperty("compareTo", out var compToEl) && compToEl.ValueKind == JsonValueKind.String;
+                                var comparesToValue = hasCompareTo && string.Equals(compToEl.GetString(), "value", StringComparison.OrdinalIgnoreCase);
+                                var hasValue = conditionConfig.TryGetProperty("value", out var valEl) && valEl.ValueKind == JsonValueKind.Number;
 
-                                if (compareToVal && !hasValue)
+                                if (comparesToValue && !hasValue)
                                 {
                                     violations.Add(new
                                     {
@@ -3066,7 +3063,7 @@ public class SYSAFEN_TriggerTools
                                     });
                                 }
 
-                                if (!compareToVal && hasValue)
+                                if (!comparesToValue && hasValue)
                                 {
                                     violations.Add(new
                                     {
@@ -3235,12 +3232,12 @@ public class SYSAFEN_TriggerTools
                 return null;
             }
 
-            if (!doc.TryGetProperty("mainTriggerType", out var t) && !doc.TryGetProperty("type", out t))
+            if (!doc.TryGetProperty("mainTriggerType", out var mainTypeEl) && !doc.TryGetProperty("type", out mainTypeEl))
             {
                 return null;
             }
 
-            return t.ValueKind == JsonValueKind.String ? t.GetString() : null;
+            return mainTypeEl.ValueKind == JsonValueKind.String ? mainTypeEl.GetString() : null;
         }
         catch
         {
