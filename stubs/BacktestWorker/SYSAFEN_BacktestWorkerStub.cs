@@ -49,10 +49,10 @@ public static class SYSAFEN_BacktestWorkerStub
             (jobId, schema, strategyId) = (reader.GetInt64(0), reader.GetString(1), reader.GetInt64(2));
         }
 
-        var run = Command(conn, tx, $"INSERT INTO `{schema}`.strategy_run (strategy_id, status, started_at, finished_at, progress_percent) " +
+        var insertRun = Command(conn, tx, $"INSERT INTO `{schema}`.strategy_run (strategy_id, status, started_at, finished_at, progress_percent) " +
             "VALUES (@p0, 'finished', NOW(), NOW(), 100)", strategyId);
-        await run.ExecuteNonQueryAsync();
-        var runId = run.LastInsertedId;
+        await insertRun.ExecuteNonQueryAsync();
+        var runId = insertRun.LastInsertedId;
 
         foreach (var trade in trades)
         {

@@ -8,7 +8,7 @@ CREATE TABLE IF NOT EXISTS event_typ (
     expectation INT NOT NULL DEFAULT 0
 );
 
--- index and option data ("DSL" issue)
+-- index and option data
 
 CREATE TABLE IF NOT EXISTS index_data (
     index_date   DATE NOT NULL,

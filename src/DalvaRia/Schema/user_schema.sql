@@ -63,7 +63,7 @@ CREATE TABLE IF NOT EXISTS strategy_trigger (
     FOREIGN KEY (indicator_id) REFERENCES strategy_indicator(id) ON DELETE CASCADE
 );
 
--- indicator values ("DSL" issue)
+-- indicator values
 
 CREATE TABLE IF NOT EXISTS indicator_value (
     indicator_id BIGINT NOT NULL,
@@ -82,7 +82,7 @@ CREATE TABLE IF NOT EXISTS indicator_value_debug (
     FOREIGN KEY (indicator_id) REFERENCES strategy_indicator(id) ON DELETE CASCADE
 );
 
--- MCP entity key map ("Strategy specs" issue)
+-- MCP entity key map
 
 -- Stable spec keys per entity; strategy_id is 0 for entity_type 'strategy'. Keys compare case-insensitively.
 CREATE TABLE IF NOT EXISTS strategy_mcp_entity_key (
@@ -94,7 +94,7 @@ CREATE TABLE IF NOT EXISTS strategy_mcp_entity_key (
     INDEX ix_mcp_entity_key_id (entity_type, strategy_id, entity_id)
 ) DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
--- runs, trades and portfolios ("Runs" issue)
+-- runs, trades and portfolios
 
 -- strategy_id has no foreign key: runs outlive their strategy (get_run shows "(unbekannt)").
 CREATE TABLE IF NOT EXISTS strategy_run (

@@ -22,20 +22,20 @@ public partial class SYSAFEN_DatabaseService
     public async Task<EnqueueStrategyRunResult> EnqueueStrategyRunAsync(long strategyId, long? userId, int priority, MySqlTransaction? tx = null)
     {
         var schema = new MySqlConnectionStringBuilder(UserSchemaConnectionString).Database;
-        var open = (await QueryAsync(
+        var openJob = (await QueryAsync(
             "SELECT id, status, run_id FROM SYSAFEN.job_queue WHERE user_schema=@schema AND strategy_id=@sid AND user_id <=> @uid " +
             "AND status IN ('queued','running') ORDER BY id LIMIT 1", tx,
             r => new { Id = r.GetInt64("id"), Status = r.GetString("status"), RunId = GetNullable<long>(r, "run_id") },
             ("@schema", schema), ("@sid", strategyId), ("@uid", userId))).FirstOrDefault();
-        if (open != null)
+        if (openJob != null)
         {
             return new EnqueueStrategyRunResult
             {
                 Ok = false,
-                JobId = open.Id,
-                Position = await GetJobPositionAsync(open.Id, tx),
-                RunningRunId = open.RunId,
-                Note = $"Strategie {strategyId} ist bereits in der Queue (Job {open.Id}, Status {open.Status})."
+                JobId = openJob.Id,
+                Position = await GetJobPositionAsync(openJob.Id, tx),
+                RunningRunId = openJob.RunId,
+                Note = $"Strategie {strategyId} ist bereits in der Queue (Job {openJob.Id}, Status {openJob.Status})."
             };
         }
 
@@ -48,11 +48,11 @@ public partial class SYSAFEN_DatabaseService
     /// <summary>1 = next; higher priority first, then older first; null when the job is not queued.</summary>
     private async Task<int?> GetJobPositionAsync(long jobId, MySqlTransaction? tx)
     {
-        var ahead = (await QueryAsync(
+        var position = (await QueryAsync(
             "SELECT COUNT(*) AS n FROM SYSAFEN.job_queue q JOIN SYSAFEN.job_queue j ON j.id=@id AND j.status='queued' " +
             "WHERE q.status='queued' AND (q.priority > j.priority OR (q.priority = j.priority AND q.id <= j.id))", tx,
             r => r.GetInt64("n"), ("@id", jobId))).Single();
-        return ahead > 0 ? (int)ahead : null;
+        return position > 0 ? (int)position : null;
     }
 
     /// <summary>Exact (case-insensitive) matches; when there are none, the names containing the text.</summary>

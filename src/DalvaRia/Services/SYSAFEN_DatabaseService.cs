@@ -108,18 +108,18 @@ public partial class SYSAFEN_DatabaseService
     {
         SYSAFEN_FileLogger.Log("[SQL_EXECUTE] " + sql, SYSAFEN_FileLogger.LOGTYPE.SQL_EXECUTE);
 
-        MySqlConnection? own = tx == null ? await CreateOpenUserConnectionAsync() : null;
+        MySqlConnection? ownConnection = tx == null ? await CreateOpenUserConnectionAsync() : null;
         try
         {
-            using var cmd = new MySqlCommand(sql, own ?? tx!.Connection, tx);
+            using var cmd = new MySqlCommand(sql, ownConnection ?? tx!.Connection, tx);
             foreach (var (name, value) in parameters)
                 cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
             return await run(cmd);
         }
         finally
         {
-            if (own != null)
-                await own.DisposeAsync();
+            if (ownConnection != null)
+                await ownConnection.DisposeAsync();
         }
     }
 
