@@ -63,10 +63,10 @@ public class SYSAFEN_LegGroupTools
             stop_loss_use_high,
             early_exit_ms,
             slippage
-        }, notes: new[]
+        }, warnings: new[]
         {
             "Leg group is created but not trade-ready until it has legs."
-        }, suggestedNextTools: new[]
+        }, nextActions: new[]
         {
             "create_leg", "quick_sell_put", "quick_sell_call", "list_legs"
         });

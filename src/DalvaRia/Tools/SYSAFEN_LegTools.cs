@@ -161,13 +161,13 @@ Du gibst immer den POSITIVEN Wert an (z.B. 100 für 100 Punkte).")]
         var wasAdjusted = needsSignAdjustment && (adjustedValue1 != criterion_value1 || adjustedValue2 != criterion_value2);
         
         return SYSAFEN_ToolResult.Ok("leg", id,
-            summary: $"{execution_type} {legType}",
+            entityName: $"{execution_type} {legType}",
             new { id, group_id, execution_type, option_type, criterion_name, 
                   criterion_value1 = adjustedValue1, 
                   criterion_value2 = adjustedValue2 == 0 ? null : (decimal?)adjustedValue2, 
                   highest_in_range, depend_leg_id, stop_loss_pct, take_profit_pct, stop_loss_use_high, slippage, valueAdjusted = wasAdjusted },
             Array.Empty<string>(),
-            nextSteps: new[] { "create_leg (repeat for more legs)", "create_data_indicator and/or create_dsl_indicator", "create_weekday_trigger", "create_condition_trigger", "validate_strategy_readiness", "validate_strategy_semantics" });
+            nextActions: new[] { "create_leg (repeat for more legs)", "create_data_indicator and/or create_dsl_indicator", "create_weekday_trigger", "create_condition_trigger", "validate_strategy_readiness", "validate_strategy_semantics" });
     }
 
     [McpServerTool(Name = "update_leg")]
@@ -306,7 +306,7 @@ solltest du diese zuerst aktualisieren oder löschen!")]
         
         // An empty group and an unknown group_id both return an empty legs array, not an error.
         if (legs.Count == 0)
-            return SYSAFEN_ToolResult.Ok("leg_list", updatedFields: new { group_id, legs = Array.Empty<object>() });
+            return SYSAFEN_ToolResult.Ok("leg_list", data: new { group_id, legs = Array.Empty<object>() });
         
         // The list shows a subset of the stored fields: highest_in_range, use-high, slippage and
         // the DSL exit are left out.
@@ -324,7 +324,7 @@ solltest du diese zuerst aktualisieren oder löschen!")]
             take_profit_pct = leg.TakeProfitPct
         }).ToArray();
         
-        return SYSAFEN_ToolResult.Ok("leg_list", updatedFields: new { group_id, legs = result });
+        return SYSAFEN_ToolResult.Ok("leg_list", data: new { group_id, legs = result });
     }
 
     // ========================================

@@ -72,7 +72,7 @@ public class SYSAFEN_PortfolioTools
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "portfolio_id muss > 0 sein.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -82,7 +82,7 @@ public class SYSAFEN_PortfolioTools
             return SYSAFEN_ToolResult.Error(
                 "NOT_FOUND",
                 $"Portfolio {portfolio_id} nicht gefunden.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -151,7 +151,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "portfolio_id muss > 0 sein.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -162,7 +162,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "name darf nicht leer sein, wenn angegeben.",
-                data: new { name = name }
+                details: new { name = name }
             );
         }
 
@@ -174,7 +174,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "NO_CHANGES",
                 "Keine Änderungen vorgenommen (Portfolio nicht gefunden oder keine Werte angegeben).",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -204,7 +204,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "portfolio_id muss > 0 sein.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -224,7 +224,7 @@ BEISPIEL: Beschreibung entfernen
         return SYSAFEN_ToolResult.Error(
             "NOT_FOUND",
             $"Portfolio {portfolio_id} wurde nicht gefunden.",
-            data: new { portfolio_id = portfolio_id }
+            details: new { portfolio_id = portfolio_id }
         );
     }
 
@@ -239,7 +239,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "portfolio_id muss > 0 sein.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -251,7 +251,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "NOT_FOUND",
                 $"Portfolio {portfolio_id} nicht gefunden.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -317,7 +317,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "portfolio_id muss > 0 sein.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -326,7 +326,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "run_id muss > 0 sein.",
-                data: new { run_id = run_id }
+                details: new { run_id = run_id }
             );
         }
 
@@ -338,7 +338,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "NOT_FOUND",
                 $"Portfolio {portfolio_id} nicht gefunden.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -348,7 +348,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "NOT_FOUND",
                 $"Run {run_id} nicht gefunden.",
-                data: new { run_id = run_id }
+                details: new { run_id = run_id }
             );
         }
 
@@ -396,7 +396,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "portfolio_id muss > 0 sein.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -405,7 +405,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "run_id muss > 0 sein.",
-                data: new { run_id = run_id }
+                details: new { run_id = run_id }
             );
         }
 
@@ -448,7 +448,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "portfolio_id muss > 0 sein.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -458,7 +458,7 @@ BEISPIEL: Beschreibung entfernen
             return SYSAFEN_ToolResult.Error(
                 "NOT_FOUND",
                 $"Portfolio {portfolio_id} nicht gefunden.",
-                data: new { portfolio_id = portfolio_id }
+                details: new { portfolio_id = portfolio_id }
             );
         }
 
@@ -531,7 +531,7 @@ Nutze dies, um run_id Werte zu finden, die du in Portfolios hinzufügen willst."
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "run_id muss > 0 sein.",
-                data: new { run_id = run_id }
+                details: new { run_id = run_id }
             );
         }
 
@@ -541,7 +541,7 @@ Nutze dies, um run_id Werte zu finden, die du in Portfolios hinzufügen willst."
             return SYSAFEN_ToolResult.Error(
                 "NOT_FOUND",
                 $"Run {run_id} nicht gefunden.",
-                data: new { run_id = run_id }
+                details: new { run_id = run_id }
             );
         }
 

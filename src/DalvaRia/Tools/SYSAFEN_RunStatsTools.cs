@@ -48,7 +48,7 @@ Hinweis: Dieses Tool berechnet die Summary selbst (nicht aus summary_json), dami
             return SYSAFEN_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "run_id muss > 0 sein.",
-                data: new { run_id = run_id }
+                details: new { run_id = run_id }
             );
         }
 
@@ -60,7 +60,7 @@ Hinweis: Dieses Tool berechnet die Summary selbst (nicht aus summary_json), dami
             return SYSAFEN_ToolResult.Error(
                 "NOT_FOUND",
                 $"Run {run_id} nicht gefunden oder keine Daten verfügbar.",
-                data: new { run_id = run_id }
+                details: new { run_id = run_id }
             );
         }
 

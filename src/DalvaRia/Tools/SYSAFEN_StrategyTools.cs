@@ -109,7 +109,7 @@ ENTERPRISE:
         {
             "Strategy is created but not run-ready until leg groups, legs, indicators and triggers exist."
         },
-        next_steps: new[]
+        nextActions: new[]
         {
             "create_leg_group",
             "create_leg or quick_*",

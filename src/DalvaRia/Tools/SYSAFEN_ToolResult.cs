@@ -19,32 +19,31 @@ public static class SYSAFEN_ToolResult
         });
     }
 
-    public static string Ok(string entityType = null, long? entityId = null, string summary = null,
+    public static string Ok(string entityType = null, long? entityId = null, string entityName = null,
         object created = null, IEnumerable<string> warnings = null, IEnumerable<string> nextActions = null,
-        object details = null, object data = null, object updatedFields = null, IEnumerable<string> notes = null,
-        IEnumerable<string> suggestedNextTools = null, IEnumerable<string> next_steps = null, IEnumerable<string> nextSteps = null)
+        object details = null, object data = null)
     {
         // Entity is null only when type, id and name are all null; any one set yields an object
-        // with the others as null. Warnings (with notes) and nextActions (with the suggested next
-        // tools and steps) always serialize as arrays, empty when null.
+        // with the others as null. Warnings and nextActions always serialize as arrays, empty when
+        // null.
         return Json(new
         {
             success = true,
-            entity = entityType == null && entityId == null && summary == null
+            entity = entityType == null && entityId == null && entityName == null
                 ? null
-                : new { type = entityType, id = entityId, name = summary },
+                : new { type = entityType, id = entityId, name = entityName },
             created,
-            warnings = new[] { warnings, notes }.SelectMany(w => w ?? Array.Empty<string>()).ToArray(),
-            nextActions = new[] { nextActions, suggestedNextTools, next_steps, nextSteps }.SelectMany(n => n ?? Array.Empty<string>()).ToArray(),
+            warnings = (warnings ?? Array.Empty<string>()).ToArray(),
+            nextActions = (nextActions ?? Array.Empty<string>()).ToArray(),
             details,
-            data = data ?? updatedFields
+            data
         });
     }
 
     /// <summary>
     /// Code and message are written as given, even when null.
     /// </summary>
-    public static string Error(string code, string message, object details = null, object data = null)
+    public static string Error(string code, string message, object details = null)
     {
         return Json(new
         {
@@ -53,7 +52,7 @@ public static class SYSAFEN_ToolResult
             {
                 code,
                 message,
-                details = details ?? data
+                details
             }
         });
     }

@@ -146,7 +146,7 @@ public class SYSAFEN_TriggerTools
             {
                 "Indicator is created but has no triggers until you add schedule/condition triggers."
             },
-            suggestedNextTools: isTimestampHost
+            nextActions: isTimestampHost
                 ? new[] { "create_weekday_trigger", "create_condition_trigger", "create_data_indicator", "validate_strategy_readiness", "validate_strategy_semantics" }
                 : new[] { "create_condition_trigger", "validate_strategy_readiness", "validate_strategy_semantics" });
     }
@@ -257,7 +257,7 @@ public class SYSAFEN_TriggerTools
                 DslJson = configJson
             },
             warnings: warnings,
-            suggestedNextTools: new[]
+            nextActions: new[]
             {
                 "create_weekday_trigger (schedule, fire_type=3 / CAN)",
                 "create_condition_trigger (condition, fire_type=1 / MUST)",
@@ -1722,7 +1722,7 @@ public class SYSAFEN_TriggerTools
             {
                 "Schedule trigger only generates timestamps and does not check indicator values."
             },
-            suggestedNextTools: new[]
+            nextActions: new[]
             {
                 "create_condition_trigger (if conditions are required)",
                 "validate_strategy_readiness",
@@ -1869,7 +1869,7 @@ public class SYSAFEN_TriggerTools
             {
                 "Schedule trigger only generates timestamps and does not check indicator values."
             },
-            suggestedNextTools: new[]
+            nextActions: new[]
             {
                 "create_condition_trigger (if conditions are required)",
                 "validate_strategy_readiness",
@@ -2004,7 +2004,7 @@ public class SYSAFEN_TriggerTools
             {
                 "Schedule trigger only generates timestamps and does not check indicator values."
             },
-            suggestedNextTools: new[]
+            nextActions: new[]
             {
                 "create_condition_trigger (if conditions are required)",
                 "validate_strategy_readiness",
@@ -2129,7 +2129,7 @@ public class SYSAFEN_TriggerTools
             {
                 "IntervalTrigger throttles TRUE hits globally and enforces per-day max hits."
             },
-            suggestedNextTools: new[]
+            nextActions: new[]
             {
                 "validate_strategy_readiness",
                 "validate_strategy_semantics"
@@ -2331,7 +2331,7 @@ public class SYSAFEN_TriggerTools
             {
                 "This tool creates a schedule host only. Add condition triggers (fireType=MUST) separately for your indicators."
             },
-            suggestedNextTools: new[]
+            nextActions: new[]
             {
                 "create_condition_trigger",
                 "validate_strategy_readiness",
@@ -2492,7 +2492,7 @@ public class SYSAFEN_TriggerTools
             {
                 "Condition trigger checks values; timestamps come from dependent_indicator_id. Ensure the dependent indicator has a schedule trigger."
             },
-            suggestedNextTools: new[]
+            nextActions: new[]
             {
                 "create_weekday_trigger (on the timestamp host indicator, fire_type=3 / CAN)",
                 "validate_strategy_readiness",
